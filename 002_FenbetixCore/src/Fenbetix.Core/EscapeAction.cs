@@ -1,0 +1,11 @@
+namespace Fenbetix.Core;
+
+/// <summary>
+/// What pressing Escape does.
+/// </summary>
+public enum EscapeAction
+{
+	None,
+	MinimizeAndStartTimer,
+	Exit,
+}

@@ -1,0 +1,11 @@
+namespace Fenbetix.Core.FpgaFc;
+
+/// <summary>
+/// Which inertial calibration is requested.
+/// </summary>
+public enum ImuCalibrationKind
+{
+	Gyro,
+	Accel,
+	GyroAndLevel,
+}

@@ -1,0 +1,11 @@
+namespace Fenbetix.Core.Link;
+
+/// <summary>
+/// How well the link to the vehicle is doing.
+/// </summary>
+public enum LinkHealthState
+{
+	Good,
+	Warning,
+	Lost,
+}

@@ -1,0 +1,12 @@
+namespace Fenbetix.Core.Setup;
+
+using System.Collections.Generic;
+
+/// <summary>
+/// 환경 점검 리포트 (FR-6, AC-3).
+/// </summary>
+public sealed record PreflightReport(
+    IReadOnlyList<PreflightCheck> Checks,
+    PreflightStatus Overall,
+    string Summary,
+    string RevisionNotice);

@@ -1,0 +1,7 @@
+namespace Fenbetix;
+
+public enum DensityProfile
+{
+    Compact,
+    Comfortable
+}

@@ -1,0 +1,9 @@
+namespace Fenbetix.ViewModels;
+
+public enum ConnectionMode
+{
+    Tcp,
+    Serial,
+    Simulator,
+    Udp
+}

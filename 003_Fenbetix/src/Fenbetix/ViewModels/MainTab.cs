@@ -1,0 +1,15 @@
+namespace Fenbetix.ViewModels;
+
+public enum MainTab
+{
+    Overview,
+    Navigation,
+    Telemetry,
+    Parameters,
+    Setup,
+    Calibration,
+    Outputs,
+    Tuning,
+    Tools,
+    Sitl
+}

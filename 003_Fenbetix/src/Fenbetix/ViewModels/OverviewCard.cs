@@ -1,0 +1,10 @@
+namespace Fenbetix.ViewModels;
+
+public enum OverviewCard
+{
+    Preflight,
+    Link,
+    Battery,
+    Gps,
+    System
+}

@@ -1,0 +1,9 @@
+namespace Fenbetix.ViewModels;
+
+public enum RadioCalibrationStep
+{
+    Idle,
+    StepCenter,
+    StepMove,
+    StepResult
+}

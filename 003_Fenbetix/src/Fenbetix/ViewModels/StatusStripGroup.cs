@@ -1,0 +1,9 @@
+namespace Fenbetix.ViewModels;
+
+public enum StatusStripGroup
+{
+    Attitude,
+    Basics,
+    RcInput,
+    ServoOutput
+}

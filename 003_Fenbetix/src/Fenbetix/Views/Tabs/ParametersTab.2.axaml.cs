@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace Fenbetix.Views.Tabs;
+
+public partial class ParametersTab : UserControl
+{
+}

@@ -1,0 +1,13 @@
+using Avalonia.Controls;
+using Fenbetix.ViewModels;
+
+namespace Fenbetix.Views.Tabs;
+
+public partial class RadioCalibrationTab : UserControl
+{
+    public RadioCalibrationTab()
+    {
+        InitializeComponent();
+        TabVisibilityTracker.Track(this, dc => (dc as RadioCalibrationViewModel)?.TabView);
+    }
+}

@@ -1,0 +1,96 @@
+using System;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Data;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Styling;
+using Avalonia.Threading;
+using Fenbetix.Controls;
+using Fenbetix.Helpers;
+using Fenbetix.Models;
+using Fenbetix.ViewModels;
+
+namespace Fenbetix.Views.Tabs;
+
+public partial class TelemetryTab : UserControl
+{
+	public TelemetryTab()
+	{
+		InitializeComponent();
+	}
+
+	protected override void OnDataContextChanged(System.EventArgs e)
+	{
+		base.OnDataContextChanged(e);
+		if (DataContext is MainViewModel vm)
+			vm.Telemetry.FlightSessionStarted += OnFlightSessionStarted;
+	}
+
+	protected override void OnUnloaded(System.EventArgs e)
+	{
+		base.OnUnloaded(e);
+		if (DataContext is MainViewModel vm)
+			vm.Telemetry.FlightSessionStarted -= OnFlightSessionStarted;
+	}
+
+	private static void OnFlightSessionStarted()
+	{
+		UiThreadDispatcher.Post(() => TelemetryTileLayout.TryReconcileFromCurrentDataContext(),
+			DispatcherPriority.Background);
+	}
+
+	// Row of the IMU comparison list: a key followed by up to three value columns.
+	private static Control BuildImuCompareRow()
+	{
+		var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto,Auto,Auto") };
+
+		var key = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
+		Grid.SetColumn(key, 0);
+		key.Bind(TextBlock.TextProperty, new Binding("Label"));
+		key.Classes.Add("key");
+		key.Bind(ToolTip.TipProperty, new Binding("Description"));
+		grid.Children.Add(key);
+
+		grid.Children.Add(CreateImuCell(1, "Imu1Text", onlyWithSecondaryImu: false, secondaryText: false));
+		grid.Children.Add(CreateImuCell(2, "Imu2Text", onlyWithSecondaryImu: true, secondaryText: false));
+		grid.Children.Add(CreateImuCell(3, "DeltaText", onlyWithSecondaryImu: true, secondaryText: true));
+
+		var row = new Border { Child = grid };
+		row.Classes.Add("kvRow");
+		return row;
+	}
+
+	private static TextBlock CreateImuCell(int column, string path, bool onlyWithSecondaryImu, bool secondaryText)
+	{
+		var cell = new TextBlock();
+		Grid.SetColumn(cell, column);
+		cell.Bind(TextBlock.TextProperty, new Binding(path));
+		cell.Classes.Add("value");
+		cell.Classes.Add("imuCell");
+		if (secondaryText)
+			cell.Bind(TextBlock.ForegroundProperty, cell.GetResourceObservable("TextSecondaryBrush"));
+		cell.Bind(Layoutable.WidthProperty, cell.GetResourceObservable("WidthImuCompareColumn"));
+		if (onlyWithSecondaryImu)
+		{
+			cell.Bind(Visual.IsVisibleProperty, new Binding("DataContext.Telemetry.HasSecondaryImu")
+			{
+				RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) }
+			});
+		}
+		return cell;
+	}
+
+	// Items panel that flows the telemetry cards into up to four columns.
+	private static Panel BuildTelemetryCardsPanel()
+	{
+		var panel = new MasonryColumnsPanel();
+		panel.Bind(MasonryColumnsPanel.MinItemWidthProperty, panel.GetResourceObservable("MinWidthTelemetryCard"));
+		panel.SetValue(MasonryColumnsPanel.MaxColumnsProperty, 4);
+		panel.Bind(MasonryColumnsPanel.SpacingProperty, panel.GetResourceObservable("GapMedium"));
+		return panel;
+	}
+}

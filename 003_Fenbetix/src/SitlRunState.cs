@@ -1,0 +1,9 @@
+namespace Fenbetix.ViewModels.Sitl;
+
+public enum SitlRunState
+{
+    Stopped,
+    Starting,
+    Running,
+    Failed
+}
