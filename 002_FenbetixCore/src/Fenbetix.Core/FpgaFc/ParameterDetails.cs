@@ -2,12 +2,6 @@ using System.Globalization;
 
 namespace Fenbetix.Core.FpgaFc;
 
-/// <summary>파라미터 상세 화면에 보이는 한 선택지.</summary>
-public sealed record ParameterValueOption(double Value, string Meaning);
-
-/// <summary>비트마스크 파라미터의 비트 하나.</summary>
-public sealed record ParameterBitOption(int Bit, string Meaning);
-
 /// <summary>
 /// 파라미터 상세 화면을 위한 읽기 전용 묶음.
 /// 여기 있는 숫자와 글자는 <see cref="ParameterMetadata" />에서 복사한 값이지 사람이

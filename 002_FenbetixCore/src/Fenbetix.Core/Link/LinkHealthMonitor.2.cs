@@ -14,16 +14,6 @@ public enum LinkHealthState
 }
 
 /// <summary>
-/// 링크 건강의 한 순간: HEARTBEAT 가 마지막으로 도착한 뒤의 경과, 최근 5초 처리율,
-/// 버려진 프레임 비율.
-/// </summary>
-public sealed record LinkHealthSnapshot(
-    LinkHealthState State,
-    TimeSpan? HeartbeatAge,
-    double? FramesPerSecond,
-    double? DropPercent);
-
-/// <summary>
 /// HEARTBEAT 경과와 최근 5초 창의 처리율·버려진 프레임 비율로 링크 건강을 판정한다.
 /// 처리율과 버려진 프레임 비율은 전체 스트림을 기준으로 한다.
 /// </summary>
@@ -40,7 +30,7 @@ public sealed class LinkHealthMonitor
     /// 주기는 기대 수신 속도 표에서 나오므로 표를 고치면 판정이 따라간다.
     /// </summary>
     public static TimeSpan HeartbeatLateAfter { get; } = TimeSpan.FromSeconds(
-        2.0 / (MavlinkRateExpectations.GetExpectedRate(MavlinkMsgIds.Heartbeat)
+        2.0 / (MavlinkRateExpectations.GetExpectedRate(MavlinkMessageIds.Heartbeat)
                ?? throw new InvalidOperationException("HEARTBEAT 기대 주기가 표에 없다.")));
 
     private readonly Queue<(DateTimeOffset At, long Accepted, long Dropped)> _samples = new();

@@ -53,7 +53,7 @@ public sealed class SimulatedProtocol : IVehicleProtocol, IAsyncDisposable
         }
     }
 
-    public async Task<IReadOnlyList<ParameterReading>> ReadAllParametersAsync(IProgress<(int Completed, int Total)>? progress, CancellationToken cancellationToken)
+    public async Task<IReadOnlyList<ParameterReading>> ReadAllParametersAsync(IProgress<(int Read, int Expected)>? progress, CancellationToken cancellationToken)
     {
         DateTimeOffset now = _time.GetUtcNow();
         var result = new List<ParameterReading>(_descriptors.Count);
