@@ -11,24 +11,6 @@ namespace Fenbetix.ViewModels;
 
 public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
 {
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ParameterReadCountText))]
-    [NotifyPropertyChangedFor(nameof(ParameterReadProgressText))]
-    private int _parameterReadReceived;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ParameterReadCountText))]
-    [NotifyPropertyChangedFor(nameof(ParameterReadProgressText))]
-    [NotifyPropertyChangedFor(nameof(IsParameterReadTotalUnknown))]
-    private int _parameterReadTotal;
-
-    [ObservableProperty]
-    private string _updateStatusText = "App Up to date";
-
-    [ObservableProperty]
-    [NotifyCanExecuteChangedFor(nameof(RestartToUpdateCommand))]
-    private bool _isUpdateReady;
-
     partial void OnModeChanged(ConnectionMode value)
     {
         if (value == ConnectionMode.Serial && CanUseSerial && !IsConnected)

@@ -9,21 +9,14 @@ using System.Threading.Tasks;
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Fenbetix.Abstractions.Input;
 using Fenbetix.Abstractions.Link;
-using Fenbetix.Abstractions.Map;
-using Fenbetix.Abstractions.StatusText;
 using Fenbetix.Abstractions.Telemetry;
 using Fenbetix.Abstractions.Updates;
-using Fenbetix.Camera;
 using Fenbetix.Core;
 using Fenbetix.Core.Firmware;
 using Fenbetix.Core.FpgaFc;
-using Fenbetix.Core.Input;
 using Fenbetix.Core.Link;
-using Fenbetix.Core.Map;
 using Fenbetix.Core.Settings;
-using Fenbetix.Core.Telemetry;
 using Fenbetix.ViewModels.Sitl;
 
 namespace Fenbetix.ViewModels;
@@ -594,23 +587,4 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
             // 전환하지 못해도 연결은 그대로 둔다.
         }
     }
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(BootloaderUploadStart))]
-    private bool _isBootloaderDetected;
-
-    [ObservableProperty]
-    private string _bootloaderNotice;
-
-    [ObservableProperty]
-    private ConnectionMode _mode;
-
-    [ObservableProperty]
-    private string _tcpHost;
-
-    [ObservableProperty]
-    private string _tcpPort;
-
-    [ObservableProperty]
-    private string _udpPort;
 }
