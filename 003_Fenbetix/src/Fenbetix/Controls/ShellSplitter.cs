@@ -114,7 +114,7 @@ public sealed class ShellSplitter : TemplatedControl
         if (direction == 0)
             return;
 
-        var step = TryFindResource("SizeShellSplitterStep", out var value)
+        var step = this.TryFindResource("SizeShellSplitterStep", out var value)
                    && value is double d
             ? d
             : 16;
