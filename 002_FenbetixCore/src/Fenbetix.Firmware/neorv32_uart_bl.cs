@@ -28,7 +28,7 @@ public sealed class BootloaderDetector
 	/// <summary>What the stream showed so far.</summary>
 	public BootloaderState State => (BootloaderState)_state;
 
-	public bool IsDetected => _state != (int)BootloaderState.Unknown;
+	public bool IsDetected => _state != (int)BootloaderState.None;
 
 	/// <summary>A decision the caller has made — the image is on its way, or it gave up — settles
 	/// the question for good: nothing pushed after it is looked at.</summary>
@@ -53,7 +53,7 @@ public sealed class BootloaderDetector
 			if (Step(0, banner, b))
 				_state = (int)BootloaderState.Banner;
 			if (Step(1, prompt, b))
-				_state = (int)BootloaderState.AtPrompt;
+				_state = (int)BootloaderState.Prompt;
 			if (Step(2, awaiting, b))
 				_state = (int)BootloaderState.AwaitingImage;
 		}
@@ -87,7 +87,7 @@ public sealed class BootloaderDetector
 	/// waiting for the image, or — when none was seen — in the application.</summary>
 	public static FirmwareUploadStart StartFor(BootloaderState state) => state switch
 	{
-		BootloaderState.AtPrompt or BootloaderState.Banner => FirmwareUploadStart.BootloaderPrompt,
+		BootloaderState.Prompt or BootloaderState.Banner => FirmwareUploadStart.BootloaderPrompt,
 		BootloaderState.AwaitingImage => FirmwareUploadStart.BootloaderAwaitingImage,
 		_ => FirmwareUploadStart.Application,
 	};

@@ -9,10 +9,10 @@ public static class ReconnectPolicy
     public static readonly TimeSpan StableLinkDuration = TimeSpan.FromSeconds(10);
 
     /// <summary>
-    /// UnexpectedDrop(예기치 않은 단선)만 자동 복구 대상이다. 시뮬레이터는 제외한다.
+    /// LinkLost(예기치 않은 단선)만 자동 복구 대상이다. 시뮬레이터는 제외한다.
     /// </summary>
     public static bool ShouldReconnect(DisconnectCause cause, bool isSimulator)
-        => cause == DisconnectCause.UnexpectedDrop && !isSimulator;
+        => cause == DisconnectCause.LinkLost && !isSimulator;
 
     /// <summary>
     /// n번째 재시도 전에 기다릴 시간(1초→2초→3초→5초, 이후 5초 유지).

@@ -254,7 +254,7 @@ public sealed class FirmwareUploader
             ThrowIfLinkLost();
             try
             {
-                await _link.WriteAsync(data);
+                await _link.WriteAsync(data, CancellationToken.None);
             }
             catch (Exception ex) when (ex is ObjectDisposedException or InvalidOperationException)
             {

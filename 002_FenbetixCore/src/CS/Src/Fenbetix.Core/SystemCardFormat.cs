@@ -62,7 +62,7 @@ public static class SystemCardFormat
     public static string Imu(double? sampleHz, double? lost, double? temperature)
     {
         var parts = new List<string>(3);
-        if (sampleHz is { } s && double.IsFinite(s)) parts.Add(ImuSamplingFormat.Rate(s));
+        if (sampleHz is { } s && double.IsFinite(s)) parts.Add(ImuSamplingFormat.Rate(s, null));
         if (lost is { } l && double.IsFinite(l)) parts.Add("손실 " + ImuSamplingFormat.Lost(l));
         if (temperature is { } t && double.IsFinite(t))
             parts.Add(t.ToString("0.0", Inv) + " °C");

@@ -191,8 +191,8 @@ public sealed class MessageStatistics
                 LastSystemId: _lastSystemId,
                 LastComponentId: _lastComponentId,
                 LastPayloadLength: _lastPayloadLength,
-                PayloadHexPreview: FormatHex(preview),
-                ExpectedRateHz: expectedRate,
+                LastPayloadHex: FormatHex(preview),
+                ExpectedHz: expectedRate,
                 IsFrequencyWarning: isWarning);
         }
 
