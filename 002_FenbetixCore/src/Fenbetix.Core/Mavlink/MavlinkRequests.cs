@@ -54,4 +54,64 @@ public static class MavlinkRequests
         payload[31] = targetComponent;
         return payload;
     }
+
+    // HEARTBEAT(0): custom_mode(0) type(4) autopilot(5) base_mode(6) system_status(7) mavlink_version(8).
+    // GCS는 MAV_TYPE_GCS(6), MAV_AUTOPILOT_INVALID(8), MAV_STATE_ACTIVE(4)로 알린다.
+    public static byte[] GcsHeartbeat() => [0, 0, 0, 0, 6, 8, 0, 4, 3];
+
+    // PARAM_REQUEST_READ(20)를 번호로: param_id는 비운다.
+    public static byte[] ParamRequestRead(byte targetSystem, byte targetComponent, int index)
+    {
+        var payload = new byte[20];
+        BinaryPrimitives.WriteInt16LittleEndian(payload.AsSpan(0), (short)index);
+        payload[2] = targetSystem;
+        payload[3] = targetComponent;
+        return payload;
+    }
+
+    // LOG_REQUEST_LIST(117): start(0) end(2) target_system(4) target_component(5).
+    public static byte[] LogRequestList(byte targetSystem, byte targetComponent, ushort start = 0, ushort end = 0xFFFF)
+    {
+        var payload = new byte[MavlinkPayloads.LogRequestList.Length];
+        BinaryPrimitives.WriteUInt16LittleEndian(payload.AsSpan(MavlinkPayloads.LogRequestList.Start), start);
+        BinaryPrimitives.WriteUInt16LittleEndian(payload.AsSpan(MavlinkPayloads.LogRequestList.End), end);
+        payload[MavlinkPayloads.LogRequestList.TargetSystem] = targetSystem;
+        payload[MavlinkPayloads.LogRequestList.TargetComponent] = targetComponent;
+        return payload;
+    }
+
+    // LOG_REQUEST_DATA(119): ofs(0) count(4) id(8) target_system(10) target_component(11).
+    public static byte[] LogRequestData(byte targetSystem, byte targetComponent, ushort id, uint offset, uint count)
+    {
+        var payload = new byte[MavlinkPayloads.LogRequestData.Length];
+        BinaryPrimitives.WriteUInt32LittleEndian(payload.AsSpan(MavlinkPayloads.LogRequestData.Offset), offset);
+        BinaryPrimitives.WriteUInt32LittleEndian(payload.AsSpan(MavlinkPayloads.LogRequestData.Count), count);
+        BinaryPrimitives.WriteUInt16LittleEndian(payload.AsSpan(MavlinkPayloads.LogRequestData.Id), id);
+        payload[MavlinkPayloads.LogRequestData.TargetSystem] = targetSystem;
+        payload[MavlinkPayloads.LogRequestData.TargetComponent] = targetComponent;
+        return payload;
+    }
+
+    // LOG_REQUEST_END(122)와 LOG_ERASE(121): target_system(0) target_component(1).
+    public static byte[] LogRequestEnd(byte targetSystem, byte targetComponent) => [targetSystem, targetComponent];
+
+    public static byte[] LogErase(byte targetSystem, byte targetComponent) => [targetSystem, targetComponent];
+
+    // FILE_TRANSFER_PROTOCOL(110): target_network(0) target_system(1) target_component(2) 뒤에
+    // FTP 페이로드 seq_number(3) session(5) opcode(6) size(7) req_opcode(8) burst_complete(9) offset(11) data(15..).
+    public static byte[] FileTransferProtocol(
+        byte targetSystem, byte targetComponent, ushort sequence, byte session,
+        MavFtpOpcode opcode, byte size, uint offset, ReadOnlySpan<byte> data = default)
+    {
+        var payload = new byte[MavlinkPayloads.FileTransferProtocol.Length];
+        payload[MavlinkPayloads.FileTransferProtocol.TargetSystem] = targetSystem;
+        payload[MavlinkPayloads.FileTransferProtocol.TargetComponent] = targetComponent;
+        BinaryPrimitives.WriteUInt16LittleEndian(payload.AsSpan(MavlinkPayloads.FileTransferProtocol.SeqNumber), sequence);
+        payload[MavlinkPayloads.FileTransferProtocol.Session] = session;
+        payload[MavlinkPayloads.FileTransferProtocol.Opcode] = (byte)opcode;
+        payload[MavlinkPayloads.FileTransferProtocol.Size] = size;
+        BinaryPrimitives.WriteUInt32LittleEndian(payload.AsSpan(MavlinkPayloads.FileTransferProtocol.Offset), offset);
+        data.CopyTo(payload.AsSpan(MavlinkPayloads.FileTransferProtocol.Data));
+        return payload;
+    }
 }
