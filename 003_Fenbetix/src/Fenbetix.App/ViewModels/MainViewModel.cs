@@ -29,7 +29,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
 
         var change = SerialPortWatch.Compute(
             live, known, SerialPort, _preferredSerialPort,
-            endpoints.Where(e => e.Role == SerialPortRole.Drone).Select(e => e.Target).ToList(),
+            endpoints.Where(e => e.Role == SerialPortRole.FcMavlink).Select(e => e.Target).ToList(),
             preferDrone || !_portsScannedOnce,
             SerialDeviceHistory.RankPorts(
                 _serialDeviceHistory,
@@ -122,7 +122,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
         ProgressText = "FC를 재부팅하는 중…";
         try
         {
-            bool returned = await fc.RebootAsync(FcRebootTarget.AutopilotReset);
+            bool returned = await fc.RebootAsync(FcRebootTarget.Application);
             ClearUnsavedFlash();
             if (!returned)
             {
@@ -241,7 +241,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
                 catch (Exception exception) when (exception is not OperationCanceledException)
                 {
                     _reconnectAttempt = attempt;
-                    try { await TeardownAsync(); }
+                    try { await TearDownSessionAsync(); }
                     catch (Exception teardownError) when (teardownError is not OperationCanceledException) { }
                     lastFailure = " 직전 시도 실패: " + exception.Message;
                 }

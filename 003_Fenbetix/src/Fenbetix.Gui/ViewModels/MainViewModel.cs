@@ -76,12 +76,12 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
         ImuComparison.RefreshNow();
     }
 
-    public bool IsLinkHealthGood => CurrentLinkHealth == LinkHealthState.Full;
+    public bool IsLinkHealthGood => CurrentLinkHealth == LinkHealthState.Good;
     public bool IsLinkHealthWarning => CurrentLinkHealth == LinkHealthState.Warning;
     public bool IsLinkHealthLost => CurrentLinkHealth == LinkHealthState.Lost;
     public string LinkHealthLabel => CurrentLinkHealth switch
     {
-        LinkHealthState.Full => "좋음",
+        LinkHealthState.Good => "좋음",
         LinkHealthState.Warning => "경고",
         LinkHealthState.Lost => "끊김",
         _ => ""
@@ -126,7 +126,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
             return;
         }
         if (!IsConnected || _link is null or UdpLink || IsLinkWatchPaused) return;
-        _ = HandleLinkLostAsync(reason, reconnect: true);
+        _ = HandleLinkLostAsync(reason, linkPresumedDead: true);
     }
 
     private void WakeReconnect() => _reconnectWake?.TrySetResult();
@@ -177,7 +177,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
             return null;
         var silenceTimeout = IsMavlinkOnlySerialPort() ? SlowLinkSilenceTimeout : LinkSilenceTimeout;
         var silence = TimeSpan.Zero;
-        if (!_silenceWatchdog.IsSilent(now, fc.RawBytesReceived, silenceTimeout, IsLinkWatchPaused, ref silence))
+        if (!_silenceWatchdog.IsSilent(now, fc.RawBytesReceived, silenceTimeout, IsLinkWatchPaused, out silence))
             return null;
         return LinkSilenceWatchdog.Reason(silence);
     }
@@ -196,7 +196,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
             if (!IsConnected || IsReconnecting || IsDisposed || Mode != ConnectionMode.Serial || _link is null || IsFirmwareUploading) return;
             var port = _connectedSerialPort;
             if (SerialDeviceFollow.IsGone(port, _connectedDeviceSerial, _connectedPortSeen, current))
-                _ = HandleLinkLostAsync($"{port} 포트가 목록에서 사라졌습니다", reconnect: true);
+                _ = HandleLinkLostAsync($"{port} 포트가 목록에서 사라졌습니다", linkPresumedDead: true);
         });
     }
 

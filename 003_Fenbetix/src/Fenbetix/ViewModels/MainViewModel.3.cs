@@ -16,6 +16,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
 {
     /// <summary>FC의 파라미터를 모두 다시 읽는다. 운영자의 편집은 FC 값이 그대로일 때만 남기고,
     /// 불러온 파일 값은 이름이 같은 행에 되돌려 놓는다.</summary>
+    [RelayCommand(CanExecute = nameof(CanReadParameters))]
     private async Task ReadParametersAsync(CancellationToken cancellationToken)
     {
         var protocol = _protocol;

@@ -91,11 +91,11 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
     private Task? _disposeTask;
     private bool _isDisposed;
     private string? _autoBaudResult;
-    public static readonly TimeSpan DefaultTelemetryRefreshInterval;
-    internal static readonly TimeSpan ScrollIdleAfter;
-    internal static readonly TimeSpan ScrollingTelemetryRefreshInterval;
+    public static readonly TimeSpan DefaultTelemetryRefreshInterval = TimeSpan.FromMilliseconds(100);
+    internal static readonly TimeSpan ScrollIdleAfter = TimeSpan.FromMilliseconds(500);
+    internal static readonly TimeSpan ScrollingTelemetryRefreshInterval = TimeSpan.FromMilliseconds(500);
     private long _lastScrollActivity;
-    private IDeviceStatusSource _deviceStatusSource;
+    private IDeviceStatusSource? _deviceStatusSource;
     private DispatcherTimer? _deviceBarTimer;
     [ObservableProperty] private bool _hasDeviceBar;
     public const string FactoryResetArmedMessage = "시동 중에는 파라미터를 초기화할 수 없습니다. 시동을 끈 뒤 하세요.";
@@ -142,7 +142,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
     [NotifyPropertyChangedFor(nameof(ParameterCountText))]
     private ParameterTreeNodeViewModel? _selectedParameterNode;
 
-    private static readonly TimeSpan PortScanInterval;
+    private static readonly TimeSpan PortScanInterval = TimeSpan.FromSeconds(2);
     private CancellationTokenSource? _portWatchCancellation;
     private Task? _portWatch;
     private bool _portsScannedOnce;
@@ -154,7 +154,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
     [NotifyCanExecuteChangedFor(nameof(ConfirmRebootCommand))]
     private bool _isRebootConfirming;
 
-    private static readonly TimeSpan ReconnectedNoticeDuration;
+    private static readonly TimeSpan ReconnectedNoticeDuration = TimeSpan.FromSeconds(5);
     private const string ReconnectedPrefix = "다시 연결됨 — ";
     private CancellationTokenSource? _reconnectCancellation;
     private Task? _reconnectLoop;

@@ -283,6 +283,7 @@ public sealed partial class MainViewModel
         ImuCalibration = new ImuCalibrationViewModel(this);
         Outputs = new OutputsViewModel(this);
         RadioCalibration = new RadioCalibrationViewModel(this);
+        CompassCalibration = new CompassCalibrationViewModel(this);
         this.Setup = new SetupViewModel(this);
         this.Tuning = new TuningViewModel(this);
         this.Tools = new ToolsViewModel(this);
@@ -308,6 +309,8 @@ public sealed partial class MainViewModel
     public OutputsViewModel Outputs { get; }
 
     public RadioCalibrationViewModel RadioCalibration { get; }
+
+    public CompassCalibrationViewModel CompassCalibration { get; }
 
     public SetupViewModel Setup { get; }
 
@@ -512,7 +515,7 @@ public sealed partial class MainViewModel
 
         if (_link != null || _protocol != null || _sessionCancellation != null)
         {
-            await TeardownAsync();
+            await TearDownSessionAsync();
         }
 
         try
@@ -586,17 +589,17 @@ public sealed partial class MainViewModel
             or ObjectDisposedException
             or TimeoutException)
         {
-            await TeardownAsync();
+            await TearDownSessionAsync();
             return ex.Message;
         }
         catch (OperationCanceledException)
         {
-            await TeardownAsync();
+            await TearDownSessionAsync();
             throw;
         }
         catch
         {
-            await TeardownAsync();
+            await TearDownSessionAsync();
             throw;
         }
     }
@@ -664,7 +667,7 @@ public sealed partial class MainViewModel
 
     private async Task DisconnectCoreAsync()
     {
-        await TeardownAsync();
+        await TearDownSessionAsync();
         StatusText = "연결되지 않음";
         IsDisconnectConfirming = false;
         IsCloseConfirming = false;

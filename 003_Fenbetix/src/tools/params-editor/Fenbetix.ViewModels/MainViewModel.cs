@@ -214,48 +214,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
     }
 
     [RelayCommand(CanExecute = nameof(CanSaveTelemetryRecording))]
-    private async Task SaveTelemetryRecordingAsync(CancellationToken cancellationToken)
-    {
-        if (FileDialogs is null) return;
-
-        var path = await FileDialogs.OpenAsync(
-            new SaveFileDialogOptions(
-                "기록 저장할 파일 선택",
-                "telemetry",
-                CurrentVehicleSettingsFileName ?? "telemetry",
-                [new FileDialogFilter("기록(JSONL)", "jsonl"), FileDialogFilter.AnyFile])
-            {
-                PickFolder = false,
-            },
-            cancellationToken);
-
-        if (path is null) return;
-        if (cancellationToken.IsCancellationRequested) return;
-
-        // 기록을 멈춰 두고 쓴다.
-        if (IsTelemetryRecording)
-        {
-            IsTelemetryRecording = false;
-            RefreshTelemetryRecordingStatus();
-        }
-
-        try
-        {
-            var snapshot = _telemetryRecorder.StopForSave(DateTimeOffset.Now);
-            var manifest = CreateTelemetryManifest();
-            await Task.Run(
-                () => TelemetryLogStore.Save(path, manifest, snapshot),
-                cancellationToken);
-            _telemetrySavedCount = snapshot.Samples.Count;
-        }
-        catch (OperationCanceledException)
-        {
-            AlertText = "파일 저장하지 못했습니다.";
-            return;
-        }
-
-        RefreshTelemetryRecordingStatus();
-    }
+    private Task SaveTelemetryRecordingAsync(CancellationToken cancellationToken) => SaveTelemetryAsync(cancellationToken);
 
     private void RefreshTelemetryRecordingStatus()
     {
@@ -541,7 +500,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
         Mode == ConnectionMode.Serial
         && (DiscoveredPorts.FirstOrDefault(p => p.Name == SerialPort)?.MavlinkOnly ?? false);
 
-    internal static TimeSpan RadioUartHintDelay { get; set; }
+    internal static TimeSpan RadioUartHintDelay { get; set; } = TimeSpan.FromSeconds(10);
 
     /// <summary>연결 뒤 한동안 받아들인 프레임이 없으면 무선 UART 설정을 점검하라는 안내를 띄운다.</summary>
     private async Task HintRadioUartAsync(FpgaFcProtocol protocol, CancellationToken cancellationToken)
