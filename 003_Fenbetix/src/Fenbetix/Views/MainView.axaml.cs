@@ -18,6 +18,110 @@ namespace Fenbetix.Views;
 /// </summary>
 public partial class MainView : UserControl
 {
+    /// <summary>나눔 막대 두께 — App.axaml의 ShellSplitter 테마와 같다.</summary>
+    private const double SplitterSize = 6;
+
+    /// <summary>메뉴 레일·상황 열·본문을 나란히 둘 수 있는 가장 좁은 창 폭.</summary>
+    private const double WideMinWidth = 900;
+
+    private ShellSplitter? _navSplitter;
+    private ShellSplitter? _sideSplitter;
+    private Control? _sidePanel;
+    private Control? _railGrip;
+    private Grid? _body;
+    private Control? _tabStrip;
+    private Control? _tabContent;
+    private ShellLayoutSettings _layout = ShellLayoutSettings.Default;
+    private double? _compactSideWidth;
+    private double _splitterDragStart;
+    private DockDragKind _dockDrag;
+    private bool _dockDragging;
+    private Point _dockDragStart;
+    private IPointer? _dockPointer;
+    private bool _dockTarget;
+    private readonly System.Collections.Generic.List<Border> _dockZones = new();
+    private MainViewModel? _viewModel;
+
+    public MainView()
+    {
+        InitializeComponent();
+        ModeBox.ItemsSource = Enum.GetValues<ConnectionMode>();
+        MainTabs.Template = new Avalonia.Controls.Templates.FuncControlTemplate<TabControl>(BuildShellTabTemplate);
+        MainTabs.ItemsPanel = new Avalonia.Controls.Templates.FuncTemplate<Panel?>(BuildTabStripPanel);
+        MainTabs.TemplateApplied += (_, e) =>
+        {
+            _body = e.NameScope.Find<Grid>("PART_Body");
+            _tabStrip = e.NameScope.Find<Control>("PART_TabStripHost");
+            _tabContent = e.NameScope.Find<Control>("PART_ContentArea");
+            AttachShellParts(e.NameScope);
+            ApplyShellLayout();
+        };
+        AttachShellNamedParts();
+        SizeChanged += (_, _) => ApplyShellLayout();
+        DataContextChanged += (_, _) => AttachViewModel(DataContext as MainViewModel);
+    }
+
+    /// <summary>창이 메뉴 레일·상황 열·본문을 나란히 둘 만큼 넓은가.</summary>
+    private bool IsWide => !(Bounds.Width > 0) || Bounds.Width >= WideMinWidth;
+
+    /// <summary>좁은 창에서도 상황 열을 본문 옆에 둘 자리가 없을 때 — 상황 열이 본문 위의 띠가 된다.</summary>
+    private bool IsNarrowBand => !IsWide
+        && Bounds.Width < Res("MinWidthTelemetryPanel", 180) + Res("MinWidthShellContent", 360) + SplitterSize;
+
+    /// <summary>지금 그리는 배치 — 좁은 창에서는 도킹 위치와 저장된 크기를 쓰지 않는다.</summary>
+    private ShellLayoutSettings EffectiveLayout => IsWide
+        ? _layout
+        : _layout with { NavOnRight = false, MessagesAboveHud = false, NavWidth = null, HudHeight = null };
+
+    /// <summary>상황 열의 기본 폭 — 테마의 WidthTelemetryPanel.</summary>
+    private double DefaultSideWidth =>
+        this.TryFindResource("WidthTelemetryPanel", out var value) && value is GridLength { IsAbsolute: true } width
+            ? width.Value
+            : 300;
+
+    /// <summary>테마의 길이 값, 없으면 <paramref name="fallback"/>.</summary>
+    private double Res(string key, double fallback) =>
+        this.TryFindResource(key, out var value) && value is double d ? d : fallback;
+
+    private void SetSplitterShown(bool shown)
+    {
+        if (_sideSplitter is not null) _sideSplitter.IsVisible = shown;
+    }
+
+    private void SetTabsShown(bool shown)
+    {
+        if (_tabContent is not null) _tabContent.IsVisible = shown;
+    }
+
+    private void AttachViewModel(MainViewModel? viewModel)
+    {
+        if (ReferenceEquals(viewModel, _viewModel)) return;
+        if (_viewModel is not null) _viewModel.PropertyChanged -= OnViewModelPropertyChanged;
+        _viewModel = viewModel;
+        if (MainTabs.Tag is Control side) side.DataContext = viewModel;
+        if (viewModel is null) return;
+        viewModel.PropertyChanged += OnViewModelPropertyChanged;
+        viewModel.BeginViewTabTracking();
+        OnShellLayoutFromViewModel(viewModel.ShellLayout);
+    }
+
+    private void OnViewModelPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (_viewModel is null) return;
+        if (e.PropertyName == nameof(MainViewModel.ShellLayout)) OnShellLayoutFromViewModel(_viewModel.ShellLayout);
+        else if (e.PropertyName == nameof(MainViewModel.IsHudPanelCollapsed)) ApplyShellLayout();
+    }
+
+    private void OnCollapseSidePanelClick(object? sender, RoutedEventArgs e)
+    {
+        if (_viewModel is not null) _viewModel.IsHudPanelCollapsed = true;
+    }
+
+    private void OnExpandSidePanelClick(object? sender, RoutedEventArgs e)
+    {
+        if (_viewModel is not null) _viewModel.IsHudPanelCollapsed = false;
+    }
+
     private void AttachShellParts(INameScope scope)
     {
         _navSplitter = scope.Find<ShellSplitter>("PART_NavSplitter");
@@ -109,7 +213,7 @@ public partial class MainView : UserControl
         var narrowBand = IsNarrowBand;
 
         Grid.SetColumn(_tabStrip, wide ? Col(ShellSlot.Nav) : Col(ShellSlot.Content));
-        Grid.SetColumn(_sidePanel, narrowBand ? Col(ShellSlot.Content) : Col(ShellSlot.SidePanel));
+        Grid.SetColumn(_sidePanel, narrowBand ? Col(ShellSlot.Content) : Col(ShellSlot.Side));
         Grid.SetRowSpan(_sidePanel, narrowBand ? 1 : 3);
         Grid.SetColumn(_tabContent, Col(ShellSlot.Content));
         _body.RowDefinitions[0].Height = narrowBand
@@ -126,7 +230,7 @@ public partial class MainView : UserControl
         }
         ApplyNavWidth(wide, layout);
         var columns = _body.ColumnDefinitions;
-        var sideColumn = columns[Col(ShellSlot.SidePanel)];
+        var sideColumn = columns[Col(ShellSlot.Side)];
         var contentColumn = columns[Col(ShellSlot.Content)];
 
         foreach (var slot in new[] { ShellSlot.Nav, ShellSlot.NavSplitter, ShellSlot.SideSplitter })
