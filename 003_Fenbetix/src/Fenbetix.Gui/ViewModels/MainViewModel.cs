@@ -29,7 +29,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
                 await DisconnectNowAsync().ConfigureAwait(true);
             await using var link = await _linkFactory.OpenAsync(new LinkEndpoint(LinkKind.Serial, port, 115200, port), cancellationToken).ConfigureAwait(true);
             await new FirmwareUploader(link).UploadAsync(bundle, progress, start, cancellationToken).ConfigureAwait(true);
-            reached = FirmwareUploadStage.Rebooted;
+            reached = FirmwareUploadStage.Done;
         }
         catch (FirmwareUploadException failure)
         {

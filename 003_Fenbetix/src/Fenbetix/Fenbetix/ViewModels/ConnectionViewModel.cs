@@ -33,7 +33,7 @@ public sealed partial class MainViewModel
     {
         IsBootloaderDetected = false;
         BootloaderNotice = string.Empty;
-        _bootloaderUploadStart = FirmwareUploadStart.RebootFirst;
+        _bootloaderUploadStart = FirmwareUploadStart.Application;
     }
 
     private ILink WrapForBootloaderDetection(ILink link)
@@ -87,7 +87,7 @@ public sealed partial class MainViewModel
         _bootloaderUploadStart = BootloaderDetector.StartFor(state);
         IsBootloaderDetected = true;
         StatusText = "연결되지 않음 — " + port + "의 FC가 부트로더에 있습니다";
-        BootloaderNotice = state == BootloaderState.AutoBootPending
+        BootloaderNotice = state == BootloaderState.Banner
             ? port + "의 FC가 부트로더에 있어 MAVLink 연결을 멈추고 포트를 놓았습니다. 도구 → 펌웨어 업로드에서 build 폴더를 고르고 확인한 뒤 시작하세요. 부트로더가 자동 부팅을 기다리는 중이면 8초 뒤 플래시의 이전 펌웨어로 부팅합니다 — 그 전에 시작하지 못했으면 FC를 리셋한 뒤 다시 연결하세요."
             : port + "의 FC가 부트로더에 있어 MAVLink 연결을 멈추고 포트를 놓았습니다. 도구 → 펌웨어 업로드에서 build 폴더를 고르고 확인한 뒤 시작하세요.";
         _preferredSerialPort = port;
@@ -107,10 +107,10 @@ public sealed partial class MainViewModel
             return;
         }
 
-        bool keepDetection = reached is null || reached.Value <= FirmwareUploadStage.Erasing;
+        bool keepDetection = reached is null || reached.Value <= FirmwareUploadStage.WriteFlash;
         if (keepDetection)
         {
-            _bootloaderUploadStart = FirmwareUploadStart.RebootFirst;
+            _bootloaderUploadStart = FirmwareUploadStart.Application;
             OnPropertyChanged("BootloaderUploadStart");
             return;
         }
@@ -120,7 +120,7 @@ public sealed partial class MainViewModel
 
     private readonly Dictionary<string, ParameterRowViewModel> _parameterByName = new(StringComparer.OrdinalIgnoreCase);
 
-    private FirmwareUploadStart _bootloaderUploadStart = FirmwareUploadStart.RebootFirst;
+    private FirmwareUploadStart _bootloaderUploadStart = FirmwareUploadStart.Application;
 
     [ObservableProperty]
     private string _bootloaderNotice = string.Empty;
