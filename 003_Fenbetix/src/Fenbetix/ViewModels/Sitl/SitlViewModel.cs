@@ -305,6 +305,8 @@ public sealed partial class SitlViewModel : ObservableObject, IAsyncDisposable
 
     public bool IsBusy => IsImporting || IsBuilding || IsRunActive;
 
+    public bool HasSuggestedPort => SuggestedBasePort is not null;
+
     public string PortSummary =>
         SitlInputRules.TryParseBasePort(BasePort, out var port) is not null
             ? "base 포트를 확인하세요."
@@ -611,7 +613,7 @@ public sealed partial class SitlViewModel : ObservableObject, IAsyncDisposable
                 return;
             }
 
-            RunState = _stopRequested || code == 0 ? SitlRunState.Idle : SitlRunState.Failed;
+            RunState = _stopRequested || code == 0 ? SitlRunState.Stopped : SitlRunState.Failed;
             RunStatus = _stopRequested
                 ? "정지함"
                 : $"fc_sitl이 끝났습니다(종료 코드 {code}). 다시 시작하지 않습니다.";
