@@ -148,6 +148,22 @@ public sealed partial class ImuComparisonViewModel : ObservableObject, IDisposab
             RefreshNow();
     }
 
+    /// <summary>모은 값을 행과 표집·손실 문구에 옮긴다.</summary>
+    public void RefreshNow()
+    {
+        _dirty = false;
+        foreach (ImuComparisonRowViewModel row in Rows)
+            row.Refresh();
+        HasData = Rows.Any(r => double.IsFinite(r.Imu0) || double.IsFinite(r.Imu1));
+        SamplingText = ImuSamplingFormat.Rate(_sampleHz, null);
+        LostText = ImuSamplingFormat.Lost(_lost);
+        IsLostWarning = _lostTracker.IsWarning;
+        HasImu1Sampling = _imu1SampleHz is not null || _imu1Lost is not null;
+        Imu1SamplingText = ImuSamplingFormat.Rate(_imu1SampleHz, null);
+        Imu1LostText = ImuSamplingFormat.Lost(_imu1Lost);
+        IsImu1LostWarning = _imu1LostTracker.IsWarning;
+    }
+
     private void OnOwnerPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
         if (e.PropertyName == nameof(MainViewModel.IsConnected) && Owner.IsConnected)

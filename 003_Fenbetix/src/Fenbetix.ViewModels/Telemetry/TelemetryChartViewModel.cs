@@ -110,7 +110,7 @@ public sealed partial class TelemetryChartViewModel : ObservableObject, ILiveCha
 
             Series.Add(new TelemetryChartSeriesViewModel(
                 series,
-                TelemetryLayout.ItemOf(channel).DisplayName,
+                TelemetryLayout.ItemOf(channel).Title,
                 string.Empty));
         }
 

@@ -38,13 +38,13 @@ public sealed partial class FirmwareUploadViewModel : ObservableObject, IDisposa
         Owner.PropertyChanged += OnOwnerPropertyChanged;
         stages =
         [
-            new FirmwareUploadStageItemViewModel(FirmwareUploadStage.InBootloader, 1, "부트로더 진입"),
-            new FirmwareUploadStageItemViewModel(FirmwareUploadStage.FirmwareHeader, 2, "실행 이미지 전송"),
-            new FirmwareUploadStageItemViewModel(FirmwareUploadStage.FirmwareData, 3, "플래시 기록"),
-            new FirmwareUploadStageItemViewModel(FirmwareUploadStage.FirmwareBoot, 4, "새 펌웨어 시작"),
-            new FirmwareUploadStageItemViewModel(FirmwareUploadStage.XipHeader, 5, "플래시 블롭 (xip.bin)"),
-            new FirmwareUploadStageItemViewModel(FirmwareUploadStage.XipData, 6, "파라미터 메타 (params.meta)"),
-            new FirmwareUploadStageItemViewModel(FirmwareUploadStage.Complete, 7, "완료"),
+            new FirmwareUploadStageItemViewModel(FirmwareUploadStage.EnterBootloader, 1, "부트로더 진입"),
+            new FirmwareUploadStageItemViewModel(FirmwareUploadStage.UploadImage, 2, "실행 이미지 전송"),
+            new FirmwareUploadStageItemViewModel(FirmwareUploadStage.WriteFlash, 3, "플래시 기록"),
+            new FirmwareUploadStageItemViewModel(FirmwareUploadStage.StartApplication, 4, "새 펌웨어 시작"),
+            new FirmwareUploadStageItemViewModel(FirmwareUploadStage.FlashBlob, 5, "플래시 블롭 (xip.bin)"),
+            new FirmwareUploadStageItemViewModel(FirmwareUploadStage.ParameterMetadata, 6, "파라미터 메타 (params.meta)"),
+            new FirmwareUploadStageItemViewModel(FirmwareUploadStage.Done, 7, "완료"),
         ];
         Stages = stages;
     }
@@ -131,14 +131,14 @@ public sealed partial class FirmwareUploadViewModel : ObservableObject, IDisposa
 
     /// <summary>업로드가 부트로더 쪽에서 시작하는가 — VM이 Core 판정(<see cref="FirmwareUploadStart"/>)을
     /// 그대로 노출한다.</summary>
-    public bool StartsInBootloader => Owner.BootloaderUploadStart != FirmwareUploadStart.PortOpen;
+    public bool StartsInBootloader => Owner.BootloaderUploadStart != FirmwareUploadStart.Application;
 
     /// <summary>bootloader 시작 상태 문구(Core <see cref="FirmwareUploadStart"/>). 빈 문자열이면 숨김.</summary>
     public string BootloaderStartText => Owner.BootloaderUploadStart switch
     {
-        FirmwareUploadStart.BootloaderWaiting =>
+        FirmwareUploadStart.BootloaderAwaitingImage =>
             TargetPort + "의 부트로더가 이미지를 기다리고 있습니다. 시작하면 곧바로 실행 이미지를 보냅니다.",
-        FirmwareUploadStart.ConsoleReachable =>
+        FirmwareUploadStart.BootloaderPrompt =>
             TargetPort + "의 부트로더 프롬프트에서 시작합니다"
             + "(앱 콘솔 명령 exit·bootloader를 보내지 않습니다). 폴더를 고르고 확인한 뒤 시작하세요.",
         _ => string.Empty,
@@ -370,7 +370,7 @@ public sealed partial class FirmwareUploadViewModel : ObservableObject, IDisposa
             else if (stage.StageNumber == reached)
             {
                 stage.IsActive = true;
-                stage.IsCompleted = report.Stage == FirmwareUploadStage.Complete;
+                stage.IsCompleted = report.Stage == FirmwareUploadStage.Done;
                 stage.DetailText = report.Message;
             }
             else

@@ -126,8 +126,8 @@ public sealed partial class OutputsViewModel : ObservableObject, IDisposable
             MotorChannels.Add(new ServoChannelOutputViewModel(
                 n,
                 MotorOutputMap.OutputLabel(null, n),
-                isMotorCmdChannel: true,
-                isServoEnabled: n <= 4));
+                isMotor: true,
+                isActive: n <= 4));
         }
 
         // PL 서보 (9~11)
@@ -136,8 +136,8 @@ public sealed partial class OutputsViewModel : ObservableObject, IDisposable
             PlServoChannels.Add(new ServoChannelOutputViewModel(
                 n,
                 $"PL 서보 {n - 8}",
-                isMotorCmdChannel: false,
-                isServoEnabled: true));
+                isMotor: false,
+                isActive: true));
         }
 
         Owner.TelemetryBatchApplied += OnTelemetryBatchApplied;
@@ -746,6 +746,27 @@ public sealed partial class OutputsViewModel : ObservableObject, IDisposable
         }
 
         NotifyDerived();
+    }
+
+    /// <summary>프레임 파라미터·FC 보드·규약 판으로 모터 배치와 모터→출력 대응, 막대·모터 테스트 이름을 다시 정한다</summary>
+    private void RefreshLayout()
+    {
+        CurrentLayout = MotorLayout.DetermineLayout(
+            Owner.FindParameter("FRAME_CLASS")?.Value, Owner.FindParameter("FRAME_TYPE")?.Value, Owner.FirmwareProtocolRevision);
+        var map = MotorOutputMap.For(Owner.FcProductId, Owner.FirmwareProtocolRevision);
+        if (!SameMap(map, MotorToOutput))
+        {
+            MotorToOutput = map;
+        }
+
+        foreach (var channel in MotorChannels)
+        {
+            channel.Name = MotorOutputMap.OutputLabel(map, channel.ChannelNumber);
+        }
+
+        MotorTestLabels = map == null
+            ? DefaultMotorTestLabels
+            : Enumerable.Range(1, 8).Select(n => n <= map.Count ? $"모터 {n} (출력 {map[n - 1]})" : $"모터 {n}").ToList();
     }
 
     private static bool SameMap(IReadOnlyList<int>? a, IReadOnlyList<int>? b)

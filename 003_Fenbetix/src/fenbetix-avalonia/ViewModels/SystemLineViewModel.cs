@@ -22,9 +22,9 @@ public sealed partial class SystemLineViewModel : ObservableObject
     public string Key { get; }
 
     /// <summary>Which status dot colour shows (ok / warn / off), derived from <see cref="State"/>.</summary>
-    public bool IsDotOk => State == FcSensorState.Ok;
-    public bool IsDotWarn => State == FcSensorState.Warn;
-    public bool IsDotOff => State is FcSensorState.Off or FcSensorState.Absent;
+    public bool IsDotOk => State == FcSensorState.Healthy;
+    public bool IsDotWarn => State == FcSensorState.Unhealthy;
+    public bool IsDotOff => State is FcSensorState.Disabled or FcSensorState.Absent;
 
     /// <summary>Optional hover tip.</summary>
     public string? Tip { get; }

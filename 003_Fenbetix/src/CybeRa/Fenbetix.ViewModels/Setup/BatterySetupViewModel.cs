@@ -47,15 +47,15 @@ public sealed partial class BatterySetupViewModel : ObservableObject, IDisposabl
         _lowActItem = SetupItemViewModel.BlockedWhileArmed(
             owner,
             "BATT_FS_LOW_ACT",
-            title: "저전압 페일세이프 동작",
-            description: "1차 경고 전압 도달 시 동작",
+            description: "저전압 페일세이프 동작",
+            note: "1차 경고 전압 도달 시 동작",
             choices: FailsafeChoiceItems.For(FailsafeKind.Battery, rev));
 
         _crtActItem = SetupItemViewModel.BlockedWhileArmed(
             owner,
             "BATT_FS_CRT_ACT",
-            title: "위험 전압 페일세이프 동작",
-            description: "2차 위험 전압 도달 시 동작",
+            description: "위험 전압 페일세이프 동작",
+            note: "2차 위험 전압 도달 시 동작",
             choices: FailsafeChoiceItems.For(FailsafeKind.Battery, rev));
 
         Owner.PropertyChanged += OnRevisionChanged;
@@ -65,58 +65,58 @@ public sealed partial class BatterySetupViewModel : ObservableObject, IDisposabl
             SetupItemViewModel.BlockedWhileArmed(
                 owner,
                 "BATT_MONITOR",
-                title: "배터리 모니터 방식",
-                description: "0 끔 / 3 전압만(보드 ADC) / 4 INA226(전압·전류)",
+                description: "배터리 모니터 방식",
+                note: "0 끔 / 3 전압만(보드 ADC) / 4 INA226(전압·전류)",
                 choices: [.. BatteryMonitorChoices.Options.Select(
                     o => new SetupChoiceItem(o.Value, o.Label, o.DisplayText))]),
 
             SetupItemViewModel.BlockedWhileArmed(
                 owner,
                 "BATT_CELLS",
-                title: "배터리 셀 수 (S)",
-                description: "직렬 연결된 리포 셀 개수 (2S 배터리면 2)"),
+                description: "배터리 셀 수 (S)",
+                note: "직렬 연결된 리포 셀 개수 (2S 배터리면 2)"),
 
             SetupItemViewModel.BlockedWhileArmed(
                 owner,
                 "BATT_CAPACITY",
-                title: "배터리 총 용량 (mAh)",
-                description: "배터리 정격 용량"),
+                description: "배터리 총 용량 (mAh)",
+                note: "배터리 정격 용량"),
 
             SetupItemViewModel.BlockedWhileArmed(
                 owner,
                 "BATT_LOW_VOLT",
-                title: "저전압 경고 전압 (V)",
-                description: "1차 배터리 부족 경고 전압"),
+                description: "저전압 경고 전압 (V)",
+                note: "1차 배터리 부족 경고 전압"),
 
             SetupItemViewModel.BlockedWhileArmed(
                 owner,
                 "BATT_CRT_VOLT",
-                title: "위험 저전압 (V)",
-                description: "2차 심각 저전압 임계값"),
+                description: "위험 저전압 (V)",
+                note: "2차 심각 저전압 임계값"),
 
             SetupItemViewModel.BlockedWhileArmed(
                 owner,
                 "BATT_LOW_TIMER",
-                title: "저전압 지속 시간 (초)",
-                description: "페일세이프 발동을 위한 저전압 감지 유지 시간"),
+                description: "저전압 지속 시간 (초)",
+                note: "페일세이프 발동을 위한 저전압 감지 유지 시간"),
 
             SetupItemViewModel.BlockedWhileArmed(
                 owner,
                 "BATT_VOLT_FILT",
-                title: "전압 필터 계수",
-                description: "노이즈 제거를 위한 전압 저역 통과 필터 계수"),
+                description: "전압 필터 계수",
+                note: "노이즈 제거를 위한 전압 저역 통과 필터 계수"),
 
             SetupItemViewModel.BlockedWhileArmed(
                 owner,
                 "BATT_SHUNT",
-                title: "전류 감지 션트 저항값",
-                description: "전류 센서 스케일 및 션트 저항값"),
+                description: "전류 감지 션트 저항값",
+                note: "전류 센서 스케일 및 션트 저항값"),
 
             SetupItemViewModel.BlockedWhileArmed(
                 owner,
                 "BATT_VOLT_MULT",
-                title: "전압 분압 배율",
-                description: "팩 전압 = ADC 전압 × 배율 (BATT_MONITOR 3에서만 씀)"),
+                description: "전압 분압 배율",
+                note: "팩 전압 = ADC 전압 × 배율 (BATT_MONITOR 3에서만 씀)"),
 
             _lowActItem,
             _crtActItem,

@@ -32,11 +32,11 @@ public sealed class FailsafeSetupViewModel : ObservableObject, System.IDisposabl
         SetupItemViewModel gcsEnableItem = SetupItemViewModel.BlockedWhileArmed(
             owner, "FS_GCS_ENABLE", "지상국(GCS) 통신 두절 페일세이프",
             "GCS 연결 두절 시 동작",
-            FailsafeChoiceItems.For(FailsafeKind.GcsLink, revision));
+            FailsafeChoiceItems.For(FailsafeKind.Gcs, revision));
         _thrEnableItem = SetupItemViewModel.BlockedWhileArmed(
             owner, "FS_THR_ENABLE", "RC 두절 페일세이프",
             "수신기 신호가 끊겼을 때 동작",
-            FailsafeChoiceItems.For(FailsafeKind.Rc, revision));
+            FailsafeChoiceItems.For(FailsafeKind.Throttle, revision));
         Items =
         [
             _thrEnableItem,
@@ -121,8 +121,8 @@ public sealed class FailsafeSetupViewModel : ObservableObject, System.IDisposabl
         }
 
         int? revision = Owner.FirmwareProtocolRevision;
-        GcsEnableItem.ReplaceChoices(FailsafeChoiceItems.For(FailsafeKind.GcsLink, revision));
-        _thrEnableItem.ReplaceChoices(FailsafeChoiceItems.For(FailsafeKind.Rc, revision));
+        GcsEnableItem.ReplaceChoices(FailsafeChoiceItems.For(FailsafeKind.Gcs, revision));
+        _thrEnableItem.ReplaceChoices(FailsafeChoiceItems.For(FailsafeKind.Throttle, revision));
         OnPropertyChanged(nameof(RevisionNotice));
         OnPropertyChanged(nameof(HasRevisionNotice));
     }

@@ -169,7 +169,7 @@ public sealed partial class RadioChannelItemViewModel : ObservableObject
             ArmSwitchPosition position = RadioLayout.EvaluateArmSwitch(pwm);
             ExtraText = noSignal
                 ? "—"
-                : position == ArmSwitchPosition.ArmRequest
+                : position == ArmSwitchPosition.ArmRequested
                     && owner.IsConnected
                     && !owner.IsArmedNow
                         // ArduPilot은 누른 상태에서 시작되는 시동 요청을 무시한다.

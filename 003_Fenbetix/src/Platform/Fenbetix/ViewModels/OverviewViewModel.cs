@@ -93,7 +93,7 @@ public sealed partial class OverviewViewModel : ObservableObject, IDisposable
     /// 배터리가 달리지 않았다: 상태가 "연결 없음"(USB 전원).
     /// 값 없음(— 표시)은 아직 값을 못 받은 상태지 "없음"이 아니다.
     /// </summary>
-    public bool IsBatteryNotConnected => _battery.Condition == BatteryCondition.NoBattery;
+    public bool IsBatteryNotConnected => _battery.Condition == BatteryCondition.NotConnected;
 
     /// <summary>HUD GPS 칩 값 — 위성 수만(fix 종류는 GPS 카드), 단위는 라벨("위성 개").</summary>
     public string GpsSatellitesValueText => IsConnected && HasGpsFix && !double.IsNaN(_lastGpsSats) ? $"{(int)_lastGpsSats}" : "—";
@@ -1339,7 +1339,7 @@ public sealed partial class OverviewViewModel : ObservableObject, IDisposable
             if (expanded)
             {
                 foreach (SystemLineViewModel line in SystemLines)
-                    line.Apply("—", FcSensorState.OffOrUnknown, line.HasDot, false, null, false);
+                    line.Apply("—", FcSensorState.Unknown, line.HasDot, false, null, false);
                 _imu1Line.IsVisible = false;
                 RefreshImuSelection(); // 연결이 끊기면 선택 토글이 가용성을 잃는다
             }
@@ -1352,7 +1352,7 @@ public sealed partial class OverviewViewModel : ObservableObject, IDisposable
         // null = FC가 센서 비트를 알려 주지 않는다 → 점을 판정하지 않는다.
         FcSystemStatus? bits2 = bitsFresh && bits!.SensorBitsKnown ? bits : null;
 
-        FcSensorState State(FcSensor sensor) => bits2?.StateOf(sensor) ?? FcSensorState.OffOrUnknown;
+        FcSensorState State(FcSensor sensor) => bits2?.StateOf(sensor) ?? FcSensorState.Unknown;
 
         if (!expanded)
             dirty &= SystemDirty.Battery;
@@ -1363,20 +1363,20 @@ public sealed partial class OverviewViewModel : ObservableObject, IDisposable
             double? cpuTemp = IsRowFresh("sys.cpu_temp") ? _cpuTemp : null;
             double? cpu = IsRowFresh("sys.cpu") ? _cpu : null;
             int cpuSeverity = SystemCardFormat.CpuTemperatureLevel(cpuTemp);
-            _cpuLine.Apply(SystemCardFormat.CpuWithTemperature(cpu, cpuTemp), FcSensorState.OffOrUnknown, false, cpuSeverity == 1, null, cpuSeverity == 2);
+            _cpuLine.Apply(SystemCardFormat.CpuWithTemperature(cpu, cpuTemp), FcSensorState.Unknown, false, cpuSeverity == 1, null, cpuSeverity == 2);
         }
         if ((dirty & SystemDirty.Control) != 0)
             _controlHzLine.Apply(SystemCardFormat.ControlLoop(_ctrlHz, _ctrlUs, _ctrlUsMax), State(FcSensor.Ahrs), true, false, null, false);
         if ((dirty & SystemDirty.Imu0) != 0)
         {
-            var gyro = State(FcSensor.Gyroscope);
-            var accel = State(FcSensor.Accelerometer);
+            var gyro = State(FcSensor.Gyro);
+            var accel = State(FcSensor.Accel);
             _imu0Line.Apply(SystemCardFormat.Imu(_imuShz, _imuLost, _imuTemp), SystemCardFormat.Combine(gyro, accel), true, _imuLostTracker.IsWarning, SystemCardFormat.ImuDotDetail(gyro, accel), false);
         }
         if ((dirty & SystemDirty.Imu1) != 0)
         {
             // 둘째 줄은 값을 받았을 때만 보이고 상태 점을 붙이지 않는다.
-            _imu1Line.Apply(SystemCardFormat.Imu(_imu1Shz, _imu1Lost, _imu1Temp), FcSensorState.OffOrUnknown, false, _imu1LostTracker.IsWarning, null, false);
+            _imu1Line.Apply(SystemCardFormat.Imu(_imu1Shz, _imu1Lost, _imu1Temp), FcSensorState.Unknown, false, _imu1LostTracker.IsWarning, null, false);
             _imu1Line.IsVisible = _imu1Seen;
         }
         if ((dirty & (SystemDirty.Imu0 | SystemDirty.Imu1)) != 0)
@@ -1384,13 +1384,13 @@ public sealed partial class OverviewViewModel : ObservableObject, IDisposable
         // 기압계·지자기 — 값이 끊기면 마지막 값을 지운다. 한쪽만 오래되어도 다른 쪽은 남긴다.
         if ((dirty & SystemDirty.Baro) != 0)
         {
-            var baro = State(FcSensor.AbsolutePressure);
+            var baro = State(FcSensor.Baro);
             bool baroFresh = IsRowFresh("baro.press");
             _baroLine.Apply(SystemCardFormat.Baro(baroFresh ? _baroPress : null, baroFresh ? _baroTemp : null, baro), baro, true, false, null, false);
         }
         if ((dirty & SystemDirty.Mag) != 0)
         {
-            var mag = State(FcSensor.Compass);
+            var mag = State(FcSensor.Mag);
             bool magFresh = IsRowFresh("mag.field");
             _magLine.Apply(SystemCardFormat.Mag(magFresh ? _magGauss : null, mag, IsRowFresh("att.yaw") ? _heading : null, IsRowFresh("temp.mag") ? _magTemp : null), mag, true, false, null, false);
         }
@@ -1400,7 +1400,7 @@ public sealed partial class OverviewViewModel : ObservableObject, IDisposable
             bool gpsFresh = IsRowFresh("gps.fix");
             _gpsLine.Apply(SystemCardFormat.Gps(gpsFresh ? FreshValue("gps.fix") : null, gpsFresh ? FreshValue("gps.sats") : null, gps), gps, true, false, null, false);
 
-            var rc = State(FcSensor.Rc);
+            var rc = State(FcSensor.RcReceiver);
             _rcLine.Apply(SystemCardFormat.Rc(rc), rc, true, false, null, false);
         }
         if ((dirty & SystemDirty.Battery) != 0)
@@ -1459,7 +1459,7 @@ public sealed partial class OverviewViewModel : ObservableObject, IDisposable
         BatteryEmptyText = report.Condition switch
         {
             BatteryCondition.NoMonitor => "배터리 모니터 없음",
-            BatteryCondition.NoBattery => "배터리 없음 · USB 전원",
+            BatteryCondition.NotConnected => "배터리 없음 · USB 전원",
             _ => "배터리 값 없음",
         };
     }

@@ -86,6 +86,41 @@ public static class PreflightReadiness
             _ => $"규약 판 {revision}은 이 xgcs가 모르는 판입니다. 모드 스위치 슬롯을 판정하지 않습니다.",
         };
 
+    /// <summary>
+    /// 모든 항목을 목록 순서대로 판정합니다. 하나라도 문제면 전체는 문제, 아니면 모르는 항목이 있으면 모름입니다.
+    /// 연결되지 않았으면 모든 항목을 판정하지 않습니다.
+    /// </summary>
+    public static PreflightReport Evaluate(PreflightInputs input)
+    {
+        PreflightCheck[] checks;
+        if (!input.IsConnected)
+        {
+            checks = Array.ConvertAll(Titles, t => new PreflightCheck(t.id, t.title, PreflightStatus.Unknown, "FC에 연결되어 있지 않다"));
+        }
+        else
+        {
+            var system = FcSystemStatus.Fresh(input.SystemStatus, input.Now);
+            var recent = RecentPreArm(input);
+            var gps = GpsState(input, system);
+            var position = input.Telemetry("pos.n") is not null;
+            var heading = CompassState(input);
+            checks =
+            [
+                Link(input), Revision(input), Parameters(input), PreArm(recent, system), Rc(input, system),
+                Accel(recent, system), Compass(heading), Gps(gps), Position(position, gps.NoReceiver),
+                ModeSlot(input, gps.HasFix, position, heading), Battery(input),
+            ];
+        }
+
+        var problems = checks.Count(c => c.Status == PreflightStatus.Problem);
+        var unknowns = checks.Count(c => c.Status == PreflightStatus.Unknown);
+        var overall = problems > 0 ? PreflightStatus.Problem : unknowns > 0 ? PreflightStatus.Unknown : PreflightStatus.Ok;
+        var summary = string.Create(System.Globalization.CultureInfo.InvariantCulture,
+            $"문제 {problems} · 확인 못 함 {unknowns} · 통과 {checks.Length - problems - unknowns}");
+        return new PreflightReport(checks, overall, summary,
+            input.IsConnected ? RevisionNotice(input.ProtocolRevision) ?? string.Empty : string.Empty);
+    }
+
     private static PreflightCheck Link(PreflightInputs input) => input.LinkHealth switch
     {
         LinkHealthState.Good => Make(LinkId, PreflightStatus.Ok, "HEARTBEAT가 제때 온다"),
