@@ -87,10 +87,10 @@ public partial class TelemetryTab : UserControl
 	// Items panel that flows the telemetry cards into up to four columns.
 	private static Panel BuildTelemetryCardsPanel()
 	{
-		var panel = new MasonryColumnsPanel();
-		panel.Bind(MasonryColumnsPanel.MinItemWidthProperty, panel.GetResourceObservable("MinWidthTelemetryCard"));
-		panel.SetValue(MasonryColumnsPanel.MaxColumnsProperty, 4);
-		panel.Bind(MasonryColumnsPanel.SpacingProperty, panel.GetResourceObservable("GapMedium"));
+		var panel = new ResponsiveColumnsPanel();
+		panel.Bind(ResponsiveColumnsPanel.MinItemWidthProperty, panel.GetResourceObservable("MinWidthTelemetryCard"));
+		panel.SetValue(ResponsiveColumnsPanel.MaxColumnsProperty, 4);
+		panel.Bind(ResponsiveColumnsPanel.SpacingProperty, panel.GetResourceObservable("GapMedium"));
 		return panel;
 	}
 }
