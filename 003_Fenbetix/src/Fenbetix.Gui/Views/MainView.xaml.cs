@@ -3,7 +3,6 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using Fenbetix.Core.Map;
 using Fenbetix.ViewModels;
 using Fenbetix.Views.Tabs;
 

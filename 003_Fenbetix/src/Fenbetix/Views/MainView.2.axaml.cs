@@ -17,12 +17,12 @@ public partial class MainView : UserControl
     private static Control BuildShellTabTemplate(TemplatedControl owner, INameScope scope)
     {
         var root = new Border();
-        root.Bind(Border.BorderBrushProperty, new TemplateBinding(TemplatedControl.BorderBrushProperty));
-        root.Bind(Border.BorderThicknessProperty, new TemplateBinding(TemplatedControl.BorderThicknessProperty));
-        root.Bind(Border.CornerRadiusProperty, new TemplateBinding(TemplatedControl.CornerRadiusProperty));
-        root.Bind(Border.BackgroundProperty, new TemplateBinding(TemplatedControl.BackgroundProperty));
-        root.Bind(Layoutable.HorizontalAlignmentProperty, new TemplateBinding(Layoutable.HorizontalAlignmentProperty));
-        root.Bind(Layoutable.VerticalAlignmentProperty, new TemplateBinding(Layoutable.VerticalAlignmentProperty));
+        root.Bind(Border.BorderBrushProperty, new TemplateBinding(TemplatedControl.BorderBrushProperty), BindingPriority.Template);
+        root.Bind(Border.BorderThicknessProperty, new TemplateBinding(TemplatedControl.BorderThicknessProperty), BindingPriority.Template);
+        root.Bind(Border.CornerRadiusProperty, new TemplateBinding(TemplatedControl.CornerRadiusProperty), BindingPriority.Template);
+        root.Bind(Border.BackgroundProperty, new TemplateBinding(TemplatedControl.BackgroundProperty), BindingPriority.Template);
+        root.Bind(Layoutable.HorizontalAlignmentProperty, new TemplateBinding(Layoutable.HorizontalAlignmentProperty), BindingPriority.Template);
+        root.Bind(Layoutable.VerticalAlignmentProperty, new TemplateBinding(Layoutable.VerticalAlignmentProperty), BindingPriority.Template);
 
         var body = new Grid { Name = "PART_Body" };
         root.Child = body;
@@ -89,7 +89,7 @@ public partial class MainView : UserControl
         var itemsPresenter = new ItemsPresenter { Name = "PART_ItemsPresenter" };
         tabStripScroll.Content = itemsPresenter;
         scope.Register("PART_ItemsPresenter", itemsPresenter);
-        itemsPresenter.Bind(ItemsPresenter.ItemsPanelProperty, new TemplateBinding(ItemsControl.ItemsPanelProperty));
+        itemsPresenter.Bind(ItemsPresenter.ItemsPanelProperty, new TemplateBinding(ItemsControl.ItemsPanelProperty), BindingPriority.Template);
 
         // Menu width splitter
         var navSplitter = new ShellSplitter { Name = "PART_NavSplitter" };
@@ -109,7 +109,7 @@ public partial class MainView : UserControl
         sidePanel.SetValue(Grid.RowProperty, 0, BindingPriority.Template);
         sidePanel.SetValue(Grid.RowSpanProperty, 3, BindingPriority.Template);
         sidePanel.SetValue(Grid.ColumnProperty, 2, BindingPriority.Template);
-        sidePanel.Bind(ContentPresenter.ContentProperty, new TemplateBinding(Control.TagProperty));
+        sidePanel.Bind(ContentPresenter.ContentProperty, new TemplateBinding(Control.TagProperty), BindingPriority.Template);
 
         var sideSplitter = new ShellSplitter { Name = "PART_SideSplitter" };
         body.Children.Add(sideSplitter);
@@ -131,17 +131,17 @@ public partial class MainView : UserControl
         var secondaryContentHost = new ContentPresenter { Name = "PART_SelectedContentHost2" };
         contentArea.Children.Add(secondaryContentHost);
         scope.Register("PART_SelectedContentHost2", secondaryContentHost);
-        secondaryContentHost.Bind(Layoutable.MarginProperty, new TemplateBinding(TemplatedControl.PaddingProperty));
-        secondaryContentHost.Bind(ContentPresenter.HorizontalContentAlignmentProperty, new TemplateBinding(TabControl.HorizontalContentAlignmentProperty));
-        secondaryContentHost.Bind(ContentPresenter.VerticalContentAlignmentProperty, new TemplateBinding(TabControl.VerticalContentAlignmentProperty));
+        secondaryContentHost.Bind(Layoutable.MarginProperty, new TemplateBinding(TemplatedControl.PaddingProperty), BindingPriority.Template);
+        secondaryContentHost.Bind(ContentPresenter.HorizontalContentAlignmentProperty, new TemplateBinding(TabControl.HorizontalContentAlignmentProperty), BindingPriority.Template);
+        secondaryContentHost.Bind(ContentPresenter.VerticalContentAlignmentProperty, new TemplateBinding(TabControl.VerticalContentAlignmentProperty), BindingPriority.Template);
         secondaryContentHost.SetValue(Visual.IsVisibleProperty, false, BindingPriority.Template);
 
         var contentHost = new ContentPresenter { Name = "PART_SelectedContentHost" };
         contentArea.Children.Add(contentHost);
         scope.Register("PART_SelectedContentHost", contentHost);
-        contentHost.Bind(Layoutable.MarginProperty, new TemplateBinding(TemplatedControl.PaddingProperty));
-        contentHost.Bind(ContentPresenter.HorizontalContentAlignmentProperty, new TemplateBinding(TabControl.HorizontalContentAlignmentProperty));
-        contentHost.Bind(ContentPresenter.VerticalContentAlignmentProperty, new TemplateBinding(TabControl.VerticalContentAlignmentProperty));
+        contentHost.Bind(Layoutable.MarginProperty, new TemplateBinding(TemplatedControl.PaddingProperty), BindingPriority.Template);
+        contentHost.Bind(ContentPresenter.HorizontalContentAlignmentProperty, new TemplateBinding(TabControl.HorizontalContentAlignmentProperty), BindingPriority.Template);
+        contentHost.Bind(ContentPresenter.VerticalContentAlignmentProperty, new TemplateBinding(TabControl.VerticalContentAlignmentProperty), BindingPriority.Template);
 
         return root;
     }

@@ -7,11 +7,8 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Fenbetix;
 using Fenbetix.Controls;
-using Fenbetix.Controls.Tree;
 using Fenbetix.Core.Settings;
-using Fenbetix.Core.Telemetry;
 using Fenbetix.ViewModels;
-using Fenbetix.ViewModels.Items;
 
 namespace Fenbetix.Views;
 
