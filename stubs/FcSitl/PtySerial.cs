@@ -13,7 +13,7 @@ sealed class PtySerial
 {
     private const int ORdwr = 2, ONoctty = 0x100, ONonblock = 0x800;
     private const short PollIn = 1, PollHup = 0x10;
-    private const int Eio = 5, TcIoFlush = 2, MaxImage = 4 << 20;
+    private const int Eio = 5, MaxImage = 4 << 20;
     private const string BootPrompt = "CMD:> ";
     private const string BootHelp = "Available CMDs:\r\n h: Help\r\n r: Restart\r\n u: Upload\r\n s: Store to flash\r\n l: Load from flash\r\n e: Execute\r\n";
 
@@ -24,7 +24,6 @@ sealed class PtySerial
     [DllImport("libc", SetLastError = true)] private static extern int tcgetattr(int fd, byte[] termios);
     [DllImport("libc")] private static extern void cfmakeraw(byte[] termios);
     [DllImport("libc", SetLastError = true)] private static extern int tcsetattr(int fd, int when, byte[] termios);
-    [DllImport("libc", SetLastError = true)] private static extern int tcflush(int fd, int queue);
     [DllImport("libc", SetLastError = true)] private static extern nint read(int fd, byte[] buffer, nint count);
     [DllImport("libc", SetLastError = true)] private static extern nint write(int fd, ref byte buffer, nint count);
     [DllImport("libc", SetLastError = true)] private static extern int poll(ref PollFd fds, nuint count, int timeout);
@@ -67,10 +66,14 @@ sealed class PtySerial
             tcsetattr(_fd, 0, termios);   // 리눅스에서 마스터에 건 설정은 슬레이브 쪽 설정이다
         }
         var slave = Marshal.PtrToStringAnsi(ptsname(_fd))!;
-        if (File.ResolveLinkTarget(path, false) is not null || !File.Exists(path))
-            File.Delete(path);
+        if (new FileInfo(path).LinkTarget is not null)
+            File.Delete(path);   // 지난번 실행이 남긴 링크
         File.CreateSymbolicLink(path, slave);
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => File.Delete(path);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+        {
+            if (new FileInfo(path).LinkTarget == slave)
+                File.Delete(path);
+        };
         Console.WriteLine($"serial: {path} -> {slave}");
     }
 
@@ -110,7 +113,6 @@ sealed class PtySerial
     private void Opened()
     {
         _open = true;
-        tcflush(_fd, TcIoFlush);
         Console.WriteLine("serial: opened");
         if (_v.Options.BootloaderBanner)
             EnterBootloader();
