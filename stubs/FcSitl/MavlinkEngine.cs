@@ -1,6 +1,6 @@
 // 대역(stand-in): fpgaFC 비행 제어기·fc_sitl의 MAVLink 2 쪽 — 여기서는 얻을 수 없는 바깥 코드다.
 // 링크 하나(TCP 손님·UDP·USB 직렬)마다 하나씩 돌며, 받은 프레임과 기체 상태로 답하고 텔레메트리를 정해진 빈도로 보낸다.
-using System.Buffers.Binary;
+using System.Runtime.InteropServices;
 using Fenbetix.Core.FpgaFc;
 using Fenbetix.Core.Mavlink;
 using static Fenbetix.Core.Mavlink.MavlinkMessageIds;
@@ -13,10 +13,16 @@ sealed class MavlinkEngine
     private static readonly uint[] Streams =
         [Heartbeat, SysStatus, GpsRawInt, ScaledImu, ScaledImu2, ScaledPressure, Attitude, ServoOutputRaw, RcChannels, VfrHud, Vibration, LocalPositionNed, NamedValueFloat];
 
-    private static readonly string[] NamedValues =
-        ["CTRL_HZ", "CTRL_US", "CTRL_USMAX", "IMU_SHZ", "IMU_LOST", "IMU1_SHZ", "IMU1_LOST", "IMU_TEMP", "MAG_TEMP", "FPGA_TEMP"];
+    // NAMED_VALUE_FLOAT 이름·기준값·흔들림
+    private static readonly (string Name, double Value, double Noise)[] NamedValues =
+        [("CTRL_HZ", 1000, 2), ("CTRL_US", 190, 15), ("CTRL_USMAX", 420, 0), ("IMU_SHZ", 8000, 5), ("IMU_LOST", 0, 0),
+         ("IMU1_SHZ", 4000, 3), ("IMU1_LOST", 0, 0), ("IMU_TEMP", 41, 0.3), ("MAG_TEMP", 31, 0.2), ("FPGA_TEMP", 48, 0.3)];
+
+    private const FcSensor Sensors = FcSensor.Gyro | FcSensor.Accel | FcSensor.Mag | FcSensor.Baro | FcSensor.Gps
+        | FcSensor.MotorOutputs | FcSensor.RcReceiver | FcSensor.Ahrs | FcSensor.Battery | FcSensor.Prearm;
 
     private static readonly TimeSpan MagCalDuration = TimeSpan.FromSeconds(8);
+    private static readonly (double X, double Y, double Z) HardIron = (85, -40, 120);   // mGauss
 
     private readonly Vehicle _v;
     private readonly Action<byte[]> _send;
@@ -26,20 +32,19 @@ sealed class MavlinkEngine
     private readonly Lock _gate = new();
     private readonly DateTime[] _due = new DateTime[Streams.Length];
     private readonly Random _random = new();
+    private readonly List<(double X, double Y, double Z)> _magSamples = [];
     private long _textSeq;
     private int _named;
     private byte[]? _file;                       // FTP로 연 param.pck
     private DateTime? _magCalStart;
-    private bool _magAutosave;
     private DateTime _nextMagProgress;
-    private readonly List<(double X, double Y, double Z)> _magSamples = [];
+    private bool _magAutosave;
 
     public MavlinkEngine(Vehicle vehicle, Action<byte[]> send, Action? enterBootloader = null)
     {
         _v = vehicle;
         _send = send;
         _enterBootloader = enterBootloader;
-        _textSeq = vehicle.RecentTextSeq();
     }
 
     public void Push(ReadOnlySpan<byte> data)
@@ -47,10 +52,11 @@ sealed class MavlinkEngine
         lock (_gate)
         {
             var frames = _parser.Push(data);
-            if (_v.IsQuiet(DateTime.UtcNow))
-                return;
-            foreach (var frame in frames)
-                Handle(frame);
+            if (!_v.IsQuiet(DateTime.UtcNow))
+            {
+                foreach (var frame in frames)
+                    Handle(frame);
+            }
         }
     }
 
@@ -76,10 +82,8 @@ sealed class MavlinkEngine
             foreach (var (seq, _, severity, text) in _v.TextsAfter(_textSeq))
             {
                 _textSeq = seq;
-                var p = new byte[P.StatusText.Length];
-                p[P.StatusText.Severity] = severity;
-                MavlinkFrameWriter.WriteFixedString(p.AsSpan(P.StatusText.Text, P.StatusText.TextLength), text);
-                Send(StatusText, p);
+                Send(StatusText, new byte[P.StatusText.Length].U8(P.StatusText.Severity, severity)
+                    .Text(P.StatusText.Text, P.StatusText.TextLength, text));
             }
             if (_magCalStart is { } start && now >= _nextMagProgress)
                 MagCalStep(now, now - start);
@@ -94,157 +98,85 @@ sealed class MavlinkEngine
         {
             var t = _v.Clock.Elapsed.TotalSeconds;
             double Noise(double size) => (_random.NextDouble() - 0.5) * 2 * size;
-            var gs = Math.Sqrt(_v.Vn * _v.Vn + _v.Ve * _v.Ve);
+            byte[] Timed(int length) => new byte[length].U32(0, _v.TimeBootMs);
+            var groundSpeed = Math.Sqrt(_v.Vn * _v.Vn + _v.Ve * _v.Ve);
             var rc = _v.RcNow(now);
-            byte[] p;
             switch (id)
             {
                 case Heartbeat:
-                    p = new byte[P.Heartbeat.Length];
-                    U32(p, P.Heartbeat.CustomMode, _v.Mode);
-                    p[P.Heartbeat.Type] = 2;        // 쿼드콥터
-                    p[P.Heartbeat.Autopilot] = 3;
-                    p[P.Heartbeat.BaseMode] = (byte)(P.Heartbeat.BaseModeCustomModeEnabled | (_v.Armed ? P.Heartbeat.BaseModeArmed : 0));
-                    p[P.Heartbeat.SystemStatus] = (byte)(_v.Armed ? 4 : 3);
-                    p[P.Heartbeat.MavlinkVersion] = 3;
-                    return p;
+                    return new byte[P.Heartbeat.Length].U32(P.Heartbeat.CustomMode, _v.Mode)
+                        .U8(P.Heartbeat.Type, 2).U8(P.Heartbeat.Autopilot, 3)   // 쿼드콥터, ArduPilot 방언
+                        .U8(P.Heartbeat.BaseMode, P.Heartbeat.BaseModeCustomModeEnabled | (_v.Armed ? P.Heartbeat.BaseModeArmed : 0))
+                        .U8(P.Heartbeat.SystemStatus, _v.Armed ? 4 : 3).U8(P.Heartbeat.MavlinkVersion, 3);
                 case SysStatus:
-                    p = new byte[31];
-                    const FcSensor all = FcSensor.Gyro | FcSensor.Accel | FcSensor.Mag | FcSensor.Baro | FcSensor.Gps | FcSensor.MotorOutputs
-                        | FcSensor.RcReceiver | FcSensor.Ahrs | FcSensor.Battery | FcSensor.Prearm;
-                    var health = all & ~(_v.Fix < 3 ? FcSensor.Gps : 0) & ~(rc is null ? FcSensor.RcReceiver : 0)
+                    var health = Sensors & ~(_v.Fix < 3 ? FcSensor.Gps : 0) & ~(rc is null ? FcSensor.RcReceiver : 0)
                         & ~(_v.PreArmReasons(now).Count > 0 ? FcSensor.Prearm : 0);
-                    U32(p, P.SysStatus.SensorsPresent, (uint)all);
-                    U32(p, P.SysStatus.SensorsEnabled, (uint)all);
-                    U32(p, P.SysStatus.SensorsHealth, (uint)health);
-                    U16(p, P.SysStatus.Load, (int)(310 + _v.Throttle * 200 + Noise(20)));
-                    U16(p, P.SysStatus.VoltageBattery, (int)(_v.Battery * 1000));
-                    U16(p, P.SysStatus.CurrentBattery, (int)((0.4 + _v.Throttle * 18 + Noise(0.05)) * 100));
-                    p[P.SysStatus.BatteryRemaining] = (byte)Math.Clamp((_v.Battery - 13.2) / 3.6 * 100, 0, 100);
-                    return p;
+                    return new byte[31].U32(P.SysStatus.SensorsPresent, (uint)Sensors).U32(P.SysStatus.SensorsEnabled, (uint)Sensors)
+                        .U32(P.SysStatus.SensorsHealth, (uint)health).U16(P.SysStatus.Load, 310 + _v.Throttle * 200 + Noise(20))
+                        .U16(P.SysStatus.VoltageBattery, _v.Battery * 1000).U16(P.SysStatus.CurrentBattery, (0.4 + _v.Throttle * 18 + Noise(0.05)) * 100)
+                        .U8(P.SysStatus.BatteryRemaining, Math.Clamp((_v.Battery - 13.2) / 3.6 * 100, 0, 100));
                 case GpsRawInt:
-                    p = new byte[30];
-                    U64(p, 0, (ulong)(t * 1e6));
-                    I32(p, P.GpsRawInt.Latitude, _v.Lat);
-                    I32(p, P.GpsRawInt.Longitude, _v.Lon);
-                    I32(p, P.GpsRawInt.AltitudeMillimetres, _v.AltMm);
-                    U16(p, 20, _v.Fix >= 3 ? 90 : 9999);
-                    U16(p, 22, _v.Fix >= 3 ? 140 : 9999);
-                    U16(p, 24, (int)(gs * 100));
-                    U16(p, 26, (int)((Math.Atan2(_v.Ve, _v.Vn) * 180 / Math.PI + 360) % 360 * 100));
-                    p[P.GpsRawInt.FixType] = _v.Fix;
-                    p[P.GpsRawInt.SatellitesVisible] = _v.Sats;
-                    return p;
+                    return new byte[30].U64(0, t * 1e6).I32(P.GpsRawInt.Latitude, _v.Lat).I32(P.GpsRawInt.Longitude, _v.Lon)
+                        .I32(P.GpsRawInt.AltitudeMillimetres, _v.AltMm).U16(20, _v.Fix >= 3 ? 90 : 9999).U16(22, _v.Fix >= 3 ? 140 : 9999)   // eph·epv
+                        .U16(24, groundSpeed * 100).U16(26, (Math.Atan2(_v.Ve, _v.Vn) * 180 / Math.PI + 360) % 360 * 100)
+                        .U8(P.GpsRawInt.FixType, _v.Fix).U8(P.GpsRawInt.SatellitesVisible, _v.Sats);
                 case ScaledImu:
                 case ScaledImu2:
-                    p = new byte[P.ScaledImu2.Length];
-                    U32(p, 0, _v.TimeBootMs);
-                    I16(p, P.ScaledImu.XAcc, -Math.Sin(_v.Pitch) * 1000 + Noise(8));
-                    I16(p, P.ScaledImu.YAcc, Math.Sin(_v.Roll) * Math.Cos(_v.Pitch) * 1000 + Noise(8));
-                    I16(p, P.ScaledImu.ZAcc, -Math.Cos(_v.Roll) * Math.Cos(_v.Pitch) * 1000 + Noise(8));
-                    I16(p, P.ScaledImu.XGyro, Noise(4));
-                    I16(p, P.ScaledImu.YGyro, Noise(4));
-                    I16(p, P.ScaledImu.ZGyro, Noise(4));
                     var mag = Magnetometer(now);
-                    I16(p, P.ScaledImu.XMag, mag.X);
-                    I16(p, P.ScaledImu.YMag, mag.Y);
-                    I16(p, P.ScaledImu.ZMag, mag.Z);
-                    if (id == ScaledImu)
-                        return p[..22];
-                    I16(p, P.ScaledImu2.Temperature, 4100 + 150 * Math.Sin(t / 60));
-                    return p;
+                    var imu = Timed(P.ScaledImu2.Length).I16(P.ScaledImu.XAcc, -Math.Sin(_v.Pitch) * 1000 + Noise(8))
+                        .I16(P.ScaledImu.YAcc, Math.Sin(_v.Roll) * Math.Cos(_v.Pitch) * 1000 + Noise(8))
+                        .I16(P.ScaledImu.ZAcc, -Math.Cos(_v.Roll) * Math.Cos(_v.Pitch) * 1000 + Noise(8))
+                        .I16(P.ScaledImu.XGyro, Noise(4)).I16(P.ScaledImu.YGyro, Noise(4)).I16(P.ScaledImu.ZGyro, Noise(4))
+                        .I16(P.ScaledImu.XMag, mag.X).I16(P.ScaledImu.YMag, mag.Y).I16(P.ScaledImu.ZMag, mag.Z)
+                        .I16(P.ScaledImu2.Temperature, 4100 + 150 * Math.Sin(t / 60));
+                    return id == ScaledImu ? imu[..22] : imu;
                 case ScaledPressure:
-                    p = new byte[P.ScaledPressure.Length];
-                    U32(p, 0, _v.TimeBootMs);
-                    F(p, P.ScaledPressure.PressAbs, 1013.25 - _v.Alt * 0.12 + Noise(0.02));
-                    I16(p, P.ScaledPressure.Temperature, 2650 + Noise(10));
-                    return p;
+                    return Timed(P.ScaledPressure.Length).F(P.ScaledPressure.PressAbs, 1013.25 - _v.Alt * 0.12 + Noise(0.02))
+                        .I16(P.ScaledPressure.Temperature, 2650 + Noise(10));
                 case Attitude:
-                    p = new byte[28];
-                    U32(p, 0, _v.TimeBootMs);
-                    F(p, P.Attitude.Roll, _v.Roll + 0.01 * Math.Sin(t * 1.3));
-                    F(p, P.Attitude.Pitch, _v.Pitch + 0.01 * Math.Sin(t * 1.1));
-                    F(p, P.Attitude.Yaw, _v.Yaw > Math.PI ? _v.Yaw - 2 * Math.PI : _v.Yaw);
-                    F(p, P.Attitude.RollSpeed, 0.013 * Math.Cos(t * 1.3));
-                    F(p, P.Attitude.PitchSpeed, 0.011 * Math.Cos(t * 1.1));
-                    return p;
+                    return Timed(28).F(P.Attitude.Roll, _v.Roll + 0.01 * Math.Sin(t * 1.3)).F(P.Attitude.Pitch, _v.Pitch + 0.01 * Math.Sin(t * 1.1))
+                        .F(P.Attitude.Yaw, _v.Yaw > Math.PI ? _v.Yaw - 2 * Math.PI : _v.Yaw)
+                        .F(P.Attitude.RollSpeed, 0.013 * Math.Cos(t * 1.3)).F(P.Attitude.PitchSpeed, 0.011 * Math.Cos(t * 1.1));
                 case ServoOutputRaw:
-                    p = new byte[P.ServoOutputRaw.Length];
-                    U32(p, 0, (uint)(t * 1e6));
+                    var servo = new byte[P.ServoOutputRaw.Length].U32(P.ServoOutputRaw.TimeUsec, (uint)(t * 1e6));
                     for (var motor = 1; motor <= 4; motor++)
                     {
-                        var output = now < _v.MotorUntil
+                        servo.U16(P.ServoOutputRaw.Servo(motor), now < _v.MotorUntil
                             ? motor == _v.MotorTest ? 1000 + _v.MotorThrottle * 10 : 1000
-                            : _v.Armed ? 1100 + _v.Throttle * 800 + Noise(5) : 1000;
-                        U16(p, P.ServoOutputRaw.Servo(motor), (int)output);
+                            : _v.Armed ? 1100 + _v.Throttle * 800 + Noise(5) : 1000);
                     }
-                    return p;
+                    return servo;
                 case RcChannels:
-                    p = new byte[42];
-                    U32(p, 0, _v.TimeBootMs);
+                    var channels = Timed(42).U8(P.RcChannels.ChannelCount, rc?.Length ?? 0).U8(P.RcChannels.Rssi, rc is null ? 0 : 200);
                     for (var channel = 1; channel <= 18; channel++)
-                        U16(p, P.RcChannels.Channel(channel), rc is not null && channel <= rc.Length ? (int)rc[channel - 1] : ushort.MaxValue);
-                    p[P.RcChannels.ChannelCount] = (byte)(rc?.Length ?? 0);
-                    p[P.RcChannels.Rssi] = (byte)(rc is null ? 0 : 200);
-                    return p;
+                        channels.U16(P.RcChannels.Channel(channel), rc is not null && channel <= rc.Length ? rc[channel - 1] : ushort.MaxValue);
+                    return channels;
                 case VfrHud:
-                    p = new byte[20];
-                    F(p, P.VfrHud.Airspeed, gs);
-                    F(p, P.VfrHud.GroundSpeed, gs);
-                    F(p, P.VfrHud.Altitude, _v.Alt);
-                    F(p, P.VfrHud.Climb, _v.Climb);
-                    I16(p, P.VfrHud.Heading, _v.Yaw * 180 / Math.PI);
-                    U16(p, P.VfrHud.Throttle, (int)(_v.Throttle * 100));
-                    return p;
+                    return new byte[20].F(P.VfrHud.Airspeed, groundSpeed).F(P.VfrHud.GroundSpeed, groundSpeed).F(P.VfrHud.Altitude, _v.Alt)
+                        .F(P.VfrHud.Climb, _v.Climb).I16(P.VfrHud.Heading, _v.Yaw * 180 / Math.PI).U16(P.VfrHud.Throttle, _v.Throttle * 100);
                 case Vibration:
-                    p = new byte[P.Vibration.Length];
-                    U64(p, P.Vibration.TimeUsec, (ulong)(t * 1e6));
-                    F(p, P.Vibration.X, 1.5 + _v.Throttle * 12 + Noise(0.5));
-                    F(p, P.Vibration.Y, 1.5 + _v.Throttle * 12 + Noise(0.5));
-                    F(p, P.Vibration.Z, 2.5 + _v.Throttle * 18 + Noise(0.8));
-                    return p;
+                    return new byte[P.Vibration.Length].U64(P.Vibration.TimeUsec, t * 1e6).F(P.Vibration.X, 1.5 + _v.Throttle * 12 + Noise(0.5))
+                        .F(P.Vibration.Y, 1.5 + _v.Throttle * 12 + Noise(0.5)).F(P.Vibration.Z, 2.5 + _v.Throttle * 18 + Noise(0.8));
                 case LocalPositionNed:
-                    p = new byte[P.LocalPositionNed.Length];
-                    U32(p, 0, _v.TimeBootMs);
-                    F(p, P.LocalPositionNed.X, _v.North);
-                    F(p, P.LocalPositionNed.Y, _v.East);
-                    F(p, P.LocalPositionNed.Z, -_v.Alt);
-                    F(p, P.LocalPositionNed.Vx, _v.Vn);
-                    F(p, P.LocalPositionNed.Vy, _v.Ve);
-                    F(p, P.LocalPositionNed.Vz, -_v.Climb);
-                    return p;
+                    return Timed(P.LocalPositionNed.Length).F(P.LocalPositionNed.X, _v.North).F(P.LocalPositionNed.Y, _v.East)
+                        .F(P.LocalPositionNed.Z, -_v.Alt).F(P.LocalPositionNed.Vx, _v.Vn).F(P.LocalPositionNed.Vy, _v.Ve).F(P.LocalPositionNed.Vz, -_v.Climb);
                 default:
-                    p = new byte[P.NamedValueFloat.Length];
-                    var name = NamedValues[_named++ % NamedValues.Length];
-                    U32(p, 0, _v.TimeBootMs);
-                    F(p, P.NamedValueFloat.Value, name switch
-                    {
-                        "CTRL_HZ" => 1000 + Noise(2),
-                        "CTRL_US" => 180 + _v.Throttle * 40 + Noise(15),
-                        "CTRL_USMAX" => 420,
-                        "IMU_SHZ" => 8000 + Noise(5),
-                        "IMU1_SHZ" => 4000 + Noise(3),
-                        "IMU_TEMP" => 41 + 1.5 * Math.Sin(t / 60),
-                        "MAG_TEMP" => 31,
-                        "FPGA_TEMP" => 48 + t / 600,
-                        _ => 0,
-                    });
-                    MavlinkFrameWriter.WriteFixedString(p.AsSpan(P.NamedValueFloat.Name, P.NamedValueFloat.NameLength), name);
-                    return p;
+                    var (name, value, noise) = NamedValues[_named++ % NamedValues.Length];
+                    return Timed(P.NamedValueFloat.Length).F(P.NamedValueFloat.Value, value + Noise(noise))
+                        .Text(P.NamedValueFloat.Name, P.NamedValueFloat.NameLength, name);
             }
         }
     }
 
-    /// <summary>지자기(mGauss) — 평소에는 기수 방향으로 돈 지구 자기장, 나침반 보정 중에는 구 표면을 훑는다. 하드아이언은 SITL_MAG_OFS.</summary>
+    /// <summary>지자기(mGauss) — 평소에는 기수 방향으로 돈 지구 자기장, 나침반 보정 중에는 구 표면을 나선으로 훑는다.</summary>
     private (double X, double Y, double Z) Magnetometer(DateTime now)
     {
-        var (ox, oy, oz) = _v.Options.MagOffset;
         if (_magCalStart is not { } start)
-            return (220 * Math.Cos(-_v.Yaw) + ox * 1000, 220 * Math.Sin(-_v.Yaw) + oy * 1000, 420 + oz * 1000);
+            return (220 * Math.Cos(-_v.Yaw) + HardIron.X, 220 * Math.Sin(-_v.Yaw) + HardIron.Y, 420 + HardIron.Z);
         var elapsed = (now - start).TotalSeconds;
         var z = 1 - 2 * Math.Min(1, elapsed / MagCalDuration.TotalSeconds);
         var r = Math.Sqrt(1 - z * z);
-        var sample = (X: 470 * r * Math.Cos(elapsed * 5) + ox * 1000, Y: 470 * r * Math.Sin(elapsed * 5) + oy * 1000, Z: 470 * z + oz * 1000);
+        var sample = (470 * r * Math.Cos(elapsed * 5) + HardIron.X, 470 * r * Math.Sin(elapsed * 5) + HardIron.Y, 470 * z + HardIron.Z);
         _magSamples.Add(sample);
         return sample;
     }
@@ -258,19 +190,15 @@ sealed class MavlinkEngine
                     SendParam(i);
                 break;
             case ParamRequestRead:
-                var index = frame.ReadI16(P.ParamRequestRead.Index);
+                var index = (int)frame.ReadI16(P.ParamRequestRead.Index);
                 if (index < 0)
-                    index = (short)_v.IndexOf(frame.ReadString(P.ParamRequestRead.Id, P.ParamRequestRead.IdLength));
+                    index = _v.IndexOf(frame.ReadString(P.ParamRequestRead.Id, P.ParamRequestRead.IdLength));
                 if (index >= 0 && index < _v.Parameters.Count)
                     SendParam(index);
                 break;
-            case ParamSet:
-                var set = _v.IndexOf(frame.ReadString(P.ParamSet.Id, P.ParamSet.IdLength));
-                if (set >= 0)
-                {
-                    _v.SetParameter(set, frame.ReadFloat(P.ParamSet.Value));
-                    SendParam(set);
-                }
+            case ParamSet when _v.IndexOf(frame.ReadString(P.ParamSet.Id, P.ParamSet.IdLength)) is var set and >= 0:
+                _v.SetParameter(set, frame.ReadFloat(P.ParamSet.Value));
+                SendParam(set);
                 break;
             case CommandLong:
                 HandleCommand(frame);
@@ -292,17 +220,12 @@ sealed class MavlinkEngine
 
     private void SendParam(int index)
     {
-        var p = new byte[P.ParamValue.Length];
         lock (_v.Gate)
         {
-            var descriptor = _v.Parameters[index];
-            F(p, P.ParamValue.Value, _v.Values[index]);
-            U16(p, P.ParamValue.Count, _v.Parameters.Count);
-            U16(p, P.ParamValue.Index, index);
-            MavlinkFrameWriter.WriteFixedString(p.AsSpan(P.ParamValue.Id, P.ParamValue.IdLength), descriptor.Name);
-            p[P.ParamValue.Type] = Vehicle.MavType(descriptor.Type);
+            Send(ParamValue, new byte[P.ParamValue.Length].F(P.ParamValue.Value, _v.Values[index]).U16(P.ParamValue.Count, _v.Parameters.Count)
+                .U16(P.ParamValue.Index, index).Text(P.ParamValue.Id, P.ParamValue.IdLength, _v.Parameters[index].Name)
+                .U8(P.ParamValue.Type, MavlinkRequests.ParamTypeReal32));
         }
-        Send(ParamValue, p);
     }
 
     private void HandleCommand(MavlinkFrame frame)
@@ -310,197 +233,141 @@ sealed class MavlinkEngine
         var command = frame.ReadU16(P.CommandLong.Command);
         float Param(int n) => frame.ReadFloat(P.CommandLong.Param(n));
         var armed = _v.Armed;
-        Action? after = null;
-        MavResult result;
-        switch (command)
+        Action? after = null;   // ACK 뒤에 할 일
+        var result = command switch
         {
-            case MavCommands.RequestMessage:
-                result = (uint)Param(1) == AutopilotVersion ? MavResult.Accepted : MavResult.Unsupported;
-                after = () => Send(AutopilotVersion, BuildVersion());
-                if (result != MavResult.Accepted) after = null;
-                break;
-            case MavCommands.PreflightStorage:
-                result = _v.Options.RefuseSave ? MavResult.Denied : armed ? MavResult.TemporarilyRejected : MavResult.Accepted;
-                if (result == MavResult.Accepted)
-                    _v.Storage((int)Param(1));
-                break;
-            case MavCommands.PreflightRebootShutdown:
-                var target = (int)Param(1);
-                result = armed ? MavResult.Denied
-                    : target == 1 || (target == 3 && _enterBootloader is not null) ? MavResult.Accepted : MavResult.Unsupported;
-                if (result == MavResult.Accepted)
-                    after = target == 1 ? () => _v.Reboot(TimeSpan.FromSeconds(2)) : _enterBootloader;
-                break;
-            case MavCommands.DoMotorTest:
-                var motor = (int)Param(1);
-                result = armed ? MavResult.Denied : motor is < 1 or > 4 || Param(2) != 0 ? MavResult.Failed : MavResult.Accepted;
-                if (result == MavResult.Accepted)
-                {
+            MavCommands.RequestMessage => (uint)Param(1) == AutopilotVersion ? MavResult.Accepted : MavResult.Unsupported,
+            MavCommands.PreflightStorage => _v.Options.RefuseSave ? MavResult.Denied : armed ? MavResult.TemporarilyRejected : MavResult.Accepted,
+            MavCommands.PreflightRebootShutdown => armed ? MavResult.Denied
+                : Param(1) == 1 || (Param(1) == 3 && _enterBootloader is not null) ? MavResult.Accepted : MavResult.Unsupported,
+            MavCommands.DoMotorTest => armed ? MavResult.Denied : Param(1) is < 1 or > 4 || Param(2) != 0 ? MavResult.Failed : MavResult.Accepted,
+            MavCommands.PreflightCalibration or MavCommands.DoStartMagCal => armed ? MavResult.TemporarilyRejected : MavResult.Accepted,
+            MavCommands.DoAcceptMagCal or MavCommands.DoCancelMagCal => MavResult.Accepted,
+            _ => MavResult.Unsupported,
+        };
+        if (result == MavResult.Accepted)
+        {
+            switch (command)
+            {
+                case MavCommands.RequestMessage:
+                    after = () => Send(AutopilotVersion, BuildVersion());
+                    break;
+                case MavCommands.PreflightStorage:
+                    _v.Save();
+                    break;
+                case MavCommands.PreflightRebootShutdown:
+                    after = Param(1) == 1 ? () => _v.Reboot(TimeSpan.FromSeconds(2)) : _enterBootloader;
+                    break;
+                case MavCommands.DoMotorTest:
                     lock (_v.Gate)
-                    {
-                        _v.MotorTest = motor;
-                        _v.MotorThrottle = Math.Clamp(Param(3), 0, 100);
-                        _v.MotorUntil = DateTime.UtcNow + TimeSpan.FromSeconds(Math.Clamp(Param(4), 0, 10));
-                    }
-                    _v.Say(6, $"Motor test: motor {motor} {Param(3):F0}% {Param(4):F1}s");
-                }
-                break;
-            case MavCommands.PreflightCalibration:
-                result = armed ? MavResult.TemporarilyRejected : MavResult.Accepted;
-                if (result == MavResult.Accepted)
+                        (_v.MotorTest, _v.MotorThrottle, _v.MotorUntil) = ((int)Param(1), Math.Clamp(Param(3), 0, 100), DateTime.UtcNow.AddSeconds(Math.Clamp(Param(4), 0, 10)));
+                    _v.Say(6, $"Motor test: motor {Param(1)} {Param(3):F0}% {Param(4):F1}s");
+                    break;
+                case MavCommands.PreflightCalibration:
                     _v.Say(6, "Calibration successful");
-                break;
-            case MavCommands.DoStartMagCal:
-                result = armed ? MavResult.TemporarilyRejected : MavResult.Accepted;
-                if (result == MavResult.Accepted)
-                {
-                    _magCalStart = DateTime.UtcNow;
-                    _magAutosave = Param(3) != 0;
+                    break;
+                case MavCommands.DoStartMagCal:
+                    (_magCalStart, _magAutosave, _nextMagProgress) = (DateTime.UtcNow, Param(3) != 0, default);
                     _magSamples.Clear();
-                    _nextMagProgress = default;
-                }
-                break;
-            case MavCommands.DoAcceptMagCal:
-                result = MavResult.Accepted;
-                break;
-            case MavCommands.DoCancelMagCal:
-                _magCalStart = null;
-                result = MavResult.Accepted;
-                break;
-            default:
-                result = MavResult.Unsupported;
-                break;
+                    break;
+                case MavCommands.DoCancelMagCal:
+                    _magCalStart = null;
+                    break;
+            }
         }
 
-        var ack = new byte[10];
-        U16(ack, P.CommandAck.Command, command);
-        ack[P.CommandAck.Result] = (byte)result;
-        ack[8] = frame.SystemId;      // target_system
-        ack[9] = frame.ComponentId;   // target_component
-        Send(CommandAck, ack);
+        // 8·9 = target_system·target_component
+        Send(CommandAck, new byte[10].U16(P.CommandAck.Command, command).U8(P.CommandAck.Result, (byte)result)
+            .U8(8, frame.SystemId).U8(9, frame.ComponentId));
         after?.Invoke();
     }
 
-    private byte[] BuildVersion()
-    {
-        var p = new byte[P.AutopilotVersion.Length];
-        U64(p, P.AutopilotVersion.Capabilities, P.AutopilotVersion.CapabilityFtp);
-        U64(p, P.AutopilotVersion.Uid, 0x5349_544C_0000_0000UL | (uint)_v.Options.BasePort);
-        U32(p, P.AutopilotVersion.FlightSwVersion, (1u << 24) | ((uint)_v.ProtocolRevision << 16));
-        U16(p, P.AutopilotVersion.ProductId, P.AutopilotVersion.ProductDock);
-        MavlinkFrameWriter.WriteFixedString(p.AsSpan(P.AutopilotVersion.FlightCustomVersion, P.AutopilotVersion.FlightCustomVersionLength), "sitl");
-        MavlinkFrameWriter.WriteFixedString(p.AsSpan(P.AutopilotVersion.OsCustomVersion, P.AutopilotVersion.OsCustomVersionLength), "FC_SITL");
-        return p;
-    }
+    private byte[] BuildVersion() =>
+        new byte[P.AutopilotVersion.Length].U64(P.AutopilotVersion.Capabilities, P.AutopilotVersion.CapabilityFtp)
+            .U64(P.AutopilotVersion.Uid, 0x5349_544C_0000_0000UL | (uint)_v.Options.BasePort)
+            .U32(P.AutopilotVersion.FlightSwVersion, (1u << 24) | ((uint)_v.ProtocolRevision << 16))
+            .U16(P.AutopilotVersion.ProductId, P.AutopilotVersion.ProductDock)
+            .Text(P.AutopilotVersion.FlightCustomVersion, P.AutopilotVersion.FlightCustomVersionLength, "sitl")
+            .Text(P.AutopilotVersion.OsCustomVersion, P.AutopilotVersion.OsCustomVersionLength, "FC_SITL");
 
-    /// <summary>나침반 보정 진행 — 5 Hz MAG_CAL_PROGRESS, 끝나면 받은 표본의 중심·반지름으로 MAG_CAL_REPORT.</summary>
+    /// <summary>나침반 보정 — 5 Hz MAG_CAL_PROGRESS, 끝나면 받은 표본의 중심(하드아이언)과 반지름 편차(fitness)로 MAG_CAL_REPORT.</summary>
     private void MagCalStep(DateTime now, TimeSpan elapsed)
     {
         _nextMagProgress = now + TimeSpan.FromMilliseconds(200);
         var fraction = Math.Min(1, elapsed / MagCalDuration);
         if (fraction < 1 || _magSamples.Count < 10)
         {
-            var p = new byte[P.MagCalProgress.Length];
-            var last = _magSamples.Count > 0 ? _magSamples[^1] : default;
-            var (ox, oy, oz) = _v.Options.MagOffset;
-            F(p, P.MagCalProgress.DirectionX, _magSamples.Count > 0 ? last.X - ox * 1000 : 0);
-            F(p, P.MagCalProgress.DirectionY, _magSamples.Count > 0 ? last.Y - oy * 1000 : 0);
-            F(p, P.MagCalProgress.DirectionZ, _magSamples.Count > 0 ? last.Z - oz * 1000 : 1);
-            p[P.MagCalProgress.CalMask] = 1;
-            p[P.MagCalProgress.CalStatus] = (byte)(fraction < 0.5 ? 2 : 3);
-            p[P.MagCalProgress.Attempt] = 1;
-            p[P.MagCalProgress.CompletionPct] = (byte)(fraction * 100);
-            var bits = _magSamples.Count > 0 ? (int)(fraction * 80) : 0;
-            for (var bit = 0; bit < bits; bit++)
+            var (x, y, z) = _magSamples.Count > 0 ? _magSamples[^1] : (HardIron.X, HardIron.Y, HardIron.Z + 1);
+            var p = new byte[P.MagCalProgress.Length].F(P.MagCalProgress.DirectionX, x - HardIron.X)
+                .F(P.MagCalProgress.DirectionY, y - HardIron.Y).F(P.MagCalProgress.DirectionZ, z - HardIron.Z)
+                .U8(P.MagCalProgress.CalMask, 1).U8(P.MagCalProgress.CalStatus, fraction < 0.5 ? 2 : 3)   // 2·3 = 첫째·둘째 단계
+                .U8(P.MagCalProgress.Attempt, 1).U8(P.MagCalProgress.CompletionPct, fraction * 100);
+            for (var bit = 0; bit < (int)(fraction * 80); bit++)
                 p[P.MagCalProgress.CompletionMask + bit / 8] |= (byte)(1 << (bit % 8));
             Send(MagCalProgress, p);
             return;
         }
 
-        // 축마다 최소·최대의 가운데가 하드아이언, 중심에서의 거리 편차가 fitness다
-        var center = (X: (_magSamples.Min(s => s.X) + _magSamples.Max(s => s.X)) / 2,
-                      Y: (_magSamples.Min(s => s.Y) + _magSamples.Max(s => s.Y)) / 2,
-                      Z: (_magSamples.Min(s => s.Z) + _magSamples.Max(s => s.Z)) / 2);
+        double Center(Func<(double X, double Y, double Z), double> axis) => (_magSamples.Min(axis) + _magSamples.Max(axis)) / 2;
+        var center = (X: Center(s => s.X), Y: Center(s => s.Y), Z: Center(s => s.Z));
         var distances = _magSamples.Select(s => Math.Sqrt(Math.Pow(s.X - center.X, 2) + Math.Pow(s.Y - center.Y, 2) + Math.Pow(s.Z - center.Z, 2))).ToList();
         var radius = distances.Average();
-        var fitness = Math.Sqrt(distances.Average(d => (d - radius) * (d - radius)));
-        var report = new byte[P.MagCalReport.Length];
-        F(report, P.MagCalReport.Fitness, fitness);
-        F(report, P.MagCalReport.OfsX, -center.X);
-        F(report, P.MagCalReport.OfsY, -center.Y);
-        F(report, P.MagCalReport.OfsZ, -center.Z);
-        F(report, 16, 1);   // diag_x..z
-        F(report, 20, 1);
-        F(report, 24, 1);
-        report[P.MagCalReport.CalMask] = 1;
-        report[P.MagCalReport.CalStatus] = (byte)(fitness < 50 ? 4 : 5);   // 4 = MAG_CAL_SUCCESS
-        report[P.MagCalReport.Autosaved] = (byte)(_magAutosave && fitness < 50 ? 1 : 0);
-        if (report[P.MagCalReport.Autosaved] != 0)
+        var fitness = Math.Sqrt(distances.Average(d => Math.Pow(d - radius, 2)));
+        var success = fitness < 50;
+        if (success && _magAutosave)
         {
-            foreach (var (axis, value) in new[] { ("X", -center.X), ("Y", -center.Y), ("Z", -center.Z) })
-                if (_v.IndexOf("COMPASS_OFS_" + axis) is var i and >= 0)
-                    _v.SetParameter(i, (float)value);
+            _v.StoreCalibration("COMPASS_OFS_X", -center.X);
+            _v.StoreCalibration("COMPASS_OFS_Y", -center.Y);
+            _v.StoreCalibration("COMPASS_OFS_Z", -center.Z);
         }
-        Send(MagCalReport, report);
+        Send(MagCalReport, new byte[P.MagCalReport.Length].F(P.MagCalReport.Fitness, fitness)
+            .F(P.MagCalReport.OfsX, -center.X).F(P.MagCalReport.OfsY, -center.Y).F(P.MagCalReport.OfsZ, -center.Z)
+            .U8(P.MagCalReport.CalMask, 1).U8(P.MagCalReport.CalStatus, success ? 4 : 5)   // MAG_CAL_SUCCESS·FAILED
+            .U8(P.MagCalReport.Autosaved, success && _magAutosave ? 1 : 0));
         _magCalStart = null;
     }
 
+    /// <summary>MAV_FTP — <c>@PARAM/param.pck</c>(ParamPack 형식, <c>?withdefaults=1</c>이면 기본값 포함)의 열기·읽기·닫기만.</summary>
     private void HandleFtp(MavlinkFrame frame)
     {
-        const int dataLength = P.FileTransferProtocol.DataLength;
         var opcode = (MavFtpOpcode)frame.ReadU8(P.FileTransferProtocol.Opcode);
-        var seq = frame.ReadU16(P.FileTransferProtocol.SeqNumber);
         var offset = frame.ReadU32(P.FileTransferProtocol.Offset);
-        void Reply(bool ack, ReadOnlySpan<byte> data, uint at = 0, bool burstComplete = false)
+        void Reply(bool ack, ReadOnlySpan<byte> data)
         {
-            var p = new byte[P.FileTransferProtocol.Length];
-            p[P.FileTransferProtocol.TargetSystem] = frame.SystemId;
-            p[P.FileTransferProtocol.TargetComponent] = frame.ComponentId;
-            U16(p, P.FileTransferProtocol.SeqNumber, ++seq);
-            p[P.FileTransferProtocol.Session] = frame.ReadU8(P.FileTransferProtocol.Session);
-            p[P.FileTransferProtocol.Opcode] = (byte)(ack ? MavFtpOpcode.Ack : MavFtpOpcode.Nak);
-            p[P.FileTransferProtocol.Size] = (byte)data.Length;
-            p[P.FileTransferProtocol.ReqOpcode] = (byte)opcode;
-            p[P.FileTransferProtocol.BurstComplete] = (byte)(burstComplete ? 1 : 0);
-            U32(p, P.FileTransferProtocol.Offset, at);
+            var p = new byte[P.FileTransferProtocol.Length].U8(P.FileTransferProtocol.TargetSystem, frame.SystemId)
+                .U8(P.FileTransferProtocol.TargetComponent, frame.ComponentId)
+                .U16(P.FileTransferProtocol.SeqNumber, frame.ReadU16(P.FileTransferProtocol.SeqNumber) + 1)
+                .U8(P.FileTransferProtocol.Session, frame.ReadU8(P.FileTransferProtocol.Session))
+                .U8(P.FileTransferProtocol.Opcode, (byte)(ack ? MavFtpOpcode.Ack : MavFtpOpcode.Nak)).U8(P.FileTransferProtocol.Size, data.Length)
+                .U8(P.FileTransferProtocol.ReqOpcode, (byte)opcode).U32(P.FileTransferProtocol.Offset, offset);
             data.CopyTo(p.AsSpan(P.FileTransferProtocol.Data));
             Send(FileTransferProtocol, p);
         }
         void Nak(MavFtpError error) => Reply(false, [(byte)error]);
 
-        if (_v.Options.NoFtp)
-        {
-            Nak(MavFtpError.Fail);
-            return;
-        }
+        var path = frame.ReadString(P.FileTransferProtocol.Data, Math.Min((int)frame.ReadU8(P.FileTransferProtocol.Size), P.FileTransferProtocol.DataLength));
         switch (opcode)
         {
-            case MavFtpOpcode.OpenFileRO:
-                var path = frame.ReadString(P.FileTransferProtocol.Data, Math.Min((int)frame.ReadU8(P.FileTransferProtocol.Size), dataLength));
-                if (!path.StartsWith("@PARAM/param.pck", StringComparison.Ordinal))
-                {
-                    Nak(MavFtpError.FileNotFound);
-                    break;
-                }
+            case var _ when _v.Options.NoFtp:
+                Nak(MavFtpError.Fail);
+                break;
+            case MavFtpOpcode.OpenFileRO when path.StartsWith("@PARAM/param.pck", StringComparison.Ordinal):
                 _file = _v.BuildParamPack(path.Contains("withdefaults=1", StringComparison.Ordinal));
                 Reply(true, BitConverter.GetBytes((uint)_file.Length));
                 break;
-            case MavFtpOpcode.ReadFile:
-            case MavFtpOpcode.BurstReadFile:
-                if (_file is null)
-                    Nak(MavFtpError.InvalidSession);
-                else if (offset >= _file.Length)
-                    Nak(MavFtpError.EndOfFile);
-                else if (opcode == MavFtpOpcode.ReadFile)
-                    Reply(true, _file.AsSpan((int)offset, Math.Min(dataLength, _file.Length - (int)offset)), offset);
-                else
-                {
-                    for (var at = (int)offset; at < _file.Length; at += dataLength)
-                        Reply(true, _file.AsSpan(at, Math.Min(dataLength, _file.Length - at)), (uint)at, at + dataLength >= _file.Length);
-                }
+            case MavFtpOpcode.OpenFileRO:
+                Nak(MavFtpError.FileNotFound);
                 break;
-            case MavFtpOpcode.TerminateSession:
-            case MavFtpOpcode.ResetSessions:
+            case MavFtpOpcode.ReadFile when _file is null:
+                Nak(MavFtpError.InvalidSession);
+                break;
+            case MavFtpOpcode.ReadFile when offset >= _file!.Length:
+                Nak(MavFtpError.EndOfFile);
+                break;
+            case MavFtpOpcode.ReadFile:
+                Reply(true, _file.AsSpan((int)offset, Math.Min(P.FileTransferProtocol.DataLength, _file.Length - (int)offset)));
+                break;
+            case MavFtpOpcode.TerminateSession or MavFtpOpcode.ResetSessions:
                 _file = null;
                 Reply(true, []);
                 break;
@@ -516,21 +383,15 @@ sealed class MavlinkEngine
         lock (_v.Gate) logs = [.. _v.Logs];
         var first = frame.ReadU16(P.LogRequestList.Start);
         var last = frame.ReadU16(P.LogRequestList.End);
-        var selected = logs.Count == 0
-            ? [(0, 0, [])]   // 로그가 없으면 num_logs 0인 항목 하나
-            : logs.Where(l => l.Id >= first && l.Id <= last).ToList();
-        foreach (var (id, time, data) in selected)
+        // 로그가 없으면 num_logs 0인 항목 하나로 알린다
+        foreach (var (id, time, data) in logs.Count == 0 ? [(0, 0, [])] : logs.Where(l => l.Id >= first && l.Id <= last))
         {
-            var p = new byte[P.LogEntry.Length];
-            U32(p, P.LogEntry.TimeUtc, time);
-            U32(p, P.LogEntry.Size, (uint)data.Length);
-            U16(p, P.LogEntry.Id, id);
-            U16(p, P.LogEntry.NumLogs, logs.Count);
-            U16(p, P.LogEntry.LastLogNum, logs.Count == 0 ? 0 : logs[^1].Id);
-            Send(LogEntry, p);
+            Send(LogEntry, new byte[P.LogEntry.Length].U32(P.LogEntry.TimeUtc, time).U32(P.LogEntry.Size, (uint)data.Length)
+                .U16(P.LogEntry.Id, id).U16(P.LogEntry.NumLogs, logs.Count).U16(P.LogEntry.LastLogNum, logs.Count == 0 ? 0 : logs[^1].Id));
         }
     }
 
+    /// <summary>LOG_REQUEST_DATA — 요청한 범위를 90바이트씩 LOG_DATA로. 범위가 로그 끝을 넘으면 count 0인 것 하나.</summary>
     private void HandleLogData(MavlinkFrame frame)
     {
         var id = frame.ReadU16(P.LogRequestData.Id);
@@ -538,27 +399,39 @@ sealed class MavlinkEngine
         lock (_v.Gate) data = _v.Logs.FirstOrDefault(l => l.Id == id).Data;
         if (data is null)
             return;
-        var start = frame.ReadU32(P.LogRequestData.Offset);
-        var end = (uint)Math.Min(data.Length, (long)start + frame.ReadU32(P.LogRequestData.Count));
-        var at = start;
+        var at = (int)Math.Min(data.Length, frame.ReadU32(P.LogRequestData.Offset));
+        var end = (int)Math.Min(data.Length, (long)at + frame.ReadU32(P.LogRequestData.Count));
         do
         {
-            var count = (int)Math.Min(P.LogData.DataLength, end > at ? end - at : 0);
-            var p = new byte[P.LogData.Length];
-            U32(p, P.LogData.Offset, at);
-            U16(p, P.LogData.Id, id);
-            p[P.LogData.Count] = (byte)count;
-            if (count > 0)
-                data.AsSpan((int)at, count).CopyTo(p.AsSpan(P.LogData.Data));
+            var count = Math.Min(P.LogData.DataLength, end - at);
+            var p = new byte[P.LogData.Length].U32(P.LogData.Offset, (uint)at).U16(P.LogData.Id, id).U8(P.LogData.Count, count);
+            data.AsSpan(at, count).CopyTo(p.AsSpan(P.LogData.Data));
             Send(LogData, p);
-            at += (uint)count;
+            at += count;
         } while (at < end);
     }
+}
 
-    private static void U16(byte[] p, int at, int value) => BinaryPrimitives.WriteUInt16LittleEndian(p.AsSpan(at), (ushort)value);
-    private static void I16(byte[] p, int at, double value) => BinaryPrimitives.WriteInt16LittleEndian(p.AsSpan(at), (short)Math.Clamp(value, short.MinValue, short.MaxValue));
-    private static void U32(byte[] p, int at, uint value) => BinaryPrimitives.WriteUInt32LittleEndian(p.AsSpan(at), value);
-    private static void I32(byte[] p, int at, int value) => BinaryPrimitives.WriteInt32LittleEndian(p.AsSpan(at), value);
-    private static void U64(byte[] p, int at, ulong value) => BinaryPrimitives.WriteUInt64LittleEndian(p.AsSpan(at), value);
-    private static void F(byte[] p, int at, double value) => BinaryPrimitives.WriteSingleLittleEndian(p.AsSpan(at), (float)value);
+/// <summary>페이로드 칸 쓰기 — 리틀 엔디언, 이어 쓸 수 있게 배열을 돌려준다.</summary>
+static class PayloadWriting
+{
+    public static byte[] U8(this byte[] p, int at, double value) => p.Set(at, (byte)Math.Clamp(value, 0, byte.MaxValue));
+    public static byte[] U16(this byte[] p, int at, double value) => p.Set(at, (ushort)Math.Clamp(value, 0, ushort.MaxValue));
+    public static byte[] I16(this byte[] p, int at, double value) => p.Set(at, (short)Math.Clamp(value, short.MinValue, short.MaxValue));
+    public static byte[] U32(this byte[] p, int at, uint value) => p.Set(at, value);
+    public static byte[] I32(this byte[] p, int at, int value) => p.Set(at, value);
+    public static byte[] U64(this byte[] p, int at, double value) => p.Set(at, (ulong)value);
+    public static byte[] F(this byte[] p, int at, double value) => p.Set(at, (float)value);
+
+    public static byte[] Text(this byte[] p, int at, int length, string text)
+    {
+        MavlinkFrameWriter.WriteFixedString(p.AsSpan(at, length), text);
+        return p;
+    }
+
+    private static byte[] Set<T>(this byte[] p, int at, T value) where T : unmanaged
+    {
+        MemoryMarshal.Write(p.AsSpan(at), in value);   // 리틀 엔디언 기계에서만 돈다(x64·arm64)
+        return p;
+    }
 }

@@ -1,7 +1,6 @@
 // 대역(stand-in): 펌웨어의 SITL 프로그램 fc_sitl과 USB로 꽂힌 fpgaFC 비행 제어기 — 여기서는 얻을 수 없는 바깥 코드다.
 // GCS 코드가 그대로 돌 수 있게 fc_sitl처럼 `FcSitl <durationSeconds, 0 = 끝없이> <basePort>`로 시작하고 SITL_* 환경 변수를 읽는다.
 // 이 파일: 명령줄, base+0 MAVLink(TCP, --udp면 UDP), base+2 텍스트 콘솔, base+3 UBX NAV-PVT, base+4 SBUS.
-using System.Buffers.Binary;
 using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
@@ -15,12 +14,10 @@ sealed class Options
 {
     public int Duration;
     public int BasePort = SitlInputRules.DefaultBasePort;
-    public bool Udp;
     public int GcsUdpPort = 14550;
     public string? SerialPath;
-    public bool BootloaderBanner, Persist, RefuseSave, NoFtp;
+    public bool Udp, BootloaderBanner, Persist, RefuseSave, NoFtp;
     public bool Gps = Flag("SITL_GPS"), BuiltinRc = Flag("SITL_BUILTIN_RC"), BindAny = Flag("SITL_BIND_ANY");
-    public (double X, double Y, double Z) MagOffset = (0.085, -0.04, 0.12);   // gauss
 
     private static bool Flag(string name) => Environment.GetEnvironmentVariable(name) is { } value && value != "0";
 
@@ -44,8 +41,6 @@ sealed class Options
         }
         if (positional.Count > 0) options.Duration = positional[0];
         if (positional.Count > 1) options.BasePort = positional[1];
-        if (Environment.GetEnvironmentVariable("SITL_MAG_OFS")?.Split(',') is [var x, var y, var z])
-            options.MagOffset = (double.Parse(x, CultureInfo.InvariantCulture), double.Parse(y, CultureInfo.InvariantCulture), double.Parse(z, CultureInfo.InvariantCulture));
         return options;
     }
 }
@@ -54,6 +49,7 @@ static class Program
 {
     private static async Task<int> Main(string[] args)
     {
+        CultureInfo.DefaultThreadCurrentCulture = CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
         Options options;
         try
         {
@@ -109,8 +105,8 @@ static class Program
         var ports = new List<(int Offset, string What, Func<TcpClient, Task> Serve)>
         {
             (SitlInputRules.ConsoleOffset, "console", client => ServeConsoleAsync(client, vehicle)),
-            (3, "gps", client => ServeBytesAsync(client, (buffer, count) => ConsumeUbx(buffer, count, vehicle))),
-            (4, "rc", client => ServeBytesAsync(client, (buffer, count) => ConsumeSbus(buffer, count, vehicle))),
+            (3, "gps", client => ServeFramesAsync(client, UbxNavPvt.FrameLength, vehicle.TryGps)),
+            (4, "rc", client => ServeFramesAsync(client, SbusFrame.Length, vehicle.TryRc)),
         };
         if (!options.Udp)
             ports.Insert(0, (SitlInputRules.MavlinkOffset, "mavlink", client => ServeMavlinkAsync(client, vehicle)));
@@ -141,6 +137,9 @@ static class Program
         }
     }
 
+    private static bool IsLinkError(Exception e) =>
+        e is IOException or SocketException or ObjectDisposedException or OperationCanceledException;
+
     private static async Task AcceptAsync(TcpListener listener, string what, Func<TcpClient, Task> serve)
     {
         while (true)
@@ -155,7 +154,7 @@ static class Program
                     using (client)
                         await serve(client);
                 }
-                catch (Exception e) when (e is IOException or SocketException or ObjectDisposedException or OperationCanceledException)
+                catch (Exception e) when (IsLinkError(e))
                 {
                 }
                 Console.WriteLine($"{what}: {peer} disconnected");
@@ -212,10 +211,7 @@ static class Program
                     await Task.Delay(5, stop.Token);
                 }
             }
-            catch (Exception e) when (e is IOException or SocketException or ObjectDisposedException or OperationCanceledException)
-            {
-            }
-            finally
+            catch (Exception e) when (IsLinkError(e))
             {
                 stop.Cancel();
             }
@@ -227,7 +223,7 @@ static class Program
             while ((count = await read(buffer, stop.Token)) > 0)
                 engine.Push(buffer.AsSpan(0, count));
         }
-        catch (Exception e) when (e is IOException or SocketException or ObjectDisposedException or OperationCanceledException)
+        catch (Exception e) when (IsLinkError(e))
         {
         }
         stop.Cancel();
@@ -247,71 +243,20 @@ static class Program
         }
     }
 
-    /// <summary>바이트 흐름을 모아 <paramref name="consume"/>에 넘긴다. consume은 다 쓴 바이트 수를 돌려준다.</summary>
-    private static async Task ServeBytesAsync(TcpClient client, Func<byte[], int, int> consume)
+    /// <summary>길이가 정해진 프레임(SBUS·UBX NAV-PVT)의 흐름 — <paramref name="accept"/>가 받아들이면 프레임만큼, 아니면 한 바이트 넘긴다.</summary>
+    private static async Task ServeFramesAsync(TcpClient client, int length, Func<ReadOnlySpan<byte>, bool> accept)
     {
         var stream = client.GetStream();
-        var buffer = new byte[2048];
-        var count = 0;
-        int read;
+        var buffer = new byte[length * 8];
+        int count = 0, read;
         while ((read = await stream.ReadAsync(buffer.AsMemory(count))) > 0)
         {
             count += read;
-            var used = consume(buffer, count);
+            var used = 0;
+            while (used + length <= count)
+                used += accept(buffer.AsSpan(used, length)) ? length : 1;
             Array.Copy(buffer, used, buffer, 0, count - used);
             count -= used;
-            if (count == buffer.Length)
-                count = 0;   // 알아볼 수 없는 바이트로 가득 찼다 — 버린다
         }
-    }
-
-    /// <summary>UBX 프레임(B5 62, 길이, Fletcher 체크섬)을 찾아 NAV-PVT를 GPS 상태로 옮긴다.</summary>
-    private static int ConsumeUbx(byte[] buffer, int count, Vehicle vehicle)
-    {
-        var i = 0;
-        while (i + 8 <= count)
-        {
-            if (buffer[i] != UbxNavPvt.Sync1 || buffer[i + 1] != UbxNavPvt.Sync2)
-            {
-                i++;
-                continue;
-            }
-            var length = BinaryPrimitives.ReadUInt16LittleEndian(buffer.AsSpan(i + 4));
-            if (length > 1000)
-            {
-                i++;
-                continue;
-            }
-            if (i + 8 + length > count)
-                break;
-            var (a, b) = UbxNavPvt.Checksum(buffer.AsSpan(i + 2, 4 + length));
-            if (a != buffer[i + 6 + length] || b != buffer[i + 7 + length])
-            {
-                i++;
-                continue;
-            }
-            if (buffer[i + 2] == UbxNavPvt.Class && buffer[i + 3] == UbxNavPvt.Id && length == UbxNavPvt.PayloadLength)
-                vehicle.SetGps(buffer.AsSpan(i + 6, length));
-            i += 8 + length;
-        }
-        return i;
-    }
-
-    /// <summary>SBUS 25바이트 프레임(0x0F … 0x00)을 찾아 RC 채널로 옮긴다.</summary>
-    private static int ConsumeSbus(byte[] buffer, int count, Vehicle vehicle)
-    {
-        var i = 0;
-        while (i + SbusFrame.Length <= count)
-        {
-            if (buffer[i] != SbusFrame.Header || buffer[i + SbusFrame.Length - 1] != SbusFrame.Footer)
-            {
-                i++;
-                continue;
-            }
-            var frame = buffer.AsSpan(i, SbusFrame.Length);
-            vehicle.SetRc(SbusFrame.Unpack(frame), frame[23]);
-            i += SbusFrame.Length;
-        }
-        return i;
     }
 }

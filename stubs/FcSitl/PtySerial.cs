@@ -15,7 +15,7 @@ sealed class PtySerial
     private const short PollIn = 1, PollHup = 0x10;
     private const int Eio = 5, MaxImage = 4 << 20;
     private const string BootPrompt = "CMD:> ";
-    private const string BootHelp = "Available CMDs:\r\n h: Help\r\n r: Restart\r\n u: Upload\r\n s: Store to flash\r\n l: Load from flash\r\n e: Execute\r\n";
+    private const string BootHelp = "Available CMDs:\r\n u: Upload\r\n s: Store to flash\r\n e: Execute\r\n";
 
     [DllImport("libc", SetLastError = true)] private static extern int posix_openpt(int flags);
     [DllImport("libc", SetLastError = true)] private static extern int grantpt(int fd);
@@ -94,7 +94,12 @@ sealed class PtySerial
                 continue;
             }
             if (!_open)
-                Opened();
+            {
+                _open = true;
+                Console.WriteLine("serial: opened");
+                if (_v.Options.BootloaderBanner)
+                    EnterBootloader();
+            }
             if ((fds.Revents & PollIn) != 0)
             {
                 var count = read(_fd, buffer, buffer.Length);
@@ -110,25 +115,13 @@ sealed class PtySerial
         }
     }
 
-    private void Opened()
-    {
-        _open = true;
-        Console.WriteLine("serial: opened");
-        if (_v.Options.BootloaderBanner)
-            EnterBootloader();
-    }
-
     private void Write(string text) => WriteBytes(Encoding.ASCII.GetBytes(text));
 
     private void WriteBytes(byte[] data)
     {
-        for (var at = 0; _open && at < data.Length;)
-        {
-            var written = write(_fd, ref data[at], data.Length - at);
-            if (written <= 0)
-                return;   // 아무도 읽지 않아 가득 찼다(EAGAIN)거나 닫혔다 — 버린다
-            at += (int)written;
-        }
+        // 아무도 읽지 않아 가득 찼거나(EAGAIN) 닫혔으면 나머지는 버린다
+        for (nint at = 0, written = 1; _open && written > 0 && at < data.Length; at += written)
+            written = write(_fd, ref data[at], data.Length - at);
     }
 
     private void Receive(ReadOnlySpan<byte> data)
@@ -138,42 +131,21 @@ sealed class PtySerial
             switch (_mode)
             {
                 case Mode.Mavlink:
-                    // MAVLink 바이트는 파서에, 그 사이의 글자는 exit 줄 찾기에
+                    // MAVLink 바이트는 파서에, 그 사이의 글자로 exit 줄을 찾는다
                     _engine!.Push([b]);
-                    if (b is (byte)'\r' or (byte)'\n')
-                    {
-                        if (_line.ToString().EndsWith("exit", StringComparison.Ordinal))
-                        {
-                            Console.WriteLine("serial: mavlink -> console");
-                            _mode = Mode.Console;
-                            _engine = null;
-                            Write("\r\n" + Prompt);
-                        }
-                        _line.Clear();
-                    }
-                    else if (b is >= 0x20 and < 0x7F)
-                        _line.Append((char)b).Remove(0, Math.Max(0, _line.Length - 16));
-                    else
-                        _line.Clear();
+                    if (b is (byte)'\r' or (byte)'\n' && _line.ToString().EndsWith("exit", StringComparison.Ordinal))
+                        EnterConsole();
+                    Collect(b);
                     break;
                 case Mode.Console:
-                    if (b is (byte)'\r' or (byte)'\n')
-                    {
-                        var line = _line.ToString().Trim();
-                        _line.Clear();
-                        if (line.Length > 0)
-                            Command(line);
-                    }
-                    else if (b is >= 0x20 and < 0x7F && _line.Length < 256)
-                        _line.Append((char)b);
+                    if (b is (byte)'\r' or (byte)'\n' && _line.ToString().Trim() is { Length: > 0 } line)
+                        Command(line);
+                    Collect(b);
                     break;
                 case Mode.BlockRx:
                     _rx.Add(b);
                     if (_rx.Count == _block.Length)
                         FinishBlock(Crc32.Compute(CollectionsMarshal.AsSpan(_rx)) == _block.Crc);
-                    break;
-                case Mode.Bootloader:
-                    BootKey(b);
                     break;
                 case Mode.ImageRx:
                     ImageByte(b);
@@ -181,18 +153,33 @@ sealed class PtySerial
                 case Mode.FlashConfirm:
                     _mode = Mode.Bootloader;
                     if (b == 'y')
-                    {
                         _flashCrc = Crc32.Compute(_image);
-                        Write("y\r\nFlashing... OK\r\n" + BootPrompt);
-                    }
-                    else
-                        Write("n\r\n" + BootPrompt);
+                    Write(b == 'y' ? "y\r\nFlashing... OK\r\n" + BootPrompt : "n\r\n" + BootPrompt);
+                    break;
+                default:
+                    BootKey(b);
                     break;
             }
         }
     }
 
+    /// <summary>줄 모으기 — 줄 끝이나 제어 바이트에서 비운다.</summary>
+    private void Collect(byte b)
+    {
+        if (b is >= 0x20 and < 0x7F && _line.Length < 256)
+            _line.Append((char)b);
+        else
+            _line.Clear();
+    }
+
     private string Prompt => _safe ? "SAFE> " : Vehicle.Prompt;
+
+    private void EnterConsole()
+    {
+        Console.WriteLine("serial: console");
+        (_mode, _engine) = (Mode.Console, null);
+        Write("\r\n" + Prompt);
+    }
 
     /// <summary>펌웨어 콘솔의 한 줄.</summary>
     private void Command(string line)
@@ -200,18 +187,17 @@ sealed class PtySerial
         switch (line.Split(' ', StringSplitOptions.RemoveEmptyEntries))
         {
             case ["mavlink", "usb"]:
-                Console.WriteLine("serial: console -> mavlink");
-                _mode = Mode.Mavlink;
-                _engine = new MavlinkEngine(_v, WriteBytes, EnterBootloader);
+                Console.WriteLine("serial: mavlink");
+                (_mode, _engine) = (Mode.Mavlink, new MavlinkEngine(_v, WriteBytes, EnterBootloader));
                 break;
             case ["exit"]:
-                Write(Prompt);
+                EnterConsole();
+                break;
+            case ["bootloader"] when _v.Armed:
+                Write("refused: armed\r\n" + Prompt);
                 break;
             case ["bootloader"]:
-                if (_v.Armed)
-                    Write("refused: armed\r\n" + Prompt);
-                else
-                    EnterBootloader();
+                EnterBootloader();
                 break;
             case [var command and ("xipload" or "parammeta"), var length, var crc]:
                 StartBlock(command == "xipload" ? "XIP" : "META", length, crc);
@@ -226,10 +212,10 @@ sealed class PtySerial
     private void StartBlock(string kind, string lengthText, string crcText)
     {
         _blockKind = kind;
-        if (!int.TryParse(lengthText, NumberStyles.None, CultureInfo.InvariantCulture, out var length) || length is <= 0 or > MaxImage
+        if (!int.TryParse(lengthText, out var length) || length is <= 0 or > MaxImage
             || !uint.TryParse(crcText, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var crc))
         {
-            Write($"{kind} FAIL\r\n" + Prompt);
+            FinishBlock(false);
             return;
         }
         _block = (length, crc);
@@ -247,11 +233,7 @@ sealed class PtySerial
     {
         _mode = Mode.Console;
         if (ok && _blockKind == "XIP")
-        {
-            _xip = _block;
-            _xipFor = _runningCrc;
-            _safe = false;
-        }
+            (_xip, _xipFor, _safe) = (_block, _runningCrc, false);
         else if (ok)
             _meta = _block;
         Console.WriteLine($"serial: {_blockKind} {(ok ? "OK" : "FAIL")}");
@@ -261,14 +243,12 @@ sealed class PtySerial
     private void EnterBootloader()
     {
         Console.WriteLine("serial: bootloader");
-        _engine = null;
-        _mode = Mode.Bootloader;
-        _autoboot = DateTime.UtcNow + TimeSpan.FromSeconds(8);
+        (_mode, _engine, _autoboot) = (Mode.Bootloader, null, DateTime.UtcNow.AddSeconds(8));
         Write("\r\n\r\n<< NEORV32 Bootloader >>\r\n\r\nBLDV: Jan  1 2026\r\nHWV:  0x01100000\r\nCLK:  0x05F5E100\r\n"
-            + "MISA: 0x40901107\r\nXISA: 0xC0000783\r\nSOC:  0x000F800D\r\n\r\nAutoboot in 8s. Press any key to abort.\r\n");
+            + "MISA: 0x40901107\r\nSOC:  0x000F800D\r\n\r\nAutoboot in 8s. Press any key to abort.\r\n");
     }
 
-    /// <summary>부트로더 프롬프트의 한 글자 명령(neorv32 UART 부트로더처럼 메아리친다).</summary>
+    /// <summary>부트로더 프롬프트의 한 글자 명령(neorv32 UART 부트로더처럼 메아리친다). 첫 글자는 자동 부팅을 멈춘다.</summary>
     private void BootKey(byte key)
     {
         if (DateTime.UtcNow < _discardUntil)
@@ -282,29 +262,17 @@ sealed class PtySerial
         switch ((char)key)
         {
             case 'u':
-                _rx.Clear();
                 _mode = Mode.ImageRx;
+                _rx.Clear();
                 Write("u\r\nAwaiting neorv32_exe.bin... ");
                 break;
             case 's' when _image is not null:
                 _mode = Mode.FlashConfirm;
                 Write($"s\r\nWrite 0x{_image.Length:X8} bytes to SPI flash @0x00400000 (y/n)? ");
                 break;
-            case 's':
-                Write("s\r\nNo executable available.\r\n" + BootPrompt);
-                break;
-            case 'l':
-                Write("l\r\nLoading from SPI flash @0x00400000...\r\n" + BootPrompt);
-                break;
             case 'e':
                 Write("e\r\nBooting from 0x00000000...\r\n\r\n");
                 Boot();
-                break;
-            case 'r':
-                EnterBootloader();
-                break;
-            case 'h':
-                Write("h\r\n" + BootHelp + BootPrompt);
                 break;
             case >= '!' and <= '~':
                 Write($"{(char)key}\r\nInvalid CMD\r\n" + BootPrompt);
@@ -318,49 +286,41 @@ sealed class PtySerial
         if (_rx.Count == 0 && b is (byte)' ' or (byte)'u')
             return;   // "Awaiting"을 보기 전에 보낸 " u" 찌르기가 늦게 왔다
         _rx.Add(b);
-        if (_rx.Count < FirmwareImage.HeaderLength)
-            return;
-        var header = CollectionsMarshal.AsSpan(_rx);
-        var length = BinaryPrimitives.ReadUInt32LittleEndian(header[8..]);
-        if (_rx.Count == FirmwareImage.HeaderLength)
+        var image = CollectionsMarshal.AsSpan(_rx);
+        var length = _rx.Count >= FirmwareImage.HeaderLength ? BinaryPrimitives.ReadUInt32LittleEndian(image[8..]) : 0;
+        if (_rx.Count == FirmwareImage.HeaderLength && BinaryPrimitives.ReadUInt32LittleEndian(image) != FirmwareImage.Signature)
+            ImageDone("ERROR: wrong signature");
+        else if (_rx.Count == FirmwareImage.HeaderLength && (length is 0 or > MaxImage || length % 4 != 0))
+            ImageDone("ERROR: wrong size");
+        else if (length > 0 && _rx.Count == FirmwareImage.HeaderLength + length)
         {
-            if (BinaryPrimitives.ReadUInt32LittleEndian(header) != FirmwareImage.Signature)
-                ImageFailed("ERROR: wrong signature");
-            else if (length is 0 or > MaxImage || length % 4 != 0)
-                ImageFailed("ERROR: wrong size");
-            return;
+            var sum = 0u;
+            for (var i = FirmwareImage.HeaderLength; i < _rx.Count; i += 4)
+                sum += BinaryPrimitives.ReadUInt32LittleEndian(image[i..]);
+            if (~sum != BinaryPrimitives.ReadUInt32LittleEndian(image[12..]))
+                ImageDone("ERROR: checksum");
+            else
+            {
+                _image = image[FirmwareImage.HeaderLength..].ToArray();
+                ImageDone("OK");
+            }
         }
-        if (_rx.Count < FirmwareImage.HeaderLength + length)
-            return;
-        var sum = 0u;
-        for (var i = FirmwareImage.HeaderLength; i < _rx.Count; i += 4)
-            sum += BinaryPrimitives.ReadUInt32LittleEndian(header[i..]);
-        if (~sum != BinaryPrimitives.ReadUInt32LittleEndian(header[12..]))
-        {
-            ImageFailed("ERROR: checksum");
-            return;
-        }
-        _image = header[FirmwareImage.HeaderLength..].ToArray();
-        _mode = Mode.Bootloader;
-        Console.WriteLine($"serial: image {_image.Length} bytes received");
-        Write("OK\r\n" + BootPrompt);
     }
 
-    private void ImageFailed(string message)
+    private void ImageDone(string answer)
     {
-        Console.WriteLine("serial: image " + message);
+        Console.WriteLine($"serial: image {_rx.Count - FirmwareImage.HeaderLength} bytes: {answer}");
         _mode = Mode.Bootloader;
-        _discardUntil = DateTime.UtcNow + TimeSpan.FromMilliseconds(500);   // 남은 이미지 바이트를 명령으로 읽지 않게
-        Write(message + "\r\n" + BootPrompt);
+        if (answer != "OK")
+            _discardUntil = DateTime.UtcNow.AddMilliseconds(500);   // 남은 이미지 바이트를 명령으로 읽지 않게
+        Write(answer + "\r\n" + BootPrompt);
     }
 
     /// <summary>새 펌웨어 시작 — 블롭이 이 이미지 것이 아니면 SAFE 모드로 뜬다.</summary>
     private void Boot()
     {
-        _autoboot = null;
         _runningCrc = _image is null ? _flashCrc : Crc32.Compute(_image);
-        _safe = _runningCrc != _xipFor;
-        _mode = Mode.Console;
+        (_autoboot, _safe, _mode) = (null, _runningCrc != _xipFor, Mode.Console);
         _v.Reboot(TimeSpan.Zero);
         Write("fpgaFC firmware\r\nCPU Frequency: 100000000 Hz\r\n"
             + (_safe ? "XIP blob does not match this image - SAFE MODE\r\n" : "") + Prompt);

@@ -1,7 +1,6 @@
 // 대역(stand-in): fpgaFC 비행 제어기(장치)와 그 펌웨어의 SITL 빌드 fc_sitl — 여기서는 얻을 수 없는 바깥 코드다.
 // 이 파일은 그 기체 상태(파라미터·RC·GPS·시동·모드·로그·콘솔 답)를 가진다. 모든 링크가 이 상태 하나를 함께 본다.
 using System.Diagnostics;
-using System.Globalization;
 using Fenbetix.Abstractions.Parameters;
 using Fenbetix.Core;
 using Fenbetix.Core.FpgaFc;
@@ -33,7 +32,8 @@ sealed class Vehicle
             .Select(raw => SbusFrame.RawToMicroseconds(raw)).ToArray();
         var now = (uint)DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         int[] sizes = [3_000, 18_000, 45_000];
-        Logs = sizes.Select((size, i) => ((ushort)(i + 1), now - (uint)(sizes.Length - i) * 3600, LogBytes(i + 1, size))).ToList();
+        Logs = sizes.Select((size, i) => ((ushort)(i + 1), now - (uint)(sizes.Length - i) * 3600,
+            Enumerable.Range(0, size).Select(k => (byte)(k * 31 + i * 7)).ToArray())).ToList();
     }
 
     public object Gate { get; } = new();
@@ -137,28 +137,35 @@ sealed class Vehicle
         return FlightModes.KnownModes.First(m => m.Name == SitlRcChannels.DefaultModeNames[slot]).Id;
     }
 
-    public void SetRc(int[] raw, byte flags)
+    /// <summary>SBUS 프레임(0x0F … 0x00) — 프레임 분실·페일세이프 플래그가 없으면 16채널을 µs로 받아 둔다.</summary>
+    public bool TryRc(ReadOnlySpan<byte> frame)
     {
-        if ((flags & (SbusFrame.FlagFailsafe | SbusFrame.FlagFrameLost)) != 0)
-            return;
+        if (frame[0] != SbusFrame.Header || frame[^1] != SbusFrame.Footer)
+            return false;
         lock (Gate)
         {
-            Rc = raw.Select(r => SbusFrame.RawToMicroseconds(r)).ToArray();
-            RcAt = DateTime.UtcNow;
+            if ((frame[23] & (SbusFrame.FlagFailsafe | SbusFrame.FlagFrameLost)) == 0)
+                (Rc, RcAt) = (SbusFrame.Unpack(frame).Select(raw => SbusFrame.RawToMicroseconds(raw)).ToArray(), DateTime.UtcNow);
         }
+        return true;
     }
 
-    public void SetGps(ReadOnlySpan<byte> navPvt)
+    /// <summary>UBX NAV-PVT 프레임(B5 62 01 07, Fletcher 체크섬) — 위치·fix·위성 수를 받아 둔다.</summary>
+    public bool TryGps(ReadOnlySpan<byte> frame)
     {
+        var (a, b) = UbxNavPvt.Checksum(frame[2..^2]);
+        if (frame[0] != UbxNavPvt.Sync1 || frame[1] != UbxNavPvt.Sync2 || frame[2] != UbxNavPvt.Class || frame[3] != UbxNavPvt.Id
+            || a != frame[^2] || b != frame[^1])
+            return false;
+        var pvt = frame[6..^2];
         lock (Gate)
         {
-            Fix = navPvt[UbxNavPvt.OffsetFixType];
-            Sats = navPvt[UbxNavPvt.OffsetNumSv];
-            Lon = BitConverter.ToInt32(navPvt[UbxNavPvt.OffsetLon..]);
-            Lat = BitConverter.ToInt32(navPvt[UbxNavPvt.OffsetLat..]);
-            AltMm = BitConverter.ToInt32(navPvt[UbxNavPvt.OffsetHeightMsl..]);
-            GpsAt = DateTime.UtcNow;
+            (Fix, Sats, GpsAt) = (pvt[UbxNavPvt.OffsetFixType], pvt[UbxNavPvt.OffsetNumSv], DateTime.UtcNow);
+            Lon = BitConverter.ToInt32(pvt[UbxNavPvt.OffsetLon..]);
+            Lat = BitConverter.ToInt32(pvt[UbxNavPvt.OffsetLat..]);
+            AltMm = BitConverter.ToInt32(pvt[UbxNavPvt.OffsetHeightMsl..]);
         }
+        return true;
     }
 
     /// <summary>STATUSTEXT로 모든 링크에 알린다.</summary>
@@ -166,17 +173,11 @@ sealed class Vehicle
     {
         lock (Gate)
         {
+            // 최근 10초의 글만 둔다 — 새로 붙은 링크도 PreArm 같은 글을 받는다
+            _texts.RemoveAll(t => t.At < DateTime.UtcNow.AddSeconds(-10));
             _texts.Add((++_textSeq, DateTime.UtcNow, severity, text));
-            if (_texts.Count > 32)
-                _texts.RemoveAt(0);
         }
         Console.WriteLine("statustext: " + text);
-    }
-
-    /// <summary>새 링크가 이어 받을 자리 — 최근 10초의 글(PreArm 등)은 다시 보낸다.</summary>
-    public long RecentTextSeq()
-    {
-        lock (Gate) return _texts.LastOrDefault(t => t.At < DateTime.UtcNow - TimeSpan.FromSeconds(10)).Seq;
     }
 
     public List<(long Seq, DateTime At, byte Severity, string Text)> TextsAfter(long seq)
@@ -186,7 +187,7 @@ sealed class Vehicle
 
     public int IndexOf(string name) => _byName.TryGetValue(name, out var index) ? index : -1;
 
-    /// <summary>PARAM_SET — 읽기 전용은 그대로, 아니면 Minimum·Maximum으로 막고 정수형은 반올림한다. 적용된 값을 돌려준다.</summary>
+    /// <summary>PARAM_SET — 읽기 전용은 그대로, 아니면 설명의 Minimum·Maximum으로 막는다. 적용된 값을 돌려준다.</summary>
     public float SetParameter(int index, float value)
     {
         lock (Gate)
@@ -197,7 +198,6 @@ sealed class Vehicle
             double v = value;
             if (descriptor.Minimum is { } min) v = Math.Max(v, min);
             if (descriptor.Maximum is { } max) v = Math.Min(v, max);
-            if (descriptor.Type != ParameterValueType.Single) v = Math.Round(v);
             Values[index] = (float)v;
             if (Options.Persist)
                 _saved[index] = Values[index];
@@ -205,17 +205,20 @@ sealed class Vehicle
         }
     }
 
-    /// <summary>PREFLIGHT_STORAGE p1: 0 플래시에서 다시 읽기, 1 저장, 2 기본값.</summary>
-    public void Storage(int action)
+    /// <summary>보정 결과 — 보정 전용(읽기 전용) 값도 FC 자신은 적고, 곧바로 저장한다.</summary>
+    public void StoreCalibration(string name, double value)
     {
         lock (Gate)
         {
-            for (var i = 0; i < Values.Length; i++)
-            {
-                if (action == 1) _saved[i] = Values[i];
-                else Values[i] = action == 0 ? _saved[i] : (float)(Parameters[i].Default ?? 0);
-            }
+            if (IndexOf(name) is var i and >= 0)
+                Values[i] = _saved[i] = (float)value;
         }
+    }
+
+    /// <summary>PREFLIGHT_STORAGE — 지금 값을 플래시(재부팅 뒤에도 남는 값)에 적는다.</summary>
+    public void Save()
+    {
+        lock (Gate) Array.Copy(Values, _saved, Values.Length);
     }
 
     /// <summary>재부팅 — 저장하지 않은 값은 잃고, 부팅 시계가 다시 0부터 간다. <paramref name="quiet"/> 동안 링크는 조용하다.</summary>
@@ -236,37 +239,9 @@ sealed class Vehicle
     {
         lock (Gate)
         {
-            var entries = Parameters.Select((d, i) => new ParamPackEntry(d.Name, Values[i], PackType(d.Type), d.Default)).ToList();
+            var entries = Parameters.Select((d, i) => new ParamPackEntry(d.Name, Values[i], ParamPackType.Float, d.Default)).ToList();
             return ParamPack.Build(entries, withDefaults);
         }
-    }
-
-    private static ParamPackType PackType(ParameterValueType type) => type switch
-    {
-        ParameterValueType.UInt8 or ParameterValueType.Int8 => ParamPackType.Int8,
-        ParameterValueType.UInt16 or ParameterValueType.Int16 => ParamPackType.Int16,
-        ParameterValueType.UInt32 or ParameterValueType.Int32 => ParamPackType.Int32,
-        _ => ParamPackType.Float,
-    };
-
-    /// <summary>MAV_PARAM_TYPE.</summary>
-    public static byte MavType(ParameterValueType type) => type switch
-    {
-        ParameterValueType.UInt8 => 1,
-        ParameterValueType.Int8 => 2,
-        ParameterValueType.UInt16 => 3,
-        ParameterValueType.Int16 => 4,
-        ParameterValueType.UInt32 => 5,
-        ParameterValueType.Int32 => 6,
-        _ => 9,
-    };
-
-    private static byte[] LogBytes(int id, int size)
-    {
-        var data = new byte[size];
-        new Random(id).NextBytes(data);
-        "FCLOG"u8.CopyTo(data);
-        return data;
     }
 
     public const string Prompt = "fpgaFC> ";
@@ -274,7 +249,8 @@ sealed class Vehicle
     /// <summary>텍스트 콘솔 한 줄의 답.</summary>
     public string Answer(string line)
     {
-        var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        var index = words is ["param", var wanted, ..] ? IndexOf(wanted) : -1;
         lock (Gate)
         {
             return words switch
@@ -282,15 +258,12 @@ sealed class Vehicle
                 [] => "",
                 ["help"] => "commands: help, version, status, param <NAME> [VALUE], mavlink usb, bootloader, exit",
                 ["version"] => $"fpgaFC 1.{ProtocolRevision}.0 (sitl stand-in)",
-                ["status"] => string.Create(CultureInfo.InvariantCulture,
-                    $"armed={Armed} mode={Mode} alt={Alt:F1}m gps_fix={Fix} sats={Sats} rc={(RcNow(DateTime.UtcNow) is null ? "none" : "ok")} batt={Battery:F2}V"),
-                ["param", var name] when IndexOf(name) is var i and >= 0 =>
-                    string.Create(CultureInfo.InvariantCulture, $"{name} = {Values[i]}"),
-                ["param", var name, var text] when IndexOf(name) is var i and >= 0
-                    && float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var value) =>
-                    string.Create(CultureInfo.InvariantCulture, $"{name} = {SetParameter(i, value)}"),
+                ["status"] => $"armed={Armed} mode={Mode} alt={Alt:F1}m gps_fix={Fix} sats={Sats} rc={(RcNow(DateTime.UtcNow) is null ? "none" : "ok")} batt={Battery:F2}V",
+                ["param", var name] when index >= 0 => $"{name} = {Values[index]}",
+                ["param", var name, var text] when index >= 0 && float.TryParse(text, out var value) =>
+                    $"{name} = {SetParameter(index, value)}",
                 ["param", ..] => "no such parameter",
-                _ => "unknown command: " + line.Trim(),
+                _ => $"unknown command: {line.Trim()}",
             };
         }
     }
