@@ -33,7 +33,7 @@ public sealed partial class MainViewModel
     {
         IsBootloaderDetected = false;
         BootloaderNotice = string.Empty;
-        _bootloaderUploadStart = FirmwareUploadStart.RebootFirst;
+        _bootloaderUploadStart = FirmwareUploadStart.Application;
     }
 
     private ILink WrapForBootloaderDetection(ILink link)
@@ -87,7 +87,7 @@ public sealed partial class MainViewModel
         _bootloaderUploadStart = BootloaderDetector.StartFor(state);
         IsBootloaderDetected = true;
         StatusText = "연결되지 않음 — " + port + "의 FC가 부트로더에 있습니다";
-        BootloaderNotice = state == BootloaderState.AutoBootPending
+        BootloaderNotice = state == BootloaderState.Banner
             ? port + "의 FC가 부트로더에 있어 MAVLink 연결을 멈추고 포트를 놓았습니다. 도구 → 펌웨어 업로드에서 build 폴더를 고르고 확인한 뒤 시작하세요. 부트로더가 자동 부팅을 기다리는 중이면 8초 뒤 플래시의 이전 펌웨어로 부팅합니다 — 그 전에 시작하지 못했으면 FC를 리셋한 뒤 다시 연결하세요."
             : port + "의 FC가 부트로더에 있어 MAVLink 연결을 멈추고 포트를 놓았습니다. 도구 → 펌웨어 업로드에서 build 폴더를 고르고 확인한 뒤 시작하세요.";
         _preferredSerialPort = port;
@@ -107,10 +107,10 @@ public sealed partial class MainViewModel
             return;
         }
 
-        bool keepDetection = reached is null || reached.Value <= FirmwareUploadStage.Erasing;
+        bool keepDetection = reached is null || reached.Value <= FirmwareUploadStage.WriteFlash;
         if (keepDetection)
         {
-            _bootloaderUploadStart = FirmwareUploadStart.RebootFirst;
+            _bootloaderUploadStart = FirmwareUploadStart.Application;
             OnPropertyChanged("BootloaderUploadStart");
             return;
         }
@@ -120,7 +120,7 @@ public sealed partial class MainViewModel
 
     private readonly Dictionary<string, ParameterRowViewModel> _parameterByName = new(StringComparer.OrdinalIgnoreCase);
 
-    private FirmwareUploadStart _bootloaderUploadStart = FirmwareUploadStart.RebootFirst;
+    private FirmwareUploadStart _bootloaderUploadStart = FirmwareUploadStart.Application;
 
     [ObservableProperty]
     private string _bootloaderNotice = string.Empty;
@@ -283,6 +283,7 @@ public sealed partial class MainViewModel
         ImuCalibration = new ImuCalibrationViewModel(this);
         Outputs = new OutputsViewModel(this);
         RadioCalibration = new RadioCalibrationViewModel(this);
+        CompassCalibration = new CompassCalibrationViewModel(this);
         this.Setup = new SetupViewModel(this);
         this.Tuning = new TuningViewModel(this);
         this.Tools = new ToolsViewModel(this);
@@ -308,6 +309,8 @@ public sealed partial class MainViewModel
     public OutputsViewModel Outputs { get; }
 
     public RadioCalibrationViewModel RadioCalibration { get; }
+
+    public CompassCalibrationViewModel CompassCalibration { get; }
 
     public SetupViewModel Setup { get; }
 
@@ -512,7 +515,7 @@ public sealed partial class MainViewModel
 
         if (_link != null || _protocol != null || _sessionCancellation != null)
         {
-            await TeardownAsync();
+            await TearDownSessionAsync();
         }
 
         try
@@ -586,17 +589,17 @@ public sealed partial class MainViewModel
             or ObjectDisposedException
             or TimeoutException)
         {
-            await TeardownAsync();
+            await TearDownSessionAsync();
             return ex.Message;
         }
         catch (OperationCanceledException)
         {
-            await TeardownAsync();
+            await TearDownSessionAsync();
             throw;
         }
         catch
         {
-            await TeardownAsync();
+            await TearDownSessionAsync();
             throw;
         }
     }
@@ -664,7 +667,7 @@ public sealed partial class MainViewModel
 
     private async Task DisconnectCoreAsync()
     {
-        await TeardownAsync();
+        await TearDownSessionAsync();
         StatusText = "연결되지 않음";
         IsDisconnectConfirming = false;
         IsCloseConfirming = false;
