@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
@@ -21,6 +22,16 @@ public partial class ParametersTab : UserControl
     public ParametersTab()
     {
         InitializeComponent();
+        // 트리 머리, 상태·설명 칸, 세부 카드의 비트·함께 볼 목록은 코드로 짓는다.
+        ParameterTreeView.ItemTemplate = new FuncTreeDataTemplate<ParameterTreeNodeViewModel>((_, _) => BuildNodeHeader(), n => n.Children);
+        ParameterGrid.Columns.Add(new DataGridTemplateColumn { Header = "상태", Width = new DataGridLength(1.2, DataGridLengthUnitType.Star),
+            CellTemplate = new FuncDataTemplate<ParameterRowViewModel>((_, _) => BuildStatusCell()) });
+        ParameterGrid.Columns.Add(new DataGridTemplateColumn { Header = "설명", Width = new DataGridLength(2, DataGridLengthUnitType.Star),
+            CellTemplate = new FuncDataTemplate<ParameterRowViewModel>((_, _) => BuildDescriptionCell()) });
+        BitOptionsList.ItemsPanel = new FuncTemplate<Panel?>(BuildSmallGapPanel);
+        BitOptionsList.ItemTemplate = new FuncDataTemplate<ParameterBitViewModel>((_, _) => BuildOptionCheckBox());
+        SeeAlsoList.ItemsPanel = new FuncTemplate<Panel?>(BuildMediumGapPanel);
+        SeeAlsoList.ItemTemplate = new FuncDataTemplate<string>((_, _) => BuildPathButton());
         // 열 minWidth 를 px 절대값으로 박는 대신 리소스 비율로 주입한다.
         AttachedToVisualTree += (_, _) => ApplyColumnMinWidths();
 

@@ -1,23 +1,17 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
+using Avalonia.Data.Converters;
 using Avalonia.Input;
 using Avalonia.Layout;
-using Avalonia.Markup.Xaml;
 using Avalonia.Threading;
 using Fenbetix.ViewModels;
 using Fenbetix.Views;
-using Fenbetix.Models.Dds.Vehicles;
 
 namespace Fenbetix.Views.Tabs;
 
 public partial class ParametersTab : UserControl
 {
-    public ParametersTab()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     private static Control BuildDescriptionCell()
     {
         var text = new TextBlock();
@@ -37,19 +31,21 @@ public partial class ParametersTab : UserControl
         panel.Bind(Layoutable.MarginProperty, panel.GetResourceObservable("MarginHorizontalS"));
 
         var units = new TextBlock();
-        units.Bind(TextBlock.TextProperty, new Binding("Units"));
-        panel.Children.Add(CreateTag("info", "HasUnits", units));
+        units.Bind(TextBlock.TextProperty, new Binding("UnitText"));
+        var unitTag = new Border { Child = units, Classes = { "tag", "info" } };
+        unitTag.Bind(Visual.IsVisibleProperty, new Binding("UnitText") { Converter = StringConverters.IsNotNullOrEmpty });
+        panel.Children.Add(unitTag);
 
-        panel.Children.Add(CreateTag("warn", "IsDirty", new TextBlock { Text = "편집됨" }));
+        panel.Children.Add(CreateTag("warn", "IsModified", new TextBlock { Text = "편집됨" }));
         panel.Children.Add(CreateTag("info", "DiffersFromFile", new TextBlock { Text = "파일과 다름" }));
-        panel.Children.Add(CreateTag("success", "IsChangedThisSession", new TextBlock { Text = "이번에 바꿈" }));
-        panel.Children.Add(CreateTag("warn", "IsAdjustedByFc", new TextBlock { Text = "FC가 조정함" }));
+        panel.Children.Add(CreateTag("success", "DiffersFromOriginal", new TextBlock { Text = "이번에 바꿈" }));
+        panel.Children.Add(CreateTag("warn", "WasAdjustedByFc", new TextBlock { Text = "FC가 조정함" }));
 
-        var outOfRange = CreateTag("warn", "IsOutOfRange", new TextBlock { Text = "권장 범위 밖" });
-        outOfRange.Bind(ToolTip.TipProperty, new Binding("RangeHint"));
+        var outOfRange = CreateTag("warn", "IsOutsideRecommended", new TextBlock { Text = "권장 범위 밖" });
+        outOfRange.Bind(ToolTip.TipProperty, new Binding("RangeWarning"));
         panel.Children.Add(outOfRange);
 
-        panel.Children.Add(CreateTag("error", "IsInvalidNumber", new TextBlock { Text = "숫자 아님" }));
+        panel.Children.Add(CreateTag("error", "HasParseError", new TextBlock { Text = "숫자 아님" }));
 
         return panel;
     }

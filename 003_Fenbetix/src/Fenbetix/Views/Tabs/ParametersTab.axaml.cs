@@ -1,20 +1,15 @@
+using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Data;
 using Avalonia.Layout;
-using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 
 namespace Fenbetix.Views.Tabs;
 
 public partial class ParametersTab : UserControl
 {
-    public ParametersTab()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     private WrapPanel BuildMediumGapPanel()
     {
         var panel = new WrapPanel();
@@ -25,9 +20,9 @@ public partial class ParametersTab : UserControl
     private CheckBox BuildOptionCheckBox()
     {
         var checkBox = new CheckBox();
-        checkBox.Bind(ContentControl.ContentProperty, new Binding("Label"));
-        checkBox.Bind(ToggleButton.IsCheckedProperty, new Binding("IsSelected") { Mode = BindingMode.TwoWay });
-        checkBox.Bind(IsEnabledProperty, new Binding("IsEnabled"));
+        checkBox.Bind(ContentControl.ContentProperty, new Binding("Text"));
+        checkBox.Bind(ToggleButton.IsCheckedProperty, new Binding("IsChecked") { Mode = BindingMode.TwoWay });
+        checkBox.Bind(IsEnabledProperty, new Binding("IsEditable"));
         return checkBox;
     }
 
@@ -42,7 +37,7 @@ public partial class ParametersTab : UserControl
     {
         var button = new Button();
         button.Classes.Add("secondary");
-        button.Bind(Button.CommandProperty, new Binding("DataContext.NavigateToPathCommand")
+        button.Bind(Button.CommandProperty, new Binding("DataContext.ShowParameterCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) }
         });
@@ -70,23 +65,23 @@ public partial class ParametersTab : UserControl
         icon.Classes.Add("inlineIcon");
         icon.Data = this.FindResource("ParamIconFolder") as Geometry;
         icon.Bind(MarginProperty, icon.GetResourceObservable("MarginRightM"));
-        icon.Bind(IsVisibleProperty, new Binding("!IsLeaf"));
+        icon.Bind(IsVisibleProperty, new Binding("!IsParameter"));
 
         var name = new TextBlock();
         panel.Children.Add(name);
         name.Classes.Add("nodeName");
-        name.BindClass("leaf", new Binding("IsLeaf"), null);
-        name.Bind(TextBlock.TextProperty, new Binding("Name"));
+        name.BindClass("leaf", new Binding("IsParameter"), null);
+        name.Bind(TextBlock.TextProperty, new Binding("Title"));
 
         var countPill = new Border();
         panel.Children.Add(countPill);
         countPill.Classes.Add("countPill");
         countPill.Bind(MarginProperty, countPill.GetResourceObservable("MarginLeftM"));
-        countPill.Bind(IsVisibleProperty, new Binding("!IsLeaf"));
+        countPill.Bind(IsVisibleProperty, new Binding("!IsParameter"));
 
         var count = new TextBlock();
         countPill.Child = count;
-        count.Bind(TextBlock.TextProperty, new Binding("ChildCount"));
+        count.Bind(TextBlock.TextProperty, new Binding("CountText"));
 
         return panel;
     }
