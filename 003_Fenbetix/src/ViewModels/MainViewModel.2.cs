@@ -52,6 +52,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
         }
 
         NotifyFactoryResetCommands();
+        NotifyRebootCommands();
     }
 
     // Mirrors every transient alert line into the persistent GCS notice log
@@ -125,7 +126,11 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
 
     partial void OnIsParameterSetIncompleteChanged(bool value) => NotifyFactoryResetCommands();
 
-    partial void OnIsBusyChanged(bool value) => NotifyFactoryResetCommands();
+    partial void OnIsBusyChanged(bool value)
+    {
+        NotifyFactoryResetCommands();
+        NotifyRebootCommands();
+    }
 
     partial void OnIsFirmwareUploadingChanged(bool value) => RestartToUpdateCommand.NotifyCanExecuteChanged();
 

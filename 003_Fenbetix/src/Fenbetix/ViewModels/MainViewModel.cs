@@ -86,6 +86,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
     [NotifyCanExecuteChangedFor(nameof(WriteParameterCommand))]
     [NotifyCanExecuteChangedFor(nameof(LoadBackupCommand))]
     [NotifyCanExecuteChangedFor(nameof(WriteAllModifiedCommand))]
+    [NotifyCanExecuteChangedFor(nameof(ResetAllToDefaultsCommand))]
     private bool _isBusy;
 
     private Task? _disposeTask;
