@@ -1,0 +1,39 @@
+using Fenbetix.Abstractions.Telemetry;
+using Fenbetix.Core;
+using Fenbetix.Core.FpgaFc;
+
+namespace Fenbetix.Tests.Core;
+
+public class TelemetryAndMetadataTests
+{
+    [Fact]
+    public void RecorderWritesCsvAndStopsAtItsLimit()
+    {
+        var start = DateTimeOffset.UnixEpoch;
+        var recorder = new TelemetryRecorder(maxSamples: 2);
+        Assert.False(recorder.Add(new TelemetrySample("att.roll", 1, "°", start)));
+
+        recorder.Start(start);
+        recorder.Add(new TelemetrySample("att.roll", 1.5, "°", start.AddSeconds(0.5)));
+        recorder.Add(new TelemetrySample("hud.alt", 12, "m", start.AddSeconds(1)));
+
+        Assert.False(recorder.IsRecording);
+        Assert.True(recorder.IsTruncated);
+        var lines = recorder.ToCsv().TrimEnd('\n').Split('\n');
+        Assert.Equal("time,elapsed_s,channel,value,unit", lines[0]);
+        Assert.EndsWith(",0.500,att.roll,1.5,°", lines[1]);
+        Assert.EndsWith(",1.000,hud.alt,12,m", lines[2]);
+    }
+
+    [Fact]
+    public void EmbeddedMetadataDescribesEveryIndexOnceAndMatchesItsDeclaredHash()
+    {
+        var table = ParameterMetadataTable.LoadEmbedded();
+        var all = table.Describe().ToList();
+
+        Assert.Equal(Enumerable.Range(0, all.Count), all.Select(d => d.Index));
+        Assert.Equal(table.DeclaredHash, table.ComputeTableHash());
+        Assert.True(table.Describe("COMPASS_OFS_X", -1).IsReadOnly); // 보정값은 보정 명령으로만 바뀐다
+        Assert.Null(table.Describe("NO_SUCH_PARAM", -1).Default);
+    }
+}
