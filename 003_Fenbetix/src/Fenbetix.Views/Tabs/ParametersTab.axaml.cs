@@ -40,9 +40,9 @@ public partial class ParametersTab : UserControl
             TreeCard.Classes.Set("collapsed", TreeToggle.IsChecked != true);
         // 트리에서 누르거나 키를 치면 사용자 입력으로 표시한다.
         ParameterTreeView.AddHandler(InputElement.PointerPressedEvent, (_, _) => MarkUserInput(),
-            RoutingStrategies.Direct | RoutingStrategies.Bubble, handledEventsToo: true);
+            RoutingStrategies.Tunnel, handledEventsToo: true);
         ParameterTreeView.AddHandler(InputElement.KeyDownEvent, (_, _) => MarkUserInput(),
-            RoutingStrategies.Direct | RoutingStrategies.Bubble, handledEventsToo: true);
+            RoutingStrategies.Tunnel, handledEventsToo: true);
         // 사용자가 트리에서 직접 고른 경우에만 트리를 접는다.
         ParameterTreeView.SelectionChanged += (_, _) =>
         {
