@@ -315,6 +315,11 @@ public sealed partial class FpgaFcProtocol : IVehicleProtocol
             await link.WriteAsync(frame, cancellationToken);
             Interlocked.Add(ref _rawBytesSent, frame.Length);
         }
+        catch (Exception exception) when (exception is IOException or System.Net.Sockets.SocketException or ObjectDisposedException)
+        {
+            // 부르는 쪽은 프로토콜 예외만 받는다 — 끊긴 링크에 쓰다 난 실패도 그렇게 알린다.
+            throw new FpgaFcProtocolException("링크에 보내지 못했습니다(연결이 끊겼을 수 있습니다): " + exception.Message);
+        }
         finally
         {
             _writeLock.Release();
