@@ -15,7 +15,7 @@ public partial class OverviewTab : UserControl
     {
         var row = new Border();
         row.Classes.Add("kvRow");
-        row.Bind(Visual.IsVisibleProperty, new Binding("IsVisible"));
+        row.Bind(Visual.IsVisibleProperty, new Binding("IsShown"));
 
         var grid = new Grid();
         row.Child = grid;

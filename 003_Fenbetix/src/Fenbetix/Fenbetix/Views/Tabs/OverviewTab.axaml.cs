@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 
 namespace Fenbetix.Views.Tabs;
 
@@ -7,6 +8,7 @@ public partial class OverviewTab : UserControl
     public OverviewTab()
     {
         InitializeComponent();
+        PreflightList.ItemTemplate = new FuncDataTemplate<ViewModels.PreflightCheckRowViewModel>((_, _) => BuildPreflightRow());
         TabVisibilityTracker.Track(this,
             dc => (dc as ViewModels.OverviewViewModel)?.TabView);
     }
