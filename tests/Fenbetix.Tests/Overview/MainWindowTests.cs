@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
+using Avalonia.VisualTree;
 using Fenbetix.Abstractions.Link;
 using Fenbetix.Core.FpgaFc;
 using Fenbetix.Core.Settings;
@@ -35,6 +36,9 @@ public class MainWindowTests
         Assert.Equal(Enum.GetValues<MainTab>().Length, tabs.Items.Count);
         Assert.Equal(0, tabs.SelectedIndex);
         Assert.True(((TabItem)tabs.Items[0]!).IsSelected);
+        var overview = window.GetVisualDescendants().OfType<Fenbetix.Views.Tabs.OverviewTab>().Single();
+        Assert.True(overview.IsEffectivelyVisible);
+        Assert.True(overview.Bounds.Width > 0 && overview.Bounds.Height > 0, overview.Bounds.ToString());
         window.Close();
     }
 }
