@@ -213,6 +213,9 @@ public partial class MainView : UserControl
         var narrowBand = IsNarrowBand;
 
         Grid.SetColumn(_tabStrip, wide ? Col(ShellSlot.Nav) : Col(ShellSlot.Content));
+        // 넓은 창에서는 메뉴 레일이 제 열을 위아래로 다 쓴다 — 내용 위 Auto 행을 레일 높이로 늘리지 않게.
+        Grid.SetRow(_tabStrip, wide ? 0 : 1);
+        Grid.SetRowSpan(_tabStrip, wide ? 3 : 1);
         Grid.SetColumn(_sidePanel, narrowBand ? Col(ShellSlot.Content) : Col(ShellSlot.Side));
         Grid.SetRowSpan(_sidePanel, narrowBand ? 1 : 3);
         Grid.SetColumn(_tabContent, Col(ShellSlot.Content));
