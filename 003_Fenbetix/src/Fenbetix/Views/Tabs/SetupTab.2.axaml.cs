@@ -18,8 +18,8 @@ public partial class SetupTab : UserControl
     {
         var row = new Border();
         row.Classes.Add("paramRow");
-        row.BindClass("active", new Binding("IsActive"), null);
-        row.BindClass("modified", new Binding("Editor.IsModified"), null);
+        row.BindClass("active", new Binding("IsActiveSlot"), null);
+        row.BindClass("modified", new Binding("SetupItem.IsModified"), null);
 
         var grid = new Grid
         {
@@ -45,19 +45,19 @@ public partial class SetupTab : UserControl
         slotText.Classes.Add("rowTitle");
         titleLine.Children.Add(slotText);
 
-        titleLine.Children.Add(CreateTag("info", "활성", new Binding("IsActive")));
-        titleLine.Children.Add(CreateTag("warn", "편집됨", new Binding("Editor.IsModified")));
+        titleLine.Children.Add(CreateTag("info", "활성", new Binding("IsActiveSlot")));
+        titleLine.Children.Add(CreateTag("warn", "편집됨", new Binding("SetupItem.IsModified")));
 
         var nameText = new TextBlock();
-        nameText.Bind(TextBlock.TextProperty, new Binding("Editor.Name"));
+        nameText.Bind(TextBlock.TextProperty, new Binding("SetupItem.Name"));
         nameText.Classes.Add("rowName");
         title.Children.Add(nameText);
 
         // 편집 콤보
         var edit = new ComboBox();
         edit.Classes.Add("sg-edit");
-        edit.Bind(ItemsControl.ItemsSourceProperty, new Binding("Editor.Options"));
-        edit.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("Editor.SelectedOption"));
+        edit.Bind(ItemsControl.ItemsSourceProperty, new Binding("SetupItem.Choices"));
+        edit.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SetupItem.SelectedChoice"));
         edit.HorizontalAlignment = HorizontalAlignment.Stretch;
         BindResource(edit, Layoutable.MinHeightProperty, "HeightControl");
         BindResource(edit, TemplatedControl.PaddingProperty, "PaddingInput");
@@ -74,15 +74,15 @@ public partial class SetupTab : UserControl
         BindResource(values, WrapPanel.LineSpacingProperty, "GapSmall");
         detail.Children.Add(values);
 
-        values.Children.Add(CreateValueTag(null, new Binding("ParamName")));
-        values.Children.Add(CreateValueTag("FC 값", new Binding("Editor.FcValue")));
-        values.Children.Add(CreateValueTag("기본", new Binding("Editor.DefaultValue")));
+        values.Children.Add(CreateValueTag(null, new Binding("PwmRangeText")));
+        values.Children.Add(CreateValueTag("FC 값", new Binding("SetupItem.ValueText")));
+        values.Children.Add(CreateValueTag("기본", new Binding("SetupItem.DefaultText")));
 
         var status = new TextBlock();
-        status.Bind(TextBlock.TextProperty, new Binding("Editor.StatusText"));
+        status.Bind(TextBlock.TextProperty, new Binding("SetupItem.StatusMessage"));
         status.Classes.Add("status");
-        status.BindClass("error", new Binding("Editor.IsError"), null);
-        status.Bind(Visual.IsVisibleProperty, new Binding("Editor.StatusText") { Converter = StringConverters.IsNotNullOrEmpty });
+        status.BindClass("error", new Binding("SetupItem.HasError"), null);
+        status.Bind(Visual.IsVisibleProperty, new Binding("SetupItem.StatusMessage") { Converter = StringConverters.IsNotNullOrEmpty });
         detail.Children.Add(status);
 
         // 동작 버튼
@@ -91,12 +91,12 @@ public partial class SetupTab : UserControl
         BindResource(actions, StackPanel.SpacingProperty, "GapSmall");
         grid.Children.Add(actions);
 
-        var write = CreateActionButton("outline", "IconUpload", "쓰기", new Binding("Editor.WriteCommand"));
-        write.BindClass("primary", new Binding("Editor.IsModified"), null);
-        write.Bind(InputElement.IsEnabledProperty, new Binding("Editor.IsModified"));
+        var write = CreateActionButton("outline", "IconUpload", "쓰기", new Binding("SetupItem.WriteCommand"));
+        write.BindClass("primary", new Binding("SetupItem.IsModified"), null);
+        write.Bind(InputElement.IsEnabledProperty, new Binding("SetupItem.IsModified"));
         actions.Children.Add(write);
 
-        actions.Children.Add(CreateActionButton("ghost", "IconUndo", "기본값", new Binding("Editor.ResetCommand")));
+        actions.Children.Add(CreateActionButton("ghost", "IconUndo", "기본값", new Binding("SetupItem.ResetToDefaultCommand")));
 
         return row;
     }

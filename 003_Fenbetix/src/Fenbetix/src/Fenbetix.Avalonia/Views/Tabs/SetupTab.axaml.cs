@@ -9,15 +9,11 @@ using Avalonia.Data.Converters;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Fenbetix.ViewModels.Tabs;
 
 namespace Fenbetix.Views.Tabs;
 
 public partial class SetupTab : UserControl
 {
-    private void InitializeComponent() =>
-        AvaloniaXamlLoader.Load(this);
-
     // Row template for a single parameter: title, editor, details and actions.
     private Control BuildParameterRow()
     {
@@ -38,7 +34,7 @@ public partial class SetupTab : UserControl
         title.Classes.Add("sg-title");
         BindResource(title, StackPanel.SpacingProperty, "GapReadoutRow");
         var titleText = new TextBlock();
-        titleText.Bind(TextBlock.TextProperty, new Binding("Title"));
+        titleText.Bind(TextBlock.TextProperty, new Binding("Description"));
         titleText.Classes.Add("rowTitle");
         title.Children.Add(titleText);
 
@@ -62,24 +58,24 @@ public partial class SetupTab : UserControl
         valueBox.Bind(TextBox.TextProperty, new Binding("EditText"));
         valueBox.Classes.Add("numEdit");
         valueBox.BindClass("modified", new Binding("IsModified"), null);
-        valueBox.Bind(Visual.IsVisibleProperty, new Binding("IsNumeric"));
-        valueBox.Bind(ToolTip.TipProperty, new Binding("ToolTip"));
+        valueBox.Bind(Visual.IsVisibleProperty, new Binding("ShowNumberEditor"));
+        valueBox.Bind(ToolTip.TipProperty, new Binding("NumberEditorTip"));
         BindResource(valueBox, Layoutable.MinHeightProperty, "HeightControl");
         BindResource(valueBox, TemplatedControl.PaddingProperty, "PaddingInput");
         edit.Children.Add(valueBox);
 
         var toggle = new ToggleSwitch { OnContent = "켬", OffContent = "끔" };
         toggle.Classes.Add("paramSwitch");
-        toggle.Bind(ToggleButton.IsCheckedProperty, new Binding("BoolValue") { Mode = BindingMode.TwoWay });
-        toggle.Bind(Visual.IsVisibleProperty, new Binding("IsBoolean"));
-        toggle.Bind(InputElement.IsEnabledProperty, new Binding("CanEdit"));
-        toggle.Bind(AutomationProperties.NameProperty, new Binding("AccessibleName"));
+        toggle.Bind(ToggleButton.IsCheckedProperty, new Binding("IsOn") { Mode = BindingMode.TwoWay });
+        toggle.Bind(Visual.IsVisibleProperty, new Binding("ShowSwitch"));
+        toggle.Bind(InputElement.IsEnabledProperty, new Binding("CanToggle"));
+        toggle.Bind(AutomationProperties.NameProperty, new Binding("SwitchAutomationName"));
         edit.Children.Add(toggle);
 
         var options = new ComboBox { HorizontalAlignment = HorizontalAlignment.Stretch };
-        options.Bind(ItemsControl.ItemsSourceProperty, new Binding("Options"));
-        options.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedOption"));
-        options.Bind(Visual.IsVisibleProperty, new Binding("IsEnum"));
+        options.Bind(ItemsControl.ItemsSourceProperty, new Binding("Choices"));
+        options.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedChoice"));
+        options.Bind(Visual.IsVisibleProperty, new Binding("HasChoices"));
         BindResource(options, Layoutable.MinHeightProperty, "HeightControl");
         BindResource(options, TemplatedControl.PaddingProperty, "PaddingInput");
         edit.Children.Add(options);
@@ -91,21 +87,21 @@ public partial class SetupTab : UserControl
         var values = new WrapPanel();
         BindResource(values, WrapPanel.ItemSpacingProperty, "GapSmall");
         BindResource(values, WrapPanel.LineSpacingProperty, "GapSmall");
-        values.Children.Add(BuildValueTag("FC 값", "FcValueText"));
-        values.Children.Add(BuildValueTag("기본", "DefaultValueText"));
+        values.Children.Add(BuildValueTag("FC 값", "ValueText"));
+        values.Children.Add(BuildValueTag("기본", "DefaultText"));
         detail.Children.Add(values);
 
         var hint = new TextBlock();
-        hint.Bind(TextBlock.TextProperty, new Binding("Description"));
+        hint.Bind(TextBlock.TextProperty, new Binding("Note"));
         hint.Classes.Add("hint");
-        hint.Bind(Visual.IsVisibleProperty, new Binding("Description") { Converter = StringConverters.IsNotNullOrEmpty });
+        hint.Bind(Visual.IsVisibleProperty, new Binding("Note") { Converter = StringConverters.IsNotNullOrEmpty });
         detail.Children.Add(hint);
 
         var status = new TextBlock();
-        status.Bind(TextBlock.TextProperty, new Binding("StatusText"));
+        status.Bind(TextBlock.TextProperty, new Binding("StatusMessage"));
         status.Classes.Add("status");
         status.BindClass("error", new Binding("HasError"), null);
-        status.Bind(Visual.IsVisibleProperty, new Binding("StatusText") { Converter = StringConverters.IsNotNullOrEmpty });
+        status.Bind(Visual.IsVisibleProperty, new Binding("StatusMessage") { Converter = StringConverters.IsNotNullOrEmpty });
         detail.Children.Add(status);
         grid.Children.Add(detail);
 
@@ -155,7 +151,4 @@ public partial class SetupTab : UserControl
         button.Content = content;
         return button;
     }
-
-    private static void BindResource(Control target, AvaloniaProperty property, string key) =>
-        target.Bind(property, target.GetResourceObservable(key));
 }
