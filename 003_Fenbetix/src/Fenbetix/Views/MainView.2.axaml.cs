@@ -139,6 +139,8 @@ public partial class MainView : UserControl
         var contentHost = new ContentPresenter { Name = "PART_SelectedContentHost" };
         contentArea.Children.Add(contentHost);
         scope.Register("PART_SelectedContentHost", contentHost);
+        contentHost.Bind(ContentPresenter.ContentProperty, new TemplateBinding(TabControl.SelectedContentProperty), BindingPriority.Template);
+        contentHost.Bind(ContentPresenter.ContentTemplateProperty, new TemplateBinding(TabControl.SelectedContentTemplateProperty), BindingPriority.Template);
         contentHost.Bind(Layoutable.MarginProperty, new TemplateBinding(TemplatedControl.PaddingProperty), BindingPriority.Template);
         contentHost.Bind(ContentPresenter.HorizontalContentAlignmentProperty, new TemplateBinding(TabControl.HorizontalContentAlignmentProperty), BindingPriority.Template);
         contentHost.Bind(ContentPresenter.VerticalContentAlignmentProperty, new TemplateBinding(TabControl.VerticalContentAlignmentProperty), BindingPriority.Template);
