@@ -1,11 +1,16 @@
 using System.Buffers.Binary;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
 using Fenbetix.Abstractions.Link;
 using Fenbetix.Core.FpgaFc;
 using Fenbetix.Core.Mavlink;
 using Fenbetix.Core.Settings;
 using Fenbetix.Tests.Protocol;
+using Fenbetix.Controls;
 using Fenbetix.ViewModels;
+using Fenbetix.Views;
+using Fenbetix.Views.Tabs;
 
 namespace Fenbetix.Tests.Setup;
 
@@ -159,5 +164,20 @@ public class SetupViewModelTests
 
         Assert.True(crashAngle.HasError);
         Assert.Equal(60, rig.Vm.FindParameter("FS_CRASH_ANGLE")!.Value);
+    }
+
+    [AvaloniaFact]
+    public async Task SetupTabOpensWithCardsAndRows()
+    {
+        await using var rig = await Rig.ConnectAsync(("FRAME_CLASS", 1), ("FRAME_TYPE", 1), ("MOT_THST_HOVER", 0.35f));
+        var window = new MainWindow { DataContext = rig.Vm };
+        window.Show();
+        rig.Vm.SelectedTabIndex = (int)MainTab.Setup;
+        await Until(() => window.GetVisualDescendants().OfType<SetupTab>().Any(t => t.IsEffectivelyVisible && t.Bounds.Height > 0));
+
+        var cards = window.GetVisualDescendants().OfType<ChoiceIconControl>().ToList();
+        Assert.Equal(2 + 2 + 8 + 8, cards.Count); // 프레임 클래스·타입, AHRS·나침반 방향
+        Assert.Contains(window.GetVisualDescendants().OfType<Border>(), b => b.Classes.Contains("paramRow") && b.Bounds.Height > 0);
+        window.Close();
     }
 }
