@@ -5,11 +5,6 @@ namespace Fenbetix.Views.Tabs
 {
     public partial class RadioCalibrationTab : UserControl
     {
-        public RadioCalibrationTab()
-        {
-            InitializeComponent();
-        }
-
         private static StackPanel BuildSpacedPanel()
         {
             var panel = new StackPanel();

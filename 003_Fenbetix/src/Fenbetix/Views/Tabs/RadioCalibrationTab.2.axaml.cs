@@ -32,6 +32,9 @@ public partial class RadioCalibrationTab : UserControl
         header.Children.Add(BuildCalibrationCard());
         root.Children.Add(header);
 
+        var sensors = BuildSensorCalibrationGrid();
+        DockPanel.SetDock(sensors, Dock.Bottom);
+        root.Children.Add(sensors);
         root.Children.Add(BuildContentGrid());
 
         var scroll = new ScrollViewer { Content = root };
@@ -43,7 +46,7 @@ public partial class RadioCalibrationTab : UserControl
     {
         var banner = new Border();
         banner.Classes.AddRange(new[] { "banner", "warn" });
-        WithBinding(banner, IsVisibleProperty, "!IsCalibrationParamsLoaded");
+        WithBinding(banner, IsVisibleProperty, "!HasParameters");
 
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
 
@@ -53,12 +56,12 @@ public partial class RadioCalibrationTab : UserControl
 
         var text = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
         Grid.SetColumn(text, 1);
-        WithBinding(text, TextBlock.TextProperty, "ParamsWarningText");
+        WithBinding(text, TextBlock.TextProperty, "NoParametersNotice");
         grid.Children.Add(text);
 
         var readButton = new Button { Content = "파라미터 탭에서 읽기" };
         Grid.SetColumn(readButton, 2);
-        WithBinding(readButton, Button.CommandProperty, "Parameters.RefreshCommand");
+        WithBinding(readButton, Button.CommandProperty, "Owner.ReadParametersCommand");
         WithResource(readButton, MinHeightProperty, "HeightControl");
         WithResource(readButton, PaddingProperty, "PaddingControl");
         WithResource(readButton, MarginProperty, "MarginLeftM");
@@ -72,7 +75,7 @@ public partial class RadioCalibrationTab : UserControl
     {
         var banner = new Border();
         banner.Classes.AddRange(new[] { "banner", "error" });
-        WithBinding(banner, IsVisibleProperty, "IsRcSignalLost");
+        WithBinding(banner, IsVisibleProperty, "IsNoSignalNoticeVisible");
 
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*") };
 
@@ -85,7 +88,7 @@ public partial class RadioCalibrationTab : UserControl
         WithResource(line, WrapPanel.ItemSpacingProperty, "GapMedium");
 
         var status = new TextBlock { FontWeight = FontWeight.SemiBold, VerticalAlignment = VerticalAlignment.Center };
-        WithBinding(status, TextBlock.TextProperty, "RcSignalStatusText");
+        WithBinding(status, TextBlock.TextProperty, "NoSignalNoticeText");
         line.Children.Add(status);
 
         var hint = new TextBlock
@@ -104,11 +107,11 @@ public partial class RadioCalibrationTab : UserControl
     private Control BuildFlashSaveBanner()
     {
         var host = new Panel();
-        WithBinding(host, IsVisibleProperty, "Parameters.HasUnsavedFlashChanges");
+        WithBinding(host, IsVisibleProperty, "Owner.HasUnsavedFlash");
 
         var banner = new Border();
         banner.Classes.AddRange(new[] { "banner", "info" });
-        WithBinding(banner, IsVisibleProperty, "ShowFlashSaveBanner");
+        WithBinding(banner, IsVisibleProperty, "HasSavedParameters");
 
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
         grid.Children.Add(CreateIcon("IconSave", "bannerIcon"));
@@ -125,7 +128,7 @@ public partial class RadioCalibrationTab : UserControl
         var saveButton = new Button { VerticalAlignment = VerticalAlignment.Center };
         Grid.SetColumn(saveButton, 2);
         saveButton.Classes.Add("secondary");
-        WithBinding(saveButton, Button.CommandProperty, "Parameters.WriteToFlashCommand");
+        WithBinding(saveButton, Button.CommandProperty, "Owner.SaveUnsavedToFlashCommand");
         WithResource(saveButton, MinHeightProperty, "HeightControl");
         WithResource(saveButton, PaddingProperty, "PaddingControl");
         WithResource(saveButton, MarginProperty, "MarginLeftM");
@@ -163,17 +166,17 @@ public partial class RadioCalibrationTab : UserControl
 
         var startButton = CreateActionButton("primary", "StartCalibrationCommand", "!IsCalibrating",
             CreateButtonContent("IconPlay", "라디오 보정 시작"));
-        WithBinding(startButton, IsEnabledProperty, "CanStartCalibration");
-        WithBinding(startButton, ToolTip.TipProperty, "StartBlockedReason");
+        WithBinding(startButton, IsEnabledProperty, "CanStart");
+        WithBinding(startButton, ToolTip.TipProperty, "CannotStartReason");
         actions.Children.Add(startButton);
 
-        actions.Children.Add(CreateActionButton("primary", "CaptureCenterCommand", "IsAwaitingCenter",
+        actions.Children.Add(CreateActionButton("primary", "CaptureCenterCommand", "IsStepCenter",
             "중립 기록 (CaptureCenter)"));
 
-        actions.Children.Add(CreateActionButton("primary", "FinishCalibrationCommand", "IsCapturingRange",
+        actions.Children.Add(CreateActionButton("primary", "FinishCalibrationCommand", "IsStepMove",
             "보정 끝내기"));
 
-        var saveButton = CreateActionButton("primary", "SaveCalibrationCommand", "HasCalibrationResult",
+        var saveButton = CreateActionButton("primary", "SaveCalibrationCommand", "HasResult",
             CreateButtonContent("IconUpload", "보정값 저장"));
         WithBinding(saveButton, IsEnabledProperty, "!IsSaving");
         actions.Children.Add(saveButton);
@@ -181,32 +184,32 @@ public partial class RadioCalibrationTab : UserControl
         actions.Children.Add(CreateActionButton("neutral", "CancelCalibrationCommand", "IsCalibrating",
             "취소"));
 
-        actions.Children.Add(CreateActionButton("neutral", "CancelCalibrationCommand", "HasCalibrationResult",
+        actions.Children.Add(CreateActionButton("neutral", "CancelCalibrationCommand", "HasResult",
             "결과 닫기"));
 
-        var recalibrateButton = CreateActionButton("neutral", "StartCalibrationCommand", "HasCalibrationResult",
+        var recalibrateButton = CreateActionButton("neutral", "StartCalibrationCommand", "HasResult",
             CreateButtonContent("IconRefresh", "다시 보정"));
-        WithBinding(recalibrateButton, IsEnabledProperty, "CanStartCalibration");
-        WithBinding(recalibrateButton, ToolTip.TipProperty, "StartBlockedReason");
+        WithBinding(recalibrateButton, IsEnabledProperty, "CanStart");
+        WithBinding(recalibrateButton, ToolTip.TipProperty, "CannotStartReason");
         actions.Children.Add(recalibrateButton);
 
         column.Children.Add(actions);
 
         var status = new TextBlock { FontWeight = FontWeight.SemiBold, TextWrapping = TextWrapping.Wrap };
-        WithBinding(status, TextBlock.TextProperty, "CalibrationStatusText");
+        WithBinding(status, TextBlock.TextProperty, "StatusMessage");
         WithResource(status, TextBlock.ForegroundProperty, "BannerInfoFg");
         column.Children.Add(status);
 
         var blockedTag = new Border { HorizontalAlignment = HorizontalAlignment.Left };
         blockedTag.Classes.AddRange(new[] { "tag", "warn" });
-        WithBinding(blockedTag, IsVisibleProperty, "!CanStartCalibration");
+        WithBinding(blockedTag, IsVisibleProperty, "!CanStart");
         var tagGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*") };
         var tagIcon = CreateIcon("IconInfo");
         WithResource(tagIcon, MarginProperty, "MarginRightS");
         tagGrid.Children.Add(tagIcon);
         var tagText = new TextBlock { TextWrapping = TextWrapping.Wrap };
         Grid.SetColumn(tagText, 1);
-        WithBinding(tagText, TextBlock.TextProperty, "StartBlockedReason");
+        WithBinding(tagText, TextBlock.TextProperty, "CannotStartReason");
         tagGrid.Children.Add(tagText);
         blockedTag.Child = tagGrid;
         column.Children.Add(blockedTag);
@@ -221,7 +224,7 @@ public partial class RadioCalibrationTab : UserControl
         stepGrid.Children.Add(CreateIcon("IconInfo", "bannerIcon"));
         var stepText = new TextBlock();
         Grid.SetColumn(stepText, 1);
-        WithBinding(stepText, TextBlock.TextProperty, "CalibrationStepText");
+        WithBinding(stepText, TextBlock.TextProperty, "InstructionMessage");
         WithResource(stepText, TextBlock.ForegroundProperty, "TextPrimaryBrush");
         stepGrid.Children.Add(stepText);
         stepBanner.Child = stepGrid;
@@ -229,9 +232,9 @@ public partial class RadioCalibrationTab : UserControl
 
         var messageBanner = new Border();
         messageBanner.Classes.AddRange(new[] { "banner", "neutral" });
-        WithBinding(messageBanner, IsVisibleProperty, "StatusMessage", StringConverters.IsNotNullOrEmpty);
+        WithBinding(messageBanner, IsVisibleProperty, "SaveFeedbackMessage", StringConverters.IsNotNullOrEmpty);
         var message = new TextBlock();
-        WithBinding(message, TextBlock.TextProperty, "StatusMessage");
+        WithBinding(message, TextBlock.TextProperty, "SaveFeedbackMessage");
         WithResource(message, TextBlock.ForegroundProperty, "TextPrimaryBrush");
         WithResource(message, TextBlock.FontSizeProperty, "FontSizeCaption");
         messageBanner.Child = message;
@@ -270,8 +273,8 @@ public partial class RadioCalibrationTab : UserControl
 
         var channels = new ItemsControl
         {
-            ItemsPanel = new FuncTemplate<Panel?>(CreateChannelItemsPanel),
-            ItemTemplate = new FuncDataTemplate<RadioChannelItemViewModel>((item, _) => CreateChannelBarView(item))
+            ItemsPanel = new FuncTemplate<Panel?>(BuildSpacedPanel),
+            ItemTemplate = new FuncDataTemplate<RadioChannelItemViewModel>((_, _) => BuildCalibrationRow())
         };
         WithBinding(channels, ItemsControl.ItemsSourceProperty, "Channels");
         Grid.SetIsSharedSizeScope(channels, true);
@@ -285,6 +288,7 @@ public partial class RadioCalibrationTab : UserControl
     {
         var card = new Border();
         card.Classes.AddRange(new[] { "card", "rf-side" });
+        Grid.SetColumn(card, 1);
 
         var body = new StackPanel();
         WithResource(body, StackPanel.SpacingProperty, "GapMedium");
@@ -318,7 +322,7 @@ public partial class RadioCalibrationTab : UserControl
     {
         var section = new StackPanel();
         WithResource(section, StackPanel.SpacingProperty, "GapSmall");
-        WithBinding(section, IsVisibleProperty, "HasCalibrationResult");
+        WithBinding(section, IsVisibleProperty, "HasResult");
 
         section.Children.Add(CreateCardHeader("IconSuccess", CreateText("보정 측정 결과 (RC1~8)", "section")));
 
@@ -349,7 +353,7 @@ public partial class RadioCalibrationTab : UserControl
     {
         var section = new StackPanel();
         WithResource(section, StackPanel.SpacingProperty, "GapMedium");
-        WithBinding(section, IsVisibleProperty, "!HasCalibrationResult");
+        WithBinding(section, IsVisibleProperty, "!HasResult");
 
         var purpose = CreateSmallStack();
         purpose.Children.Add(CreateText("라디오 보정 목적", "subsection"));
@@ -374,6 +378,33 @@ public partial class RadioCalibrationTab : UserControl
         section.Children.Add(safeguards);
 
         return section;
+    }
+
+    private static Control CreateReverseToggleView(RadioChannelItemViewModel item)
+    {
+        // RCn_REVERSED는 RC1~8에만 있다.
+        var toggle = new CheckBox { IsVisible = item.HasCalibration };
+        WithBinding(toggle, ContentControl.ContentProperty, "Name");
+        WithBinding(toggle, ToggleButton.IsCheckedProperty, "IsReversed");
+        WithBinding(toggle, IsEnabledProperty, "!IsReversedBusy");
+        return toggle;
+    }
+
+    private static Control CreateResultRowView(RadioCalibrationResultRowViewModel row)
+    {
+        var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("1.2*,*,*,*,*,Auto") };
+        WithResource(grid, MinHeightProperty, "HeightRow");
+        grid.Children.Add(CreateGroupLabel($"RC{row.Channel} {row.Name}", 0));
+        grid.Children.Add(CreateGroupLabel(row.ObservedMinText, 1));
+        grid.Children.Add(CreateGroupLabel(row.ObservedTrimText, 2));
+        grid.Children.Add(CreateGroupLabel(row.ObservedMaxText, 3));
+        grid.Children.Add(CreateGroupLabel($"{row.FcMinText} / {row.FcTrimText} / {row.FcMaxText}", 4));
+        var verdict = CreateGroupLabel(row.StatusText, 5);
+        verdict.Foreground = Brush.Parse(row.StatusColorText);
+        verdict.TextWrapping = TextWrapping.Wrap;
+        WithResource(verdict, WidthProperty, "WidthValueColumn");
+        grid.Children.Add(verdict);
+        return grid;
     }
 
     private static StackPanel CreateSmallStack()

@@ -7,7 +7,7 @@ public partial class RadioCalibrationTab : UserControl
 {
     public RadioCalibrationTab()
     {
-        InitializeComponent();
+        BuildLayout();
         TabVisibilityTracker.Track(this, dc => (dc as RadioCalibrationViewModel)?.TabView);
     }
 }

@@ -9,8 +9,6 @@ using Avalonia.Media;
 using Avalonia.Styling;
 using CommunityToolkit.Mvvm.Messaging;
 using Fenbetix.Controls;
-using Fenbetix.Messaging;
-using Fenbetix.Mvvm;
 using Fenbetix.Services;
 using Fenbetix.ViewModels;
 
@@ -20,74 +18,9 @@ namespace Fenbetix.Views.Tabs;
 /// Configurator → Radio → Calibration. Each axis is shown as a row with its
 /// name, its current value, a bargraph of the raw PWM value against the
 /// observed and calibrated min/trim/max, and an extra note.
-///
-/// Code-behind forwards Enter on the two PWM-limits destination fields into
-/// their respective Copy commands (see <see cref="OnDestinationKeyDown"/>).
 /// </summary>
 public partial class RadioCalibrationTab : UserControl
 {
-    private RadioCalibrationViewModel? _viewModel;
-
-    public RadioCalibrationTab() => InitializeComponent();
-
-    protected override void OnDataContextChanged(EventArgs e)
-    {
-        UnsubscribeViewModel();
-
-        _viewModel = DataContext as RadioCalibrationViewModel;
-        if (_viewModel?.CopyDestinationChannels is INotifyCollectionChanged changed)
-            changed.CollectionChanged += OnCopyDestinationChannelsChanged;
-
-        SyncDestinationEnabled();
-        base.OnDataContextChanged(e);
-    }
-
-    /// <summary>
-    /// Enables the destination ComboBox only when there is at least one valid
-    /// destination channel to copy to.
-    /// </summary>
-    private void SyncDestinationEnabled()
-    {
-        if (this.FindControl<ComboBox>("CopyDestinationCombo") is { } combo)
-            combo.IsEnabled = _viewModel is { CopyDestinationChannels.Count: > 0 };
-    }
-
-    private void OnCopyDestinationChannelsChanged(object? sender, NotifyCollectionChangedEventArgs e)
-        => SyncDestinationEnabled();
-
-    /// <summary>
-    /// Enter in either destination field fires that field's copy command.
-    /// </summary>
-    private void OnDestinationKeyDown(object? sender, KeyEventArgs e)
-    {
-        if (e.Key != Key.Enter)
-            return;
-
-        if (DataContext is RadioCalibrationViewModel vm
-            && sender is TextBox box
-            && box.DataContext is string which)
-        {
-            IMessenger? m = MessengerScope.ForElement(this);
-            if (which == "Throttle")
-            {
-                if (vm.CopyPwmThrottleCommand is { } throttle && throttle.CanExecute(null))
-                {
-                    throttle.Execute(null);
-                    m?.Send(new DialogTriggerRequested(DialogKind.CopyPwmThrottleArmed));
-                }
-            }
-            else
-            {
-                if (vm.CopyPwmOtherCommand is { } other && other.CanExecute(null))
-                {
-                    other.Execute(null);
-                    m?.Send(new DialogTriggerRequested(DialogKind.CopyPwmOtherArmed));
-                }
-            }
-            e.Handled = true;
-        }
-    }
-
     /// <summary>
     /// Builds one calibration row: name, value, PWM bargraph and extra note.
     /// Inside a slim tab control the bargraph moves to a second row spanning
@@ -161,7 +94,7 @@ public partial class RadioCalibrationTab : UserControl
         };
         value.Classes.Add("rc-value");
         value.Classes.Add("mono");
-        value.Bind(TextBlock.TextProperty, new Binding("ValueText"));
+        value.Bind(TextBlock.TextProperty, new Binding("CurrentPwmText"));
         BindResource(value, TextBlock.FontSizeProperty, "FontSizeCaption");
         BindResource(value, TextBlock.ForegroundProperty, "TextSecondaryBrush");
         BindResource(value, Layoutable.MarginProperty, "PaddingControl");
@@ -171,7 +104,7 @@ public partial class RadioCalibrationTab : UserControl
         {
             VerticalAlignment = VerticalAlignment.Center,
         };
-        bar.Bind(PwmBarControl.ValueProperty, new Binding("Value"));
+        bar.Bind(PwmBarControl.ValueProperty, new Binding("CurrentPwm"));
         bar.Bind(PwmBarControl.ObservedMinProperty, new Binding("ObservedMin"));
         bar.Bind(PwmBarControl.ObservedTrimProperty, new Binding("ObservedTrim"));
         bar.Bind(PwmBarControl.ObservedMaxProperty, new Binding("ObservedMax"));
