@@ -387,6 +387,8 @@ public partial class RadioCalibrationTab : UserControl
         WithBinding(toggle, ContentControl.ContentProperty, "Name");
         WithBinding(toggle, ToggleButton.IsCheckedProperty, "IsReversed");
         WithBinding(toggle, IsEnabledProperty, "!IsReversedBusy");
+        // 시동 중 거절처럼 쓰는 도중에 되돌린 값은 바인딩이 받지 못하므로 누른 뒤 다시 맞춘다.
+        toggle.Click += (_, _) => toggle.SetCurrentValue(ToggleButton.IsCheckedProperty, item.IsReversed);
         return toggle;
     }
 
@@ -394,16 +396,17 @@ public partial class RadioCalibrationTab : UserControl
     {
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("1.2*,*,*,*,*,Auto") };
         WithResource(grid, MinHeightProperty, "HeightRow");
-        grid.Children.Add(CreateGroupLabel($"RC{row.Channel} {row.Name}", 0));
-        grid.Children.Add(CreateGroupLabel(row.ObservedMinText, 1));
-        grid.Children.Add(CreateGroupLabel(row.ObservedTrimText, 2));
-        grid.Children.Add(CreateGroupLabel(row.ObservedMaxText, 3));
-        grid.Children.Add(CreateGroupLabel($"{row.FcMinText} / {row.FcTrimText} / {row.FcMaxText}", 4));
-        var verdict = CreateGroupLabel(row.StatusText, 5);
+        string[] cells = { row.Name, row.ObservedMinText, row.ObservedTrimText, row.ObservedMaxText, $"{row.FcMinText}\n{row.FcTrimText}\n{row.FcMaxText}", row.StatusText };
+        for (int column = 0; column < cells.Length; column++)
+        {
+            var cell = CreateText(cells[column], "meta", wrap: true);
+            cell.VerticalAlignment = VerticalAlignment.Center;
+            Grid.SetColumn(cell, column);
+            grid.Children.Add(cell);
+        }
+        var verdict = (TextBlock)grid.Children[^1];
         verdict.Foreground = Brush.Parse(row.StatusColorText);
-        verdict.TextWrapping = TextWrapping.Wrap;
         WithResource(verdict, WidthProperty, "WidthValueColumn");
-        grid.Children.Add(verdict);
         return grid;
     }
 

@@ -82,7 +82,7 @@ public partial class RadioCalibrationTab
         var enableUse = CreateSmallStack();
         WithBinding(enableUse, IsVisibleProperty, "ShowEnableUse");
         enableUse.Children.Add(CreateBoundText("EnableUseHint", "hint"));
-        enableUse.Children.Add(CreateCommandButton("primary", "EnableCompassUseCommand", "COMPASS_USE 켜기"));
+        enableUse.Children.Add(CreateCommandButton("primary", "EnableCompassUseCommand", new TextBlock { Text = "COMPASS_USE 켜기" }));
         body.Children.Add(enableUse);
         var useMessage = CreateBoundText("UseWriteMessage", "meta");
         WithBinding(useMessage, IsVisibleProperty, "UseWriteMessage", StringConverters.IsNotNullOrEmpty);
