@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
 using Avalonia.VisualTree;
 using Fenbetix.Abstractions.Link;
 using Fenbetix.Core.FpgaFc;
@@ -34,6 +35,6 @@ public class CalibrationTabTests
         Assert.Contains("라디오 보정", texts);
         Assert.Contains("나침반 보정", texts);
         Assert.Contains("IMU 보정 (자이로·가속도·수평)", texts);
-        Assert.Equal(16, window.GetVisualDescendants().OfType<Fenbetix.Controls.PwmBarControl>().Count());
+        Assert.Contains(window.GetLogicalDescendants().OfType<ItemsControl>(), list => list.ItemCount == 16);
     }
 }

@@ -67,6 +67,12 @@ internal sealed class FakeFc : IAsyncDisposable
 
     public FpgaFcProtocol Protocol { get; }
 
+    /// <summary>프로토콜을 시작하지 않은 FC — 앱이 <see cref="GcsLink"/>에 자기 프로토콜을 연다.</summary>
+    public static FakeFc Create(ulong capabilities = 0) => new(capabilities);
+
+    /// <summary>지상국 쪽 링크 끝.</summary>
+    public ILink GcsLink => _gcsEnd;
+
     public static async Task<FakeFc> StartAsync(ulong capabilities = 0)
     {
         var fc = new FakeFc(capabilities);
