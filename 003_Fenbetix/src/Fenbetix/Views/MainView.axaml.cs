@@ -227,6 +227,7 @@ public partial class MainView : UserControl
             Grid.SetColumn(_navSplitter, Col(ShellSlot.NavSplitter));
             _navSplitter.IsVisible = wide;
         }
+        if (_railGrip is not null) _railGrip.IsVisible = wide; // 메뉴 도킹은 넓은 창에서만
         if (_sideSplitter is not null)
         {
             Grid.SetColumn(_sideSplitter, Col(ShellSlot.SideSplitter));
