@@ -2,10 +2,12 @@ using System;
 using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.VisualTree;
 using Fenbetix.Controls;
 using Fenbetix.Core.Layout;
 using Fenbetix.Core.Settings;
@@ -20,9 +22,6 @@ public partial class MainView : UserControl
 {
     /// <summary>나눔 막대 두께 — App.axaml의 ShellSplitter 테마와 같다.</summary>
     private const double SplitterSize = 6;
-
-    /// <summary>메뉴 레일·상황 열·본문을 나란히 둘 수 있는 가장 좁은 창 폭.</summary>
-    private const double WideMinWidth = 900;
 
     private ShellSplitter? _navSplitter;
     private ShellSplitter? _sideSplitter;
@@ -61,8 +60,9 @@ public partial class MainView : UserControl
         DataContextChanged += (_, _) => AttachViewModel(DataContext as MainViewModel);
     }
 
-    /// <summary>창이 메뉴 레일·상황 열·본문을 나란히 둘 만큼 넓은가.</summary>
-    private bool IsWide => !(Bounds.Width > 0) || Bounds.Width >= WideMinWidth;
+    /// <summary>창이 메뉴 레일·상황 열·본문을 나란히 둘 만큼 넓은가 — 아이콘 레일, 상황 열·본문의 최소 폭과 나눔 막대 둘.</summary>
+    private bool IsWide => !(Bounds.Width > 0) || Bounds.Width >= Res("WidthNavRailIcons", 52)
+        + Res("MinWidthTelemetryPanel", 180) + Res("MinWidthShellContent", 360) + SplitterSize * 2;
 
     /// <summary>좁은 창에서도 상황 열을 본문 옆에 둘 자리가 없을 때 — 상황 열이 본문 위의 띠가 된다.</summary>
     private bool IsNarrowBand => !IsWide
@@ -289,6 +289,13 @@ public partial class MainView : UserControl
     private void ApplyNavWidth(bool wide, ShellLayoutSettings layout)
     {
         if (_tabStrip is null) return;
+        // 좁은 창에서는 메뉴가 내용 위의 가로 띠가 된다.
+        if (MainTabs.ItemsPanelRoot is StackPanel strip)
+        {
+            strip.Orientation = wide ? Orientation.Vertical : Orientation.Horizontal;
+            if (strip.FindAncestorOfType<ScrollViewer>() is { } scroll)
+                scroll.HorizontalScrollBarVisibility = wide ? ScrollBarVisibility.Disabled : ScrollBarVisibility.Auto;
+        }
         if (!wide)
         {
             _tabStrip.ClearValue(WidthProperty);
