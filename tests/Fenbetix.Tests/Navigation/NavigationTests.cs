@@ -25,6 +25,8 @@ public class NavigationTests
         NavigationViewModel nav = vm.Navigation;
         nav.IsTabVisible = true;
         await vm.ConnectCommand.ExecuteAsync(null);
+        factory.Fc!.Heartbeat();
+        await Until(() => vm.IsVehicleAlive);
         Assert.False(nav.HasPosition);
         Assert.NotEmpty(nav.NoticeText);
 
@@ -37,7 +39,7 @@ public class NavigationTests
         BinaryPrimitives.WriteSingleLittleEndian(local.AsSpan(MavlinkPayloads.LocalPositionNed.X), 3);
         BinaryPrimitives.WriteSingleLittleEndian(local.AsSpan(MavlinkPayloads.LocalPositionNed.Y), 4);
         BinaryPrimitives.WriteSingleLittleEndian(local.AsSpan(MavlinkPayloads.LocalPositionNed.Z), -2);
-        factory.Fc!.Send(MavlinkMessageIds.GpsRawInt, gps);
+        factory.Fc.Send(MavlinkMessageIds.GpsRawInt, gps);
         factory.Fc.Send(MavlinkMessageIds.LocalPositionNed, local);
 
         await Until(() => nav.HasPosition && nav.HasLocalPosition);
