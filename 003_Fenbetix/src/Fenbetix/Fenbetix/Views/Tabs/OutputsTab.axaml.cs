@@ -12,11 +12,6 @@ namespace Fenbetix.Views.Tabs;
 
 public partial class OutputsTab : UserControl
 {
-    private void InitializeComponent()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     private static Control BuildMotorRow()
     {
         var grid = BuildRowGrid();
@@ -54,7 +49,7 @@ public partial class OutputsTab : UserControl
             FontWeight = FontWeight.SemiBold
         };
         grid.Children.Add(label);
-        label.Bind(TextBlock.TextProperty, new Binding("Label"));
+        label.Bind(TextBlock.TextProperty, new Binding("Name"));
         label.Bind((AvaloniaProperty)TextBlock.FontSizeProperty, label.GetResourceObservable("FontSizeMeta"));
 
         var meter = new ProgressBar
@@ -78,7 +73,7 @@ public partial class OutputsTab : UserControl
         };
         grid.Children.Add(value);
         Grid.SetColumn(value, 2);
-        value.Bind(TextBlock.TextProperty, new Binding("ValueText"));
+        value.Bind(TextBlock.TextProperty, new Binding("ValueDisplay"));
         value.Classes.Add("mono");
         value.Bind((AvaloniaProperty)TextBlock.FontSizeProperty, value.GetResourceObservable("FontSizeCaption"));
         value.Bind((AvaloniaProperty)TextBlock.ForegroundProperty, value.GetResourceObservable("TextSecondaryBrush"));
