@@ -67,6 +67,12 @@ internal sealed class FakeFc : IAsyncDisposable
 
     public FpgaFcProtocol Protocol { get; }
 
+    /// <summary>앱(MainViewModel)이 붙을 GCS 쪽 끝 — <see cref="ForApp"/>으로 만든 FC에서 쓴다.</summary>
+    public ILink GcsLink => _gcsEnd;
+
+    /// <summary><see cref="Protocol"/>을 띄우지 않은 FC. 앱이 링크 팩토리로 <see cref="GcsLink"/>를 연다.</summary>
+    public static FakeFc ForApp(ulong capabilities = 0) => new(capabilities);
+
     public static async Task<FakeFc> StartAsync(ulong capabilities = 0)
     {
         var fc = new FakeFc(capabilities);
