@@ -245,6 +245,8 @@ sealed class MavlinkEngine
             MavCommands.DoAcceptMagCal or MavCommands.DoCancelMagCal => MavResult.Accepted,
             _ => MavResult.Unsupported,
         };
+        if (command == MavCommands.DoMotorTest && result != MavResult.Accepted)
+            _v.Say(4, armed ? "Motor test refused: armed" : $"Motor test refused: motor {Param(1)} not in frame");
         if (result == MavResult.Accepted)
         {
             switch (command)
