@@ -39,7 +39,7 @@ public class OutputsTests
         private readonly CancellationTokenSource _stop = new();
         private Task _heartbeats = Task.CompletedTask;
 
-        public FakeFc Fc { get; } = FakeFc.ForApp();
+        public FakeFc Fc { get; } = FakeFc.Create();
 
         public MainViewModel Vm { get; }
 
