@@ -9,9 +9,6 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Themes.Fluent;
-using Fenbetix.Core.Conventions;
-using Fenbetix.Core.Transport;
-using Fenbetix.ViewModels.Tabs;
 
 namespace Fenbetix.Views.Tabs;
 
@@ -38,7 +35,7 @@ public partial class TuningTab : UserControl
     public static readonly IDataTemplate SeriesToggleTemplate = new FuncDataTemplate<object>((_, _) =>
     {
         var toggle = new CheckBox();
-        toggle.Bind(ToggleButton.IsCheckedProperty, new Binding("IsVisible", BindingMode.TwoWay));
+        toggle.Bind(ToggleButton.IsCheckedProperty, new Binding("IsSelected", BindingMode.TwoWay));
         toggle.VerticalAlignment = VerticalAlignment.Center;
 
         var content = new StackPanel { Orientation = Orientation.Horizontal };
@@ -55,7 +52,7 @@ public partial class TuningTab : UserControl
         content.Children.Add(swatch);
 
         var label = new TextBlock();
-        label.Bind(TextBlock.TextProperty, new Binding("Label"));
+        label.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
         BindResource(label, TextBlock.FontSizeProperty, "FontSizeMeta");
         label.VerticalAlignment = VerticalAlignment.Center;
         content.Children.Add(label);
@@ -71,7 +68,4 @@ public partial class TuningTab : UserControl
 
         return toggle;
     });
-
-    private static void BindResource(Control control, AvaloniaProperty property, string key) =>
-        control.Bind(property, control.GetResourceObservable(key));
 }

@@ -1,6 +1,7 @@
 using System.Globalization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using Fenbetix.Core.Tuning;
 
 namespace Fenbetix.ViewModels.Tuning;
 
@@ -16,6 +17,9 @@ public sealed partial class TuningItemViewModel : ObservableObject
 
     /// <summary>마지막으로 읽은 FC 값. 파라미터가 없으면 null이다.</summary>
     private double? _fcValue;
+
+    /// <summary>메타데이터의 기본값. 모르면 null이다.</summary>
+    private double? _defaultValue;
 
     public TuningItemViewModel(MainViewModel owner, string name, string description,
         Action<TuningItemViewModel> onEdit, Action onWritten)
@@ -33,6 +37,7 @@ public sealed partial class TuningItemViewModel : ObservableObject
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsModified))]
+    [NotifyPropertyChangedFor(nameof(IsOutOfRange))]
     [NotifyCanExecuteChangedFor(nameof(WriteCommand))]
     private string _editText = string.Empty;
 
@@ -45,6 +50,14 @@ public sealed partial class TuningItemViewModel : ObservableObject
 
     /// <summary>FC 값의 표시 글자. 파라미터가 없으면 "—"다.</summary>
     public string FcValueText => _fcValue is { } value ? Format(value) : "—";
+
+    /// <summary>기본값의 표시 글자. 모르면 "—"다.</summary>
+    public string DefaultText => _defaultValue is { } value ? Format(value) : "—";
+
+    /// <summary>편집 값이 기본값의 0.25배 미만이거나 4배를 넘는지.</summary>
+    public bool IsOutOfRange => TryParseEdit(out var value) && TuningParameterRules.HasLargeDeviation(value, _defaultValue);
+
+    public string OutOfRangeText => TuningParameterRules.LargeDeviationWarningMessage;
 
     /// <summary>편집 칸이 FC 값과 다른지.</summary>
     public bool IsModified => _fcValue is { } fc && TryParseEdit(out var value) && (float)value != (float)fc;
@@ -60,8 +73,12 @@ public sealed partial class TuningItemViewModel : ObservableObject
     {
         double? previous = _fcValue;
         bool wasModified = IsModified;
-        _fcValue = _owner.FindParameter(Name)?.Value;
+        var row = _owner.FindParameter(Name);
+        _fcValue = row?.Value;
+        _defaultValue = row?.Descriptor.Default;
         OnPropertyChanged(nameof(FcValueText));
+        OnPropertyChanged(nameof(DefaultText));
+        ResetToDefaultCommand.NotifyCanExecuteChanged();
 
         bool discarded = false;
         if (preserveEdits && wasModified)
@@ -103,6 +120,12 @@ public sealed partial class TuningItemViewModel : ObservableObject
             _onEdit(this);
         }
     }
+
+    /// <summary>편집 칸을 기본값으로 되돌린다 — 쓰기는 따로 한다.</summary>
+    [RelayCommand(CanExecute = nameof(HasDefault))]
+    private void ResetToDefault() => EditText = Format(_defaultValue!.Value);
+
+    private bool HasDefault() => _defaultValue is not null;
 
     private bool CanWrite() => !IsWriting && IsModified && _owner.IsConnected && !_owner.IsBusy && !_owner.IsArmed;
 

@@ -4,6 +4,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Fenbetix.ViewModels.Tuning;
@@ -52,10 +53,10 @@ public partial class TuningTab : UserControl
 
         var status = new TextBlock();
         titlePanel.Children.Add(status);
-        status.Bind(TextBlock.TextProperty, new Binding("StatusText"));
+        status.Bind(TextBlock.TextProperty, new Binding("StatusMessage"));
         status.Classes.Add("status");
-        status.BindClass("error", new Binding("StatusIsError"), null!);
-        status.Bind(Visual.IsVisibleProperty, new Binding("StatusText") { Converter = StringConverters.IsNotNullOrEmpty });
+        status.BindClass("error", new Binding("HasError"), null!);
+        status.Bind(Visual.IsVisibleProperty, new Binding("StatusMessage") { Converter = StringConverters.IsNotNullOrEmpty });
 
         var writeAll = new Button();
         header.Children.Add(writeAll);
@@ -103,7 +104,7 @@ public partial class TuningTab : UserControl
         var rows = new ItemsControl();
         body.Children.Add(rows);
         rows.Bind(ItemsControl.ItemsSourceProperty, new Binding("Items"));
-        rows.ItemTemplate = new FuncDataTemplate<TuningItemViewModel>((_, _) => BuildItemRow());
+        rows.ItemTemplate = new FuncDataTemplate<TuningItemViewModel>((_, _) => BuildParamRow());
 
         return card;
     }
@@ -127,7 +128,4 @@ public partial class TuningTab : UserControl
             double pixels => new GridLength(pixels),
             _ => GridLength.Auto
         };
-
-    private static void BindResource(Control target, AvaloniaProperty property, string key)
-        => target.Bind(property, target.GetResourceObservable(key));
 }

@@ -63,7 +63,7 @@ public partial class TuningTab : UserControl
         var banner = new Border();
         banner.Classes.Add("banner");
         banner.Classes.Add("warn");
-        banner.Bind(IsVisibleProperty, new Binding("!IsParametersLoaded"));
+        banner.Bind(IsVisibleProperty, new Binding("!HasParameters"));
 
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
         banner.Child = grid;
@@ -74,12 +74,12 @@ public partial class TuningTab : UserControl
 
         var text = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
         Grid.SetColumn(text, 1);
-        text.Bind(TextBlock.TextProperty, new Binding("ParametersNotLoadedText"));
+        text.Bind(TextBlock.TextProperty, new Binding("NoParametersNotice"));
         grid.Children.Add(text);
 
         var read = new Button { Content = "파라미터 탭에서 읽기" };
         Grid.SetColumn(read, 2);
-        read.Bind(Button.CommandProperty, new Binding("Parameters.ReadAllCommand"));
+        read.Bind(Button.CommandProperty, new Binding("Owner.ReadParametersCommand"));
         ApplyControlSize(read);
         BindResource(read, MarginProperty, "MarginLeftM");
         grid.Children.Add(read);
@@ -92,7 +92,7 @@ public partial class TuningTab : UserControl
         var banner = new Border();
         banner.Classes.Add("banner");
         banner.Classes.Add("warn");
-        banner.Bind(IsVisibleProperty, new Binding("HasWarning"));
+        banner.Bind(IsVisibleProperty, new Binding("HasArmedWriteNotice"));
 
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*") };
         banner.Child = grid;
@@ -101,7 +101,7 @@ public partial class TuningTab : UserControl
 
         var text = new TextBlock();
         Grid.SetColumn(text, 1);
-        text.Bind(TextBlock.TextProperty, new Binding("WarningText"));
+        text.Bind(TextBlock.TextProperty, new Binding("ArmedWriteNotice"));
         text.Classes.Add("bannerTitle");
         grid.Children.Add(text);
 
@@ -137,7 +137,7 @@ public partial class TuningTab : UserControl
         title.Children.Add(section);
 
         var tag = new Border { HorizontalAlignment = HorizontalAlignment.Left };
-        tag.Bind(IsVisibleProperty, new Binding("Parameters.HasPendingChanges"));
+        tag.Bind(IsVisibleProperty, new Binding("Owner.HasUnsavedFlash"));
         tag.Classes.Add("tag");
         tag.Classes.Add("warn");
         title.Children.Add(tag);
@@ -151,7 +151,7 @@ public partial class TuningTab : UserControl
 
         var tagText = new TextBlock { TextWrapping = TextWrapping.Wrap };
         Grid.SetColumn(tagText, 1);
-        tagText.Bind(TextBlock.TextProperty, new Binding("PendingChangesText"));
+        tagText.Bind(TextBlock.TextProperty, new Binding("SaveToFlashNotice"));
         tagGrid.Children.Add(tagText);
 
         var side = new WrapPanel { VerticalAlignment = VerticalAlignment.Center };
@@ -165,20 +165,20 @@ public partial class TuningTab : UserControl
             Content = "롤·피치 같이 바꾸기",
             VerticalAlignment = VerticalAlignment.Center,
         };
-        link.Bind(ToggleButton.IsCheckedProperty, new Binding("LinkRollPitch"));
+        link.Bind(ToggleButton.IsCheckedProperty, new Binding("IsRollPitchLinked"));
         ToolTip.SetTip(link, "체크하면 롤 각속도/각도 편집 시 피치에도 동일한 값이 자동으로 복사됩니다.");
         side.Children.Add(link);
 
         var save = new Button { Content = CreateButtonContent("IconSave", "플래시 저장") };
-        save.Bind(IsVisibleProperty, new Binding("Parameters.HasPendingChanges"));
+        save.Bind(IsVisibleProperty, new Binding("Owner.HasUnsavedFlash"));
         save.Classes.Add("secondary");
-        save.Bind(Button.CommandProperty, new Binding("Parameters.SaveToFlashCommand"));
+        save.Bind(Button.CommandProperty, new Binding("Owner.SaveUnsavedToFlashCommand"));
         ApplyControlSize(save);
         ToolTip.SetTip(save, "파라미터를 FC 비휘발성 플래시에 영구 저장합니다. 재부팅 후에도 유지하려면 반드시 저장해야 합니다.");
         side.Children.Add(save);
 
         var reload = new Button { Content = CreateButtonContent("IconRefresh", "다시 읽기") };
-        reload.Bind(Button.CommandProperty, new Binding("ResyncCommand"));
+        reload.Bind(Button.CommandProperty, new Binding("ReloadAllCommand"));
         ApplyControlSize(reload);
         ToolTip.SetTip(reload, "FC로부터 읽어온 최신 파라미터 값으로 화면을 다시 동기화합니다.");
         side.Children.Add(reload);
@@ -211,9 +211,9 @@ public partial class TuningTab : UserControl
 
         var cards = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<TuningCardViewModel>((_, _) => CreateTuningCardView()),
+            ItemTemplate = new FuncDataTemplate<TuningCardViewModel>((_, _) => BuildCard()),
         };
-        cards.Bind(ItemsControl.ItemsSourceProperty, new Binding("Cards"));
+        cards.Bind(ItemsControl.ItemsSourceProperty, new Binding("AllCards"));
 
         var cardsScroll = new ScrollViewer { Content = cards };
         cardsScroll.Classes.Add("tuningCards");
@@ -270,11 +270,11 @@ public partial class TuningTab : UserControl
         presetLabel.Classes.Add("cmdGroupLabel");
         presets.Children.Add(presetLabel);
 
-        presets.Children.Add(CreatePresetButton("자세", "SelectAttitudePresetCommand",
+        presets.Children.Add(CreatePresetButton("자세", "ApplyPresetAttitudeCommand",
             "자세 채널(att.roll, att.pitch, att.yaw)만 선택합니다."));
-        presets.Children.Add(CreatePresetButton("자이로", "SelectGyroPresetCommand",
+        presets.Children.Add(CreatePresetButton("자이로", "ApplyPresetGyroCommand",
             "자이로 채널(imu.gyro_x, imu.gyro_y, imu.gyro_z)만 선택합니다."));
-        presets.Children.Add(CreatePresetButton("진동", "SelectVibePresetCommand",
+        presets.Children.Add(CreatePresetButton("진동", "ApplyPresetVibrationCommand",
             "진동 채널(vibe.x, vibe.y, vibe.z)만 선택합니다."));
 
         var window = new StackPanel { Orientation = Orientation.Horizontal };
@@ -287,11 +287,11 @@ public partial class TuningTab : UserControl
 
         var windowCombo = new ComboBox
         {
-            ItemTemplate = new FuncDataTemplate<double>((_, _) => CreateWindowOptionView()),
+            ItemTemplate = SecondsTemplate,
         };
-        windowCombo.Bind(ItemsControl.ItemsSourceProperty, new Binding("WindowOptions"));
+        windowCombo.Bind(ItemsControl.ItemsSourceProperty, new Binding("TimeWindowOptions"));
         windowCombo.Bind(SelectingItemsControl.SelectedItemProperty,
-            new Binding("SelectedWindowSeconds") { Mode = BindingMode.TwoWay });
+            new Binding("SelectedTimeWindow") { Mode = BindingMode.TwoWay });
         BindResource(windowCombo, MinHeightProperty, "HeightControl");
         BindResource(windowCombo, TemplatedControl.PaddingProperty, "PaddingInput");
         window.Children.Add(windowCombo);
@@ -307,7 +307,7 @@ public partial class TuningTab : UserControl
 
         var clear = new Button { Content = "지우기" };
         clear.Classes.Add("danger");
-        clear.Bind(Button.CommandProperty, new Binding("ClearCommand"));
+        clear.Bind(Button.CommandProperty, new Binding("ClearChartCommand"));
         ApplyControlSize(clear);
         ToolTip.SetTip(clear, "그래프 버퍼의 모든 데이터를 비웁니다.");
         tools.Children.Add(clear);
@@ -343,10 +343,10 @@ public partial class TuningTab : UserControl
 
         var channels = new ItemsControl
         {
-            ItemsPanel = new FuncTemplate<Panel?>(() => CreateChannelItemsPanel()),
-            ItemTemplate = new FuncDataTemplate<TuningChartChannelViewModel>((_, _) => CreateChartChannelView()),
+            ItemsPanel = WrapItemsPanel,
+            ItemTemplate = SeriesToggleTemplate,
         };
-        channels.Bind(ItemsControl.ItemsSourceProperty, new Binding("ChartChannels"));
+        channels.Bind(ItemsControl.ItemsSourceProperty, new Binding("AvailableChannels"));
 
         var channelsScroll = new ScrollViewer { Content = channels };
         BindResource(channelsScroll, MaxHeightProperty, "HeightChannelList");

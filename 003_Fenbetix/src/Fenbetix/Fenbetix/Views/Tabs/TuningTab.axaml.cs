@@ -4,6 +4,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Fenbetix.Core;
@@ -14,11 +15,6 @@ namespace Fenbetix.Views.Tabs;
 /// <summary>튜닝 탭 — 파라미터 로드 / 편집 / 기본값 되돌리기 / FC 쓰기.</summary>
 public partial class TuningTab : UserControl
 {
-    public TuningTab()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>파라미터 한 줄 템플릿.</summary>
     public IDataTemplate ParamRowTemplate => new FuncDataTemplate<object>((_, _) => BuildParamRow());
 
@@ -55,11 +51,11 @@ public partial class TuningTab : UserControl
 
         var summaryText = new TextBlock();
         nameStack.Children.Add(summaryText);
-        summaryText.Bind(TextBlock.TextProperty, new Binding("Summary"));
+        summaryText.Bind(TextBlock.TextProperty, new Binding("Description"));
         BindResource(summaryText, TextBlock.FontSizeProperty, "FontSizeMeta");
         BindResource(summaryText, TextBlock.ForegroundProperty, "TextMutedBrush");
         summaryText.TextTrimming = TextTrimming.CharacterEllipsis;
-        summaryText.Bind(ToolTip.TipProperty, new Binding("Summary"));
+        summaryText.Bind(ToolTip.TipProperty, new Binding("Description"));
 
         // FC 현재값
         var fcValueText = new TextBlock();
@@ -146,11 +142,11 @@ public partial class TuningTab : UserControl
         // 상태 메시지
         var statusText = new TextBlock();
         rowStack.Children.Add(statusText);
-        statusText.Bind(TextBlock.TextProperty, new Binding("StatusMessage"));
+        statusText.Bind(TextBlock.TextProperty, new Binding("StatusText"));
         statusText.Classes.Add("status");
-        statusText.BindClass("error", new Binding("IsStatusError"), null!);
+        statusText.Classes.Add("error");
         BindResource(statusText, Layoutable.MarginProperty, "MarginInlineNoteB");
-        statusText.Bind(Visual.IsVisibleProperty, new Binding("StatusMessage") { Converter = StringConverters.IsNotNullOrEmpty });
+        statusText.Bind(Visual.IsVisibleProperty, new Binding("StatusText") { Converter = StringConverters.IsNotNullOrEmpty });
 
         return row;
     }
@@ -159,7 +155,4 @@ public partial class TuningTab : UserControl
         new ColumnDefinition { Width = StaticResource(widthKey) is GridLength width ? width : GridLength.Auto };
 
     private object? StaticResource(string key) => this.FindResource(key);
-
-    private static void BindResource(Control target, AvaloniaProperty property, string key) =>
-        target.Bind(property, target.GetResourceObservable(key));
 }
