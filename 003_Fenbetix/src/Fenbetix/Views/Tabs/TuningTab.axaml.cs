@@ -27,6 +27,11 @@ public partial class TuningTab : UserControl
         tableHead.Setters.Add(new Setter(Border.PaddingProperty, new DynamicResourceExtension("PaddingRow")));
         Styles.Add(tableHead);
 
+        // 넓은 화면: reflow 격자의 곁 칸은 오른쪽 열에 둔다.
+        var reflowSide = new Style(x => x.OfType<Grid>().Class("reflow").Child().Class("rf-side"));
+        reflowSide.Setters.Add(new Setter(Grid.ColumnProperty, 1));
+        Styles.Add(reflowSide);
+
         var page = new DockPanel();
         BindResource(page, MarginProperty, "PaddingPanel");
         page.Children.Add(CreateHeader());
