@@ -27,10 +27,19 @@ public partial class TuningTab : UserControl
         tableHead.Setters.Add(new Setter(Border.PaddingProperty, new DynamicResourceExtension("PaddingRow")));
         Styles.Add(tableHead);
 
-        // 넓은 화면: reflow 격자의 곁 칸은 오른쪽 열에 둔다.
+        // 넓은 화면: reflow 격자의 본 칸과 곁 칸은 두 행에 걸쳐 나란히 둔다.
+        var reflowMain = new Style(x => x.OfType<Grid>().Class("reflow").Child().Class("rf-main"));
+        reflowMain.Setters.Add(new Setter(Grid.RowSpanProperty, 2));
+        Styles.Add(reflowMain);
         var reflowSide = new Style(x => x.OfType<Grid>().Class("reflow").Child().Class("rf-side"));
         reflowSide.Setters.Add(new Setter(Grid.ColumnProperty, 1));
+        reflowSide.Setters.Add(new Setter(Grid.RowSpanProperty, 2));
         Styles.Add(reflowSide);
+
+        // 페이지는 창 높이에 맞추고 카드 목록이 안에서 스크롤된다.
+        var pageFit = new Style(x => x.OfType<ScrollViewer>().Class("pageScroll"));
+        pageFit.Setters.Add(new Setter(ScrollViewer.VerticalScrollBarVisibilityProperty, ScrollBarVisibility.Disabled));
+        Styles.Add(pageFit);
 
         var page = new DockPanel();
         BindResource(page, MarginProperty, "PaddingPanel");
