@@ -16,7 +16,7 @@ public partial class TelemetryTab : UserControl
     {
         var row = new Border();
         row.Classes.Add("kvRow");
-        row.Bind(Visual.IsVisibleProperty, new Binding("IsInterfaceAvailable"));
+        row.Bind(Visual.IsVisibleProperty, new Binding("IsVisible"));
 
         var menu = new ContextMenu();
         row.ContextMenu = menu;
@@ -33,7 +33,7 @@ public partial class TelemetryTab : UserControl
         var key = new TextBlock();
         grid.Children.Add(key);
         Grid.SetColumn(key, 0);
-        key.Bind(TextBlock.TextProperty, new Binding("DisplayLabel"));
+        key.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
         key.Classes.Add("key");
 
         var staleTag = new Border();
@@ -48,7 +48,7 @@ public partial class TelemetryTab : UserControl
         var value = new TextBlock();
         grid.Children.Add(value);
         Grid.SetColumn(value, 2);
-        value.Bind(TextBlock.TextProperty, new Binding("ValueText"));
+        value.Bind(TextBlock.TextProperty, new Binding("Display"));
         value.Classes.Add("value");
         value.Bind(Layoutable.MinWidthProperty, value.GetResourceObservable("WidthValueColumn"));
 
@@ -59,7 +59,7 @@ public partial class TelemetryTab : UserControl
         chartToggle.Classes.Add("chartToggle");
         chartToggle.BindClass("charted", new Binding("IsCharted"), null);
         chartToggle.Bind(Button.CommandProperty, new Binding("ToggleChartCommand"));
-        chartToggle.Bind(AutomationProperties.NameProperty, new Binding("DisplayLabel") { StringFormat = "{0} 그래프에 넣기·빼기" });
+        chartToggle.Bind(AutomationProperties.NameProperty, new Binding("DisplayName") { StringFormat = "{0} 그래프에 넣기·빼기" });
         ToolTip.SetTip(chartToggle, "이 값의 최근 변화를 탭 위 그래프에 넣거나 뺍니다.");
 
         var icon = new PathIcon();

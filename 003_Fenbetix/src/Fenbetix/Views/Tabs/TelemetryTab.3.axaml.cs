@@ -8,41 +8,13 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Styling;
-using Avalonia.Threading;
 using Fenbetix.Controls;
-using Fenbetix.Helpers;
-using Fenbetix.Models;
 using Fenbetix.ViewModels;
 
 namespace Fenbetix.Views.Tabs;
 
 public partial class TelemetryTab : UserControl
 {
-	public TelemetryTab()
-	{
-		InitializeComponent();
-	}
-
-	protected override void OnDataContextChanged(System.EventArgs e)
-	{
-		base.OnDataContextChanged(e);
-		if (DataContext is MainViewModel vm)
-			vm.Telemetry.FlightSessionStarted += OnFlightSessionStarted;
-	}
-
-	protected override void OnUnloaded(System.EventArgs e)
-	{
-		base.OnUnloaded(e);
-		if (DataContext is MainViewModel vm)
-			vm.Telemetry.FlightSessionStarted -= OnFlightSessionStarted;
-	}
-
-	private static void OnFlightSessionStarted()
-	{
-		UiThreadDispatcher.Post(() => TelemetryTileLayout.TryReconcileFromCurrentDataContext(),
-			DispatcherPriority.Background);
-	}
-
 	// Row of the IMU comparison list: a key followed by up to three value columns.
 	private static Control BuildImuCompareRow()
 	{
@@ -52,12 +24,11 @@ public partial class TelemetryTab : UserControl
 		Grid.SetColumn(key, 0);
 		key.Bind(TextBlock.TextProperty, new Binding("Label"));
 		key.Classes.Add("key");
-		key.Bind(ToolTip.TipProperty, new Binding("Description"));
 		grid.Children.Add(key);
 
-		grid.Children.Add(CreateImuCell(1, "Imu1Text", onlyWithSecondaryImu: false, secondaryText: false));
-		grid.Children.Add(CreateImuCell(2, "Imu2Text", onlyWithSecondaryImu: true, secondaryText: false));
-		grid.Children.Add(CreateImuCell(3, "DeltaText", onlyWithSecondaryImu: true, secondaryText: true));
+		grid.Children.Add(CreateImuCell(1, "Imu0Text", onlyWithSecondaryImu: false, secondaryText: false));
+		grid.Children.Add(CreateImuCell(2, "Imu1Text", onlyWithSecondaryImu: true, secondaryText: false));
+		grid.Children.Add(CreateImuCell(3, "DifferenceText", onlyWithSecondaryImu: true, secondaryText: true));
 
 		var row = new Border { Child = grid };
 		row.Classes.Add("kvRow");
@@ -76,7 +47,7 @@ public partial class TelemetryTab : UserControl
 		cell.Bind(Layoutable.WidthProperty, cell.GetResourceObservable("WidthImuCompareColumn"));
 		if (onlyWithSecondaryImu)
 		{
-			cell.Bind(Visual.IsVisibleProperty, new Binding("DataContext.Telemetry.HasSecondaryImu")
+			cell.Bind(Visual.IsVisibleProperty, new Binding("DataContext.ImuComparison.HasImu1")
 			{
 				RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) }
 			});

@@ -175,9 +175,9 @@
                 Children =
                 {
                     new TextBlock { Classes = { "cmdGroupLabel" }, Text = "기록" },
-                    CommandButton("기록 시작", "StartRecordingCommand", "primary", "FC가 보내는 값을 모두 모읍니다. 저장하지 않은 앞 기록은 버립니다."),
-                    CommandButton("기록 멈춤", "StopRecordingCommand", "danger", null),
-                    CommandButton("CSV로 저장", "ExportCsvCommand", null, "줄 하나가 값 하나입니다: 시작 후 초, UTC 시각, 채널, 값, 단위."),
+                    CommandButton("기록 시작", "StartTelemetryRecordingCommand", "primary", "FC가 보내는 값을 모두 모읍니다. 저장하지 않은 앞 기록은 버립니다."),
+                    CommandButton("기록 멈춤", "StopTelemetryRecordingCommand", "danger", null),
+                    CommandButton("CSV로 저장", "SaveTelemetryRecordingCommand", null, "줄 하나가 값 하나입니다: 시작 후 초, UTC 시각, 채널, 값, 단위."),
                 }
             };
             BindGaps(commands);
@@ -199,7 +199,7 @@
             BindResource(chipContent, StackPanel.SpacingProperty, "GapSmall");
 
             var chip = new Border { Classes = { "chip", "recording" }, Child = chipContent };
-            chip.Bind(Visual.IsVisibleProperty, new Binding("IsRecording"));
+            chip.Bind(Visual.IsVisibleProperty, new Binding("IsTelemetryRecording"));
 
             var summary = new TextBlock
             {
@@ -207,7 +207,7 @@
                 TextWrapping = TextWrapping.NoWrap,
                 VerticalAlignment = VerticalAlignment.Center,
             };
-            summary.Bind(TextBlock.TextProperty, new Binding("RecordingSummary"));
+            summary.Bind(TextBlock.TextProperty, new Binding("TelemetryRecordingText"));
             if (FindStaticResource("MonoFontFamily") is FontFamily mono)
             {
                 summary.FontFamily = mono;
@@ -229,9 +229,9 @@
             var searchIcon = new PathIcon { Classes = { "inlineIcon" }, Data = FindStaticResource("IconSearch") as Geometry };
             BindResource(searchIcon, Layoutable.MarginProperty, "MarginRightS");
 
-            var filter = new TextBox { Classes = { "bare" }, PlaceholderText = "이름·채널 거르기" };
+            var filter = new TextBox { Classes = { "bare" }, Watermark = "이름·채널 거르기" };
             Grid.SetColumn(filter, 1);
-            filter.Bind(TextBox.TextProperty, new Binding("FilterText") { Mode = BindingMode.TwoWay });
+            filter.Bind(TextBox.TextProperty, new Binding("TelemetryFilter") { Mode = BindingMode.TwoWay });
             AutomationProperties.SetName(filter, "텔레메트리 이름 거르기");
             AutomationProperties.SetAutomationId(filter, "Telemetry.Filter");
             BindResource(filter, TemplatedControl.PaddingProperty, "PaddingInput");
@@ -280,20 +280,20 @@
                 ItemsPanel = new FuncTemplate<Panel>(CreateChartSeriesPanel),
                 ItemTemplate = new FuncDataTemplate<TelemetryChartSeriesViewModel>((item, _) => CreateChartSeriesItem(item)),
             };
-            series.Bind(ItemsControl.ItemsSourceProperty, new Binding("Chart.Series"));
+            series.Bind(ItemsControl.ItemsSourceProperty, new Binding("TelemetryChart.Series"));
 
             var window = new ComboBox
             {
                 VerticalAlignment = VerticalAlignment.Center,
                 ItemTemplate = new FuncDataTemplate<double>((item, _) => CreateChartWindowItem(item)),
             };
-            window.Bind(ItemsControl.ItemsSourceProperty, new Binding("Chart.WindowOptions"));
-            window.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("Chart.SelectedWindow") { Mode = BindingMode.TwoWay });
+            window.Bind(ItemsControl.ItemsSourceProperty, new Binding("TelemetryChart.TimeWindowOptions"));
+            window.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("TelemetryChart.SelectedTimeWindow") { Mode = BindingMode.TwoWay });
             BindResource(window, Layoutable.MinHeightProperty, "HeightControl");
             BindResource(window, TemplatedControl.PaddingProperty, "PaddingInput");
             ToolTip.SetTip(window, "그래프에 보일 최근 시간");
 
-            var clear = CommandButton("모두 빼기", "Chart.ClearCommand", null, null);
+            var clear = CommandButton("모두 빼기", "TelemetryChart.ClearSeriesCommand", null, null);
             clear.VerticalAlignment = VerticalAlignment.Center;
 
             var headerItems = new WrapPanel
@@ -321,7 +321,7 @@
 
             var warningText = new TextBlock { TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center };
             Grid.SetColumn(warningText, 1);
-            warningText.Bind(TextBlock.TextProperty, new Binding("Chart.Warning"));
+            warningText.Bind(TextBlock.TextProperty, new Binding("TelemetryChart.Notice"));
             BindResource(warningText, TextBlock.FontSizeProperty, "FontSizeCaption");
 
             var warning = new Border
@@ -339,11 +339,11 @@
             };
             DockPanel.SetDock(warning, Dock.Top);
             BindResource(warning, Layoutable.MarginProperty, "MarginBelowS");
-            warning.Bind(Visual.IsVisibleProperty, new Binding("Chart.Warning") { Converter = StringConverters.IsNotNullOrEmpty });
+            warning.Bind(Visual.IsVisibleProperty, new Binding("TelemetryChart.Notice") { Converter = StringConverters.IsNotNullOrEmpty });
 
             var chart = new LiveChartControl { HorizontalAlignment = HorizontalAlignment.Stretch };
-            chart.Bind(LiveChartControl.ViewModelProperty, new Binding("Chart"));
-            chart.Bind(Visual.IsVisibleProperty, new Binding("Chart.HasSeries"));
+            chart.Bind(LiveChartControl.ViewModelProperty, new Binding("TelemetryChart"));
+            chart.Bind(Visual.IsVisibleProperty, new Binding("TelemetryChart.HasSeries"));
 
             var card = new Border
             {
@@ -360,7 +360,7 @@
             };
             DockPanel.SetDock(card, Dock.Top);
             BindResource(card, Layoutable.MarginProperty, "MarginBelowM");
-            card.Bind(Visual.IsVisibleProperty, new Binding("Chart.HasSeries"));
+            card.Bind(Visual.IsVisibleProperty, new Binding("TelemetryChart.HasSeries"));
             return card;
         }
 
@@ -382,7 +382,7 @@
                 }
             };
             DockPanel.SetDock(empty, Dock.Top);
-            empty.Bind(Visual.IsVisibleProperty, new Binding("!Telemetry.HasValues"));
+            empty.Bind(Visual.IsVisibleProperty, new Binding("!Telemetry.Count"));
             return empty;
         }
 
@@ -390,10 +390,10 @@
         {
             var groups = new ItemsControl
             {
-                ItemsPanel = new FuncTemplate<Panel>(CreateGroupPanel),
+                ItemsPanel = new FuncTemplate<Panel>(BuildTelemetryCardsPanel),
                 ItemTemplate = new FuncDataTemplate<TelemetryGroupViewModel>((item, _) => CreateGroupItem(item)),
             };
-            groups.Bind(ItemsControl.ItemsSourceProperty, new Binding("Groups"));
+            groups.Bind(ItemsControl.ItemsSourceProperty, new Binding("TelemetryGroups"));
 
             return new ScrollViewer
             {
@@ -407,6 +407,83 @@
                     }
                 }
             };
+        }
+
+        private static Panel CreateChartSeriesPanel()
+        {
+            var panel = new WrapPanel { Orientation = Orientation.Horizontal };
+            BindGaps(panel);
+            return panel;
+        }
+
+        // 그래프에 올린 채널 칩: 색 견본, 이름, 빼기 단추.
+        private static Control CreateChartSeriesItem(TelemetryChartSeriesViewModel item)
+        {
+            var swatch = new Rectangle { VerticalAlignment = VerticalAlignment.Center };
+            swatch.Bind(Shape.FillProperty, new Binding("Brush"));
+            BindResource(swatch, Layoutable.WidthProperty, "SizeLegendSwatch");
+            BindResource(swatch, Layoutable.HeightProperty, "SizeLegendSwatch");
+            BindResource(swatch, Rectangle.RadiusXProperty, "RadiusLegendSwatch");
+            BindResource(swatch, Rectangle.RadiusYProperty, "RadiusLegendSwatch");
+
+            var name = new TextBlock { FontWeight = FontWeight.SemiBold, VerticalAlignment = VerticalAlignment.Center };
+            name.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+
+            var remove = new Button { Content = "빼기", VerticalAlignment = VerticalAlignment.Center };
+            remove.Bind(Button.CommandProperty, new Binding("DataContext.TelemetryChart.RemoveSeriesCommand")
+            {
+                RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) }
+            });
+            remove.Bind(Button.CommandParameterProperty, new Binding("."));
+            BindResource(remove, TemplatedControl.PaddingProperty, "PaddingChip");
+            BindResource(remove, TemplatedControl.FontSizeProperty, "FontSizeCaption");
+            ToolTip.SetTip(remove, "이 채널을 그래프에서 뺍니다.");
+
+            var content = new StackPanel { Orientation = Orientation.Horizontal, Children = { swatch, name, remove } };
+            BindResource(content, StackPanel.SpacingProperty, "GapSmall");
+            return new Border { Classes = { "chip" }, Child = content };
+        }
+
+        private static Control CreateChartWindowItem(double item)
+        {
+            var text = new TextBlock();
+            text.Bind(TextBlock.TextProperty, new Binding(".") { StringFormat = "최근 {0:0}초" });
+            return text;
+        }
+
+        // 그룹 하나: 펼침 카드 머리(아이콘, 이름, 줄 수)와 값 줄 목록.
+        private Control CreateGroupItem(TelemetryGroupViewModel item)
+        {
+            var header = new StackPanel { Orientation = Orientation.Horizontal };
+            BindResource(header, StackPanel.SpacingProperty, "GapMedium");
+            header.Children.Add(new PathIcon { Classes = { "groupIcon" }, Data = FindStaticResource("IconPulse") as Geometry });
+
+            var title = new TextBlock { Classes = { "subsection" }, VerticalAlignment = VerticalAlignment.Center };
+            title.Bind(TextBlock.TextProperty, new Binding("Title"));
+            header.Children.Add(title);
+
+            var countText = new TextBlock();
+            countText.Bind(TextBlock.TextProperty, new Binding("Rows.Count"));
+            header.Children.Add(new Border { Classes = { "countPill" }, Child = countText });
+
+            var rows = new ItemsControl
+            {
+                ItemTemplate = new FuncDataTemplate<TelemetryRowViewModel>((_, _) => BuildEntryRow()),
+            };
+            rows.Bind(ItemsControl.ItemsSourceProperty, new Binding("Rows"));
+
+            var expander = new Expander
+            {
+                Classes = { "group", "cardExpander" },
+                HorizontalAlignment = HorizontalAlignment.Stretch,
+                HorizontalContentAlignment = HorizontalAlignment.Stretch,
+                Header = header,
+                Content = rows,
+            };
+            expander.Bind(Expander.IsExpandedProperty, new Binding("IsExpanded") { Mode = BindingMode.TwoWay });
+            expander.Bind(Visual.IsVisibleProperty, new Binding("IsVisible"));
+            BindResource(expander, TemplatedControl.PaddingProperty, "PaddingRow");
+            return expander;
         }
 
         private Control BuildImuCard()
@@ -437,15 +514,15 @@
             Grid.SetColumn(units, 0);
 
             var imu1Header = ColumnHeader("IMU1", 2);
-            imu1Header.Bind(Visual.IsVisibleProperty, new Binding("Imu.HasSecondImu"));
+            imu1Header.Bind(Visual.IsVisibleProperty, new Binding("ImuComparison.HasImu1"));
             var diffHeader = ColumnHeader("차이", 3);
-            diffHeader.Bind(Visual.IsVisibleProperty, new Binding("Imu.HasSecondImu"));
+            diffHeader.Bind(Visual.IsVisibleProperty, new Binding("ImuComparison.HasImu1"));
 
             var rows = new ItemsControl
             {
-                ItemTemplate = new FuncDataTemplate<ImuComparisonRowViewModel>((item, _) => CreateImuRow(item)),
+                ItemTemplate = new FuncDataTemplate<ImuComparisonRowViewModel>((_, _) => BuildImuCompareRow()),
             };
-            rows.Bind(ItemsControl.ItemsSourceProperty, new Binding("Imu.Rows"));
+            rows.Bind(ItemsControl.ItemsSourceProperty, new Binding("ImuComparison.Rows"));
 
             var table = new StackPanel
             {
@@ -462,12 +539,12 @@
             };
             BindResource(table, StackPanel.SpacingProperty, "GapSmall");
 
-            var imu0Rate = RateTag("IMU0", "Imu.Imu0Rate", "IMU0 센서 자체 샘플링 주파수(IMU_SHZ). 제어 루프 주파수(CTRL_HZ)는 기본 정보 탭 시스템 카드에 있습니다.");
-            var imu0Lost = LossTag("Imu.Imu0LossRising", "Imu.Imu0Lost", "부팅 뒤 놓친 IMU0 샘플 누적 수(IMU_LOST). 직전 값보다 늘면 경고색이고, 더 늘지 않으면 풀립니다.");
-            var imu1Rate = RateTag("IMU1", "Imu.Imu1Rate", "IMU1 센서 자체 샘플링 주파수(IMU1_SHZ, xfc01만).");
-            imu1Rate.Bind(Visual.IsVisibleProperty, new Binding("Imu.HasImu1Rate"));
-            var imu1Lost = LossTag("Imu.Imu1LossRising", "Imu.Imu1Lost", "부팅 뒤 놓친 IMU1 샘플 누적 수(IMU1_LOST). 직전 값보다 늘면 경고색이고, 더 늘지 않으면 풀립니다.");
-            imu1Lost.Bind(Visual.IsVisibleProperty, new Binding("Imu.HasImu1Rate"));
+            var imu0Rate = RateTag("IMU0", "ImuComparison.SamplingText", "IMU0 센서 자체 샘플링 주파수(IMU_SHZ). 제어 루프 주파수(CTRL_HZ)는 기본 정보 탭 시스템 카드에 있습니다.");
+            var imu0Lost = LossTag("ImuComparison.IsLostWarning", "ImuComparison.LostText", "부팅 뒤 놓친 IMU0 샘플 누적 수(IMU_LOST). 직전 값보다 늘면 경고색이고, 더 늘지 않으면 풀립니다.");
+            var imu1Rate = RateTag("IMU1", "ImuComparison.Imu1SamplingText", "IMU1 센서 자체 샘플링 주파수(IMU1_SHZ, xfc01만).");
+            imu1Rate.Bind(Visual.IsVisibleProperty, new Binding("ImuComparison.HasImu1Sampling"));
+            var imu1Lost = LossTag("ImuComparison.IsImu1LostWarning", "ImuComparison.Imu1LostText", "부팅 뒤 놓친 IMU1 샘플 누적 수(IMU1_LOST). 직전 값보다 늘면 경고색이고, 더 늘지 않으면 풀립니다.");
+            imu1Lost.Bind(Visual.IsVisibleProperty, new Binding("ImuComparison.HasImu1Sampling"));
 
             var tags = new WrapPanel { Children = { imu0Rate, imu0Lost, imu1Rate, imu1Lost } };
             BindGaps(tags);
@@ -477,14 +554,14 @@
                 Classes = { "hint" },
                 Text = "IMU1은 오프셋 보정을 적용하지 않은 값입니다. 가속도 수십 mG(약 0.1~0.5 m/s²), 자이로 약 1 °/s 차이는 정상입니다. IMU0 온도는 IMU_TEMP 값이라 차이를 내지 않습니다.",
             };
-            secondImuNote.Bind(Visual.IsVisibleProperty, new Binding("Imu.HasSecondImu"));
+            secondImuNote.Bind(Visual.IsVisibleProperty, new Binding("ImuComparison.HasImu1"));
 
             var singleImuNote = new TextBlock
             {
                 Classes = { "hint" },
                 Text = "둘째 IMU(SCALED_IMU2)가 오지 않습니다 — IMU가 하나인 보드(Dock)이거나 이전 펌웨어입니다.",
             };
-            singleImuNote.Bind(Visual.IsVisibleProperty, new Binding("!Imu.HasSecondImu"));
+            singleImuNote.Bind(Visual.IsVisibleProperty, new Binding("!ImuComparison.HasImu1"));
 
             var side = new StackPanel { Classes = { "imuSide" }, Children = { tags, secondImuNote, singleImuNote } };
             BindResource(side, StackPanel.SpacingProperty, "GapSmall");
@@ -502,7 +579,7 @@
 
             var card = new Border { Classes = { "card" }, Child = content };
             BindResource(card, Layoutable.MarginProperty, "MarginBelowM");
-            card.Bind(Visual.IsVisibleProperty, new Binding("Imu.IsAvailable"));
+            card.Bind(Visual.IsVisibleProperty, new Binding("ImuComparison.HasData"));
             return card;
         }
 
