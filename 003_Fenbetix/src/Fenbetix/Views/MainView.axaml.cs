@@ -213,6 +213,8 @@ public partial class MainView : UserControl
         var narrowBand = IsNarrowBand;
 
         Grid.SetColumn(_tabStrip, wide ? Col(ShellSlot.Nav) : Col(ShellSlot.Content));
+        Grid.SetRow(_tabStrip, wide ? 0 : 1);
+        Grid.SetRowSpan(_tabStrip, wide ? 3 : 1);
         Grid.SetColumn(_sidePanel, narrowBand ? Col(ShellSlot.Content) : Col(ShellSlot.Side));
         Grid.SetRowSpan(_sidePanel, narrowBand ? 1 : 3);
         Grid.SetColumn(_tabContent, Col(ShellSlot.Content));
