@@ -14,7 +14,7 @@ public partial class TelemetryTab : UserControl
 {
     private Control BuildEntryRow()
     {
-        var row = new Border();
+        var row = new Border { Background = Brushes.Transparent };
         row.Classes.Add("kvRow");
         row.Bind(Visual.IsVisibleProperty, new Binding("IsVisible"));
 

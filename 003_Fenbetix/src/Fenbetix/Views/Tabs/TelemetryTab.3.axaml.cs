@@ -42,6 +42,7 @@ public partial class TelemetryTab : UserControl
 		cell.Bind(TextBlock.TextProperty, new Binding(path));
 		cell.Classes.Add("value");
 		cell.Classes.Add("imuCell");
+		cell.TextAlignment = TextAlignment.Right;
 		if (secondaryText)
 			cell.Bind(TextBlock.ForegroundProperty, cell.GetResourceObservable("TextSecondaryBrush"));
 		cell.Bind(Layoutable.WidthProperty, cell.GetResourceObservable("WidthImuCompareColumn"));

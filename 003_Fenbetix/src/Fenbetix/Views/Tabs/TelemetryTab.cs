@@ -205,6 +205,7 @@
             {
                 Classes = { "hint" },
                 TextWrapping = TextWrapping.NoWrap,
+                TextTrimming = TextTrimming.CharacterEllipsis,
                 VerticalAlignment = VerticalAlignment.Center,
             };
             summary.Bind(TextBlock.TextProperty, new Binding("TelemetryRecordingText"));
@@ -476,6 +477,7 @@
             {
                 Classes = { "group", "cardExpander" },
                 HorizontalAlignment = HorizontalAlignment.Stretch,
+                VerticalAlignment = VerticalAlignment.Top,
                 HorizontalContentAlignment = HorizontalAlignment.Stretch,
                 Header = header,
                 Content = rows,
@@ -596,19 +598,18 @@
             var value = new TextBlock { Classes = { "v" } };
             value.Bind(TextBlock.TextProperty, new Binding(valuePath));
 
-            var tag = new Border
+            var pair = new StackPanel
             {
-                Classes = { "valueTag" },
-                Child = new StackPanel
+                Orientation = Orientation.Horizontal,
+                Children =
                 {
-                    Orientation = Orientation.Horizontal,
-                    Children =
-                    {
-                        new TextBlock { Classes = { "k" }, Text = label },
-                        value,
-                    }
+                    new TextBlock { Classes = { "k" }, Text = label },
+                    value,
                 }
             };
+            BindResource(pair, StackPanel.SpacingProperty, "GapSmall");
+
+            var tag = new Border { Classes = { "valueTag" }, Child = pair };
             ToolTip.SetTip(tag, tip);
             return tag;
         }
