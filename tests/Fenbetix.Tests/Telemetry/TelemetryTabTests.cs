@@ -1,6 +1,7 @@
 using System.Buffers.Binary;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Fenbetix.Abstractions.Files;
@@ -185,6 +186,25 @@ public class TelemetryTabTests
         Assert.Same(vm.TelemetryChart, chart.ViewModel);
         Assert.True(chart.IsEffectivelyVisible);
         Assert.Contains(window.GetVisualDescendants().OfType<Expander>(), e => e.DataContext is TelemetryGroupViewModel { Title: "ATT · 자세" });
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task CopyValuePutsTheShownValueOnTheClipboard()
+    {
+        await using MainViewModel vm = await SimulatorAsync();
+        vm.SelectedTabIndex = (int)MainTab.Telemetry;
+        var window = new Window { Content = new MainView { DataContext = vm }, Width = 1400, Height = 900 };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+
+        Border row = window.GetVisualDescendants().OfType<Border>().First(b => b.DataContext is TelemetryRowViewModel && b.ContextMenu is not null);
+        var value = (TelemetryRowViewModel)row.DataContext!;
+        row.ContextMenu!.Open(row);
+        ((MenuItem)row.ContextMenu.Items[0]!).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        await Until(() => window.Clipboard!.GetTextAsync().Result is { Length: > 0 });
+
+        Assert.StartsWith(value.Channel + "=", await window.Clipboard!.GetTextAsync());
         window.Close();
     }
 }
