@@ -80,11 +80,6 @@ internal sealed class FakeFc : IAsyncDisposable
         return fc;
     }
 
-    /// <summary>앱(MainViewModel)이 열 링크 끝과 그 FC — 이때 <see cref="Protocol"/>은 시작하지 않는다.</summary>
-    public static FakeFc ForApp(ulong capabilities = 0) => new(capabilities);
-
-    public ILink AppLink => _gcsEnd;
-
     /// <summary>프로토콜이 보낸 다음 <paramref name="messageId"/> 프레임. 다른 메시지는 버린다.</summary>
     public async Task<MavlinkFrame> NextAsync(uint messageId)
     {

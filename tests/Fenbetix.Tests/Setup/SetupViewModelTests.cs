@@ -28,7 +28,7 @@ public class SetupViewModelTests
             ValueTask.FromResult<IReadOnlyList<LinkEndpoint>>([Port]);
 
         public ValueTask<ILink> OpenAsync(LinkEndpoint endpoint, CancellationToken cancellationToken) =>
-            ValueTask.FromResult(fc.AppLink);
+            ValueTask.FromResult(fc.GcsLink);
     }
 
     /// <summary>연결되어 파라미터를 다 읽은 앱과, 하트비트를 보내는 가짜 FC.</summary>
@@ -38,7 +38,7 @@ public class SetupViewModelTests
         private (string Name, float Value)[] _parameters = [];
         private Task _heartbeats = Task.CompletedTask;
 
-        public FakeFc Fc { get; } = FakeFc.ForApp();
+        public FakeFc Fc { get; } = FakeFc.Create();
         public MainViewModel Vm { get; private set; } = null!;
         public volatile bool Armed;
 
