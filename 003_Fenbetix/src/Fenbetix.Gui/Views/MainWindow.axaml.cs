@@ -8,7 +8,7 @@ namespace Fenbetix.Views;
 public partial class MainWindow : Window
 {
     // Esc 롱프레스: 누르면 최소화, HoldToExit 동안 누르고 있으면 종료.
-    private readonly EscapeHoldGesture _escapeHold = new();
+    private EscapeHoldGesture _escapeHold = new();
     private readonly DispatcherTimer _escapeTimer = new() { Interval = EscapeHoldGesture.HoldToExit };
     private bool _escapeDown;
     private WindowState _stateBeforeEscape = WindowState.Normal;
@@ -55,6 +55,7 @@ public partial class MainWindow : Window
                 // 평소의 닫기 경로 — 저장 안 한 쓰기 확인이 보이도록 창을 먼저 되돌린다.
                 WindowState = _stateBeforeEscape;
                 Close();
+                _escapeHold = new EscapeHoldGesture(); // 확인 배너에서 닫기를 취소하면 Esc를 다시 쓴다
                 break;
         }
     }
