@@ -67,12 +67,23 @@ internal sealed class FakeFc : IAsyncDisposable
 
     public FpgaFcProtocol Protocol { get; }
 
+    /// <summary>프로토콜을 시작하지 않은 FC — 앱이 <see cref="GcsLink"/>에 자기 프로토콜을 연다.</summary>
+    public static FakeFc Create(ulong capabilities = 0) => new(capabilities);
+
+    /// <summary>지상국 쪽 링크 끝.</summary>
+    public ILink GcsLink => _gcsEnd;
+
     public static async Task<FakeFc> StartAsync(ulong capabilities = 0)
     {
         var fc = new FakeFc(capabilities);
         await fc.Protocol.StartAsync(fc._gcsEnd, CancellationToken.None);
         return fc;
     }
+
+    /// <summary>앱(MainViewModel)이 열 링크 끝과 그 FC — 이때 <see cref="Protocol"/>은 시작하지 않는다.</summary>
+    public static FakeFc ForApp(ulong capabilities = 0) => new(capabilities);
+
+    public ILink AppLink => _gcsEnd;
 
     /// <summary>프로토콜이 보낸 다음 <paramref name="messageId"/> 프레임. 다른 메시지는 버린다.</summary>
     public async Task<MavlinkFrame> NextAsync(uint messageId)
