@@ -14,7 +14,7 @@ cat > firmware/sitl/build_sitl.sh <<SCRIPT
 # 대역: 펌웨어의 SITL 빌드. firmware 폴더에서 'sh sitl/build_sitl.sh'로 돈다(SITL_DEFS = 고른 보드 기능).
 set -e
 echo "build_sitl (stand-in): SITL_DEFS=\${SITL_DEFS:-}"
-dotnet build "$fcsitl" -c Release -o sitl/out --nologo -v q
+dotnet build "$fcsitl" -c Release -o sitl/out --nologo -v q -clp:ErrorsOnly
 cat > sitl/fc_sitl <<'WRAPPER'
 #!/bin/sh
 # fc_sitl 대역: FcSitl을 자식으로 띄우고, TERM·INT를 자식에게 넘긴 뒤 그 종료 코드로 끝난다.
