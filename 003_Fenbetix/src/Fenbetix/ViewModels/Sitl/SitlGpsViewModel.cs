@@ -69,11 +69,17 @@ public sealed partial class SitlGpsViewModel : ObservableObject, IAsyncDisposabl
             return;
         }
         int port = _owner.RunPort + 3;
-        _streamer = new SitlTcpStreamer("127.0.0.1", port, SendPeriod, BuildFrame);
-        _streamer.ConnectionChanged += (connected, reason) => Dispatcher.UIThread.Post(() =>
-            Status = connected ? $"GPS {port}에 보내는 중" : $"GPS {port}에 연결하는 중…" + (reason is null ? string.Empty : $" ({reason})"));
+        SitlTcpStreamer streamer = _streamer = new SitlTcpStreamer("127.0.0.1", port, SendPeriod, BuildFrame);
+        // 멈춘 뒤에 늦게 온 연결 소식은 상태를 덮지 않는다.
+        streamer.ConnectionChanged += (connected, reason) => Dispatcher.UIThread.Post(() =>
+        {
+            if (ReferenceEquals(_streamer, streamer))
+            {
+                Status = connected ? $"GPS {port}에 보내는 중" : $"GPS {port}에 연결하는 중…" + (reason is null ? string.Empty : $" ({reason})");
+            }
+        });
         Status = $"GPS {port}에 연결하는 중…";
-        _streamer.Start();
+        streamer.Start();
     }
 
     partial void OnIsSendEnabledChanged(bool value)

@@ -66,11 +66,17 @@ public sealed partial class SitlRcViewModel : ObservableObject, IAsyncDisposable
             return;
         }
         int port = _owner.RunPort + 4;
-        _streamer = new SitlTcpStreamer("127.0.0.1", port, SitlRcChannels.SendPeriod, BuildFrame);
-        _streamer.ConnectionChanged += (connected, reason) => Dispatcher.UIThread.Post(() =>
-            Status = connected ? $"RC {port}에 보내는 중" : $"RC {port}에 연결하는 중…" + (reason is null ? string.Empty : $" ({reason})"));
+        SitlTcpStreamer streamer = _streamer = new SitlTcpStreamer("127.0.0.1", port, SitlRcChannels.SendPeriod, BuildFrame);
+        // 멈춘 뒤에 늦게 온 연결 소식은 상태를 덮지 않는다.
+        streamer.ConnectionChanged += (connected, reason) => Dispatcher.UIThread.Post(() =>
+        {
+            if (ReferenceEquals(_streamer, streamer))
+            {
+                Status = connected ? $"RC {port}에 보내는 중" : $"RC {port}에 연결하는 중…" + (reason is null ? string.Empty : $" ({reason})");
+            }
+        });
         Status = $"RC {port}에 연결하는 중…";
-        _streamer.Start();
+        streamer.Start();
     }
 
     partial void OnIsSendEnabledChanged(bool value)
