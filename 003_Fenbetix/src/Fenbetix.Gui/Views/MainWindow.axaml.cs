@@ -19,9 +19,11 @@ public partial class MainWindow : Window
         _escapeTimer.Tick += (_, _) =>
         {
             _escapeTimer.Stop();
-            ApplyEscape(_escapeHold.OnTimerElapsed(_escapeDown && IsActive));
+            var stillDown = TryGetPlatformHandle()?.HandleDescriptor == "XID" ? X11Keyboard.IsEscapeDown() : null;
+            ApplyEscape(_escapeHold.OnTimerElapsed(stillDown ?? (_escapeDown && IsActive)));
         };
-        // 최소화로 키보드를 잃은 창은 Esc를 뗀 것을 볼 수 없다 — 뗀 것으로 보고, 추측으로 닫지 않는다.
+        // 최소화로 키보드를 잃은 창은 Esc를 뗀 것을 볼 수 없다 — X11에서는 키보드 상태를 직접 묻고,
+        // 물을 수 없으면 뗀 것으로 보아 추측으로 닫지 않는다.
         Deactivated += (_, _) => _escapeDown = false;
     }
 
@@ -57,6 +59,49 @@ public partial class MainWindow : Window
                 Close();
                 _escapeHold = new EscapeHoldGesture(); // 확인 배너에서 닫기를 취소하면 Esc를 다시 쓴다
                 break;
+        }
+    }
+}
+
+/// <summary>X11 키보드 상태 — 최소화된 창도 Esc가 아직 눌려 있는지 알 수 있다.</summary>
+internal static class X11Keyboard
+{
+    private const int XK_Escape = 0xff1b;
+
+    [System.Runtime.InteropServices.DllImport("libX11.so.6")]
+    private static extern nint XOpenDisplay(nint name);
+
+    [System.Runtime.InteropServices.DllImport("libX11.so.6")]
+    private static extern int XCloseDisplay(nint display);
+
+    [System.Runtime.InteropServices.DllImport("libX11.so.6")]
+    private static extern byte XKeysymToKeycode(nint display, nint keysym);
+
+    [System.Runtime.InteropServices.DllImport("libX11.so.6")]
+    private static extern int XQueryKeymap(nint display, byte[] keys);
+
+    /// <summary>Esc가 눌려 있으면 true, 물을 수 없으면 null.</summary>
+    public static bool? IsEscapeDown()
+    {
+        try
+        {
+            var display = XOpenDisplay(0);
+            if (display == 0) return null;
+            try
+            {
+                var code = XKeysymToKeycode(display, XK_Escape);
+                var keys = new byte[32];
+                XQueryKeymap(display, keys);
+                return (keys[code / 8] & (1 << (code % 8))) != 0;
+            }
+            finally
+            {
+                XCloseDisplay(display);
+            }
+        }
+        catch (DllNotFoundException)
+        {
+            return null;
         }
     }
 }
