@@ -8,7 +8,7 @@ namespace Fenbetix.ViewModels.Sitl;
 /// 내장 GPS — 정한 위치를 UBX NAV-PVT로 10 Hz마다 GPS 포트(base+3)에 보낸다.
 /// fc_sitl이 자체 GPS(SITL_GPS)를 쓰는 동안에는 보내지 않는다.
 /// </summary>
-public sealed partial class SitlGpsViewModel : ObservableObject, IAsyncDisposable
+public sealed partial class SitlGpsViewModel : SitlStreamViewModel
 {
     private static readonly TimeSpan SendPeriod = TimeSpan.FromMilliseconds(100);
 
@@ -16,16 +16,10 @@ public sealed partial class SitlGpsViewModel : ObservableObject, IAsyncDisposabl
     private static readonly DateTimeOffset GpsEpoch = new(1980, 1, 6, 0, 0, 0, TimeSpan.Zero);
     private const int GpsLeapSeconds = 18;
 
-    private readonly SitlViewModel _owner;
-    private SitlTcpStreamer? _streamer;
-
     public SitlGpsViewModel(SitlViewModel owner)
+        : base(owner)
     {
-        _owner = owner;
     }
-
-    [ObservableProperty]
-    private bool _isSendEnabled;
 
     [ObservableProperty]
     private double _latitude = 37.5665;
@@ -40,63 +34,21 @@ public sealed partial class SitlGpsViewModel : ObservableObject, IAsyncDisposabl
     [ObservableProperty]
     private int _satellites = 12;
 
-    [ObservableProperty]
-    private string _status = "보내지 않음";
-
     /// <summary>SITL이 자체 GPS를 쓰면 켤 수 없다.</summary>
-    public bool CanSend => !_owner.UsesBuiltInGps;
+    public bool CanSend => !Owner.UsesBuiltInGps;
 
     /// <summary>지금 위치의 NAV-PVT 프레임(3D 고정).</summary>
-    public byte[] BuildFrame()
+    public override byte[] BuildFrame()
     {
         var tow = (uint)((long)(DateTimeOffset.UtcNow - GpsEpoch).TotalMilliseconds + GpsLeapSeconds * 1000L) % (7u * 24 * 3600 * 1000);
         return UbxNavPvt.Build(new UbxNavPvtFix(tow, 3, (byte)Math.Clamp(Satellites, 0, 255), Latitude, Longitude, Altitude, 1000));
     }
 
     /// <summary>송신 여부·SITL_GPS·fc_sitl 실행 상태에 맞춰 송신을 시작하거나 멈춘다.</summary>
-    public async Task UpdateAsync()
+    public override async Task UpdateAsync()
     {
         OnPropertyChanged(nameof(CanSend));
-        bool wanted = IsSendEnabled && CanSend && _owner.IsRunActive;
-        if (wanted == (_streamer is not null))
-        {
-            return;
-        }
-        if (!wanted)
-        {
-            await StopAsync();
-            Status = CanSend ? "보내지 않음" : "SITL_GPS를 쓰는 중 — 보내지 않음";
-            return;
-        }
-        int port = _owner.RunPort + 3;
-        SitlTcpStreamer streamer = _streamer = new SitlTcpStreamer("127.0.0.1", port, SendPeriod, BuildFrame);
-        // 멈춘 뒤에 늦게 온 연결 소식은 상태를 덮지 않는다.
-        streamer.ConnectionChanged += (connected, reason) => Dispatcher.UIThread.Post(() =>
-        {
-            if (ReferenceEquals(_streamer, streamer))
-            {
-                Status = connected ? $"GPS {port}에 보내는 중" : $"GPS {port}에 연결하는 중…" + (reason is null ? string.Empty : $" ({reason})");
-            }
-        });
-        Status = $"GPS {port}에 연결하는 중…";
-        streamer.Start();
+        bool wanted = IsSendEnabled && CanSend && Owner.IsRunActive;
+        await SetSendingAsync(wanted, "GPS", Owner.RunPort + 3, SendPeriod, CanSend ? "보내지 않음" : "SITL_GPS를 쓰는 중 — 보내지 않음");
     }
-
-    partial void OnIsSendEnabledChanged(bool value)
-    {
-        _ = UpdateAsync();
-        _owner.RefreshPacingWarning();
-    }
-
-    private async Task StopAsync()
-    {
-        SitlTcpStreamer? streamer = _streamer;
-        _streamer = null;
-        if (streamer is not null)
-        {
-            await streamer.DisposeAsync();
-        }
-    }
-
-    public async ValueTask DisposeAsync() => await StopAsync();
 }

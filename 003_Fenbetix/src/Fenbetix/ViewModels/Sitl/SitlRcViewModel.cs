@@ -8,18 +8,12 @@ namespace Fenbetix.ViewModels.Sitl;
 /// SITL 조종기 — 가상 스틱 두 개와 시동·모드 스위치를 SBUS 프레임으로 만들어 RC 포트(base+4)에 보낸다.
 /// 송신을 켜고 fc_sitl이 실행 중일 때만 보낸다.
 /// </summary>
-public sealed partial class SitlRcViewModel : ObservableObject, IAsyncDisposable
+public sealed partial class SitlRcViewModel : SitlStreamViewModel
 {
-    private readonly SitlViewModel _owner;
-    private SitlTcpStreamer? _streamer;
-
     public SitlRcViewModel(SitlViewModel owner)
+        : base(owner)
     {
-        _owner = owner;
     }
-
-    [ObservableProperty]
-    private bool _isSendEnabled;
 
     [ObservableProperty]
     private double _roll = SitlRcChannels.StickCenter;
@@ -42,58 +36,16 @@ public sealed partial class SitlRcViewModel : ObservableObject, IAsyncDisposable
     [ObservableProperty]
     private int _modeSlot = 1;
 
-    [ObservableProperty]
-    private string _status = "보내지 않음";
-
     public IReadOnlyList<string> ModeNames => SitlRcChannels.DefaultModeNames;
 
     /// <summary>지금 스틱·스위치의 SBUS 프레임.</summary>
-    public byte[] BuildFrame() =>
+    public override byte[] BuildFrame() =>
         SbusFrame.Build(SitlRcChannels.ToRaw(Roll, Pitch, Throttle, Yaw, IsArmHigh, ModeSlot));
 
     /// <summary>송신 여부와 fc_sitl 실행 상태에 맞춰 송신을 시작하거나 멈춘다.</summary>
-    public async Task UpdateAsync()
+    public override async Task UpdateAsync()
     {
-        bool wanted = IsSendEnabled && _owner.IsRunActive;
-        if (wanted == (_streamer is not null))
-        {
-            return;
-        }
-        if (!wanted)
-        {
-            await StopAsync();
-            Status = "보내지 않음";
-            return;
-        }
-        int port = _owner.RunPort + 4;
-        SitlTcpStreamer streamer = _streamer = new SitlTcpStreamer("127.0.0.1", port, SitlRcChannels.SendPeriod, BuildFrame);
-        // 멈춘 뒤에 늦게 온 연결 소식은 상태를 덮지 않는다.
-        streamer.ConnectionChanged += (connected, reason) => Dispatcher.UIThread.Post(() =>
-        {
-            if (ReferenceEquals(_streamer, streamer))
-            {
-                Status = connected ? $"RC {port}에 보내는 중" : $"RC {port}에 연결하는 중…" + (reason is null ? string.Empty : $" ({reason})");
-            }
-        });
-        Status = $"RC {port}에 연결하는 중…";
-        streamer.Start();
+        bool wanted = IsSendEnabled && Owner.IsRunActive;
+        await SetSendingAsync(wanted, "RC", Owner.RunPort + 4, SitlRcChannels.SendPeriod, "보내지 않음");
     }
-
-    partial void OnIsSendEnabledChanged(bool value)
-    {
-        _ = UpdateAsync();
-        _owner.RefreshPacingWarning();
-    }
-
-    private async Task StopAsync()
-    {
-        SitlTcpStreamer? streamer = _streamer;
-        _streamer = null;
-        if (streamer is not null)
-        {
-            await streamer.DisposeAsync();
-        }
-    }
-
-    public async ValueTask DisposeAsync() => await StopAsync();
 }
