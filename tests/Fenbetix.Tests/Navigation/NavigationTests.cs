@@ -17,7 +17,7 @@ public class NavigationTests
     [AvaloniaFact]
     public async Task GpsFixGivesPositionAndLocalPositionGivesDistanceAndBearing()
     {
-        var factory = new FcPortFactory();
+        var factory = new FcPortFactory { MavlinkOnly = true }; // USB 콘솔 전환이 링크를 다시 열지 않게
         await using MainViewModel vm = factory.NewViewModel();
         await Until(() => vm.DiscoveredPorts.Count == 1);
         vm.SerialPort = Port;
