@@ -42,7 +42,7 @@ public class NavigationTests
         factory.Fc.Send(MavlinkMessageIds.GpsRawInt, gps);
         factory.Fc.Send(MavlinkMessageIds.LocalPositionNed, local);
 
-        await Until(() => nav.HasPosition && nav.HasLocalPosition);
+        await Until(() => nav.HasPosition && nav.HasLocalPosition && nav.LocalUpText != "—"); // 한 메시지의 값이 두 묶음에 나뉘어 올 수 있다
         Assert.Equal(string.Empty, nav.NoticeText);
         Assert.Equal("3D fix", nav.FixText);
         Assert.Equal("12", nav.SatellitesText);
