@@ -1,46 +1,19 @@
 using Avalonia.Headless.XUnit;
-using Fenbetix.Abstractions.Link;
 using Fenbetix.Core.FpgaFc;
-using Fenbetix.Core.Settings;
 using Fenbetix.ViewModels;
 
 namespace Fenbetix.Tests.App;
 
 public class MainViewModelTests
 {
-    /// <summary>직렬 포트가 없는 기기의 링크 팩토리 — 시뮬레이터 세션만 쓴다.</summary>
-    private sealed class NoSerialLinkFactory : ILinkFactory
-    {
-        public bool Supports(LinkKind kind) => kind != LinkKind.Serial;
-
-        public ValueTask<IReadOnlyList<LinkEndpoint>> DiscoverAsync(CancellationToken cancellationToken) =>
-            ValueTask.FromResult<IReadOnlyList<LinkEndpoint>>([]);
-
-        public ValueTask<ILink> OpenAsync(LinkEndpoint endpoint, CancellationToken cancellationToken) =>
-            throw new LinkOpenException("테스트 팩토리는 링크를 열지 않습니다.");
-    }
-
-    private static MainViewModel NewViewModel() => new(
-        new NoSerialLinkFactory(),
-        ParameterMetadataTable.LoadEmbedded(),
-        null,
-        new AppSettingsStore(Path.Combine(Path.GetTempPath(), "fenbetix-test-" + Guid.NewGuid().ToString("N") + ".json")));
-
-    private static async Task Until(Func<bool> condition)
-    {
-        for (int i = 0; i < 500 && !condition(); i++)
-            await Task.Delay(20);
-        Assert.True(condition());
-    }
-
     /// <summary>시뮬레이터에 연결하고 자동 읽기가 끝날 때까지 기다린다.</summary>
     private static async Task<MainViewModel> ConnectedSimulatorAsync()
     {
-        MainViewModel vm = NewViewModel();
+        MainViewModel vm = TestApp.NewViewModel(new MemoryLinkFactory());
         vm.Mode = ConnectionMode.Simulator;
         await vm.ConnectCommand.ExecuteAsync(null);
         Assert.True(vm.IsConnected);
-        await Until(() => vm.IsVehicleAlive && vm.HasParameters && !vm.IsBusy);
+        await TestApp.Until(() => vm.IsVehicleAlive && vm.HasParameters && !vm.IsBusy);
         return vm;
     }
 
@@ -48,7 +21,7 @@ public class MainViewModelTests
     public async Task SimulatorSessionFillsTelemetryAndParametersAndStalesRowsOnDisconnect()
     {
         await using MainViewModel vm = await ConnectedSimulatorAsync();
-        await Until(() => vm.Telemetry.Count > 0);
+        await TestApp.Until(() => vm.Telemetry.Count > 0);
         Assert.Contains(vm.TelemetryGroups, g => g.Info.Key == "att");
 
         await vm.ReadParametersCommand.ExecuteAsync(null);

@@ -1,9 +1,7 @@
 using System.Buffers.Binary;
 using Avalonia.Headless.XUnit;
-using Fenbetix.Abstractions.Link;
 using Fenbetix.Core.FpgaFc;
 using Fenbetix.Core.Mavlink;
-using Fenbetix.Core.Settings;
 using Fenbetix.Tests.Protocol;
 using Fenbetix.ViewModels;
 
@@ -12,33 +10,11 @@ namespace Fenbetix.Tests.Calibration;
 /// <summary>보정 뷰모델 — 앱이 메모리 링크로 연결하고, 테스트가 그 끝에서 FC 역할을 한다.</summary>
 public class CalibrationViewModelTests
 {
-    private sealed class MemoryLinkFactory(ILink link) : ILinkFactory
-    {
-        public bool Supports(LinkKind kind) => true;
-
-        public ValueTask<IReadOnlyList<LinkEndpoint>> DiscoverAsync(CancellationToken cancellationToken) =>
-            ValueTask.FromResult<IReadOnlyList<LinkEndpoint>>([]);
-
-        public ValueTask<ILink> OpenAsync(LinkEndpoint endpoint, CancellationToken cancellationToken) =>
-            ValueTask.FromResult(link);
-    }
-
-    private static async Task Until(Func<bool> condition, Action? poke = null)
-    {
-        for (int i = 0; i < 250 && !condition(); i++)
-        {
-            poke?.Invoke();
-            await Task.Delay(20);
-        }
-        Assert.True(condition());
-    }
-
     /// <summary>연결하고 하트비트를 보내며 자동 파라미터 읽기에 답한다.</summary>
     private static async Task<(MainViewModel Vm, FakeFc Fc)> ConnectedAsync(params (string Name, float Value)[] parameters)
     {
         FakeFc fc = FakeFc.Create();
-        MainViewModel vm = new(new MemoryLinkFactory(fc.GcsLink), ParameterMetadataTable.LoadEmbedded(), null,
-            new AppSettingsStore(Path.Combine(Path.GetTempPath(), "fenbetix-test-" + Guid.NewGuid().ToString("N") + ".json")))
+        MainViewModel vm = new(new MemoryLinkFactory(fc.GcsLink), ParameterMetadataTable.LoadEmbedded(), null, TestApp.NewSettings())
         {
             Mode = ConnectionMode.Serial, // 팩토리를 거쳐 여는 것은 직렬 링크뿐이다.
             SerialPort = "memory",
@@ -51,7 +27,7 @@ public class CalibrationViewModelTests
                 fc.Send(MavlinkMessageIds.Heartbeat, FakeFc.Heartbeat(0, 0));
         });
         await AnswerParameterListAsync(fc, parameters);
-        await Until(() => vm.HasParameters && !vm.IsBusy);
+        await TestApp.Until(() => vm.HasParameters && !vm.IsBusy);
         return (vm, fc);
     }
 
@@ -77,7 +53,7 @@ public class CalibrationViewModelTests
         var payload = new byte[42];
         payload[MavlinkPayloads.RcChannels.ChannelCount] = 1;
         BinaryPrimitives.WriteUInt16LittleEndian(payload.AsSpan(MavlinkPayloads.RcChannels.Channel(1)), pwm);
-        return Until(() => radio.Channels[0].CurrentPwm == pwm, () => fc.Send(MavlinkMessageIds.RcChannels, payload));
+        return TestApp.Until(() => radio.Channels[0].CurrentPwm == pwm, () => fc.Send(MavlinkMessageIds.RcChannels, payload));
     }
 
     [AvaloniaFact]
@@ -128,7 +104,7 @@ public class CalibrationViewModelTests
         var imu = new byte[22];
         BinaryPrimitives.WriteInt16LittleEndian(imu.AsSpan(MavlinkPayloads.ScaledImu.XMag), 200);
         fc.Send(MavlinkMessageIds.ScaledImu, imu);
-        await Until(() => compass.ProgressPercent == 50 && compass.PointCloud.Count == 1);
+        await TestApp.Until(() => compass.ProgressPercent == 50 && compass.PointCloud.Count == 1);
 
         var report = new byte[MavlinkPayloads.MagCalReport.Length];
         BinaryPrimitives.WriteSingleLittleEndian(report.AsSpan(MavlinkPayloads.MagCalReport.OfsX), 12);
@@ -157,7 +133,7 @@ public class CalibrationViewModelTests
         var progress = new byte[MavlinkPayloads.MagCalProgress.Length];
         progress[MavlinkPayloads.MagCalProgress.CompletionPct] = 10;
         fc.Send(MavlinkMessageIds.MagCalProgress, progress);
-        await Until(() => compass.ProgressPercent == 10); // FC가 보정을 시작했다
+        await TestApp.Until(() => compass.ProgressPercent == 10); // FC가 보정을 시작했다
         compass.CancelCommand.Execute(null);
 
         await NextCommandAsync(fc, MavCommands.DoCancelMagCal);

@@ -4,6 +4,7 @@ using Fenbetix.Core.FpgaFc;
 using Fenbetix.Core.Link;
 using Fenbetix.ViewModels;
 using static Fenbetix.Tests.Connection.FcPortFactory;
+using static Fenbetix.Tests.TestApp;
 
 namespace Fenbetix.Tests.Connection;
 

@@ -43,12 +43,6 @@ internal sealed class FcPortFactory : ILinkFactory
         return vm;
     }
 
-    public static async Task Until(Func<bool> condition)
-    {
-        for (int i = 0; i < 250 && !condition(); i++)
-            await Task.Delay(20);
-        Assert.True(condition());
-    }
 }
 
 /// <summary>

@@ -9,6 +9,7 @@ using Fenbetix.Views;
 using Fenbetix.Views.Tabs;
 using Mapsui.UI.Avalonia;
 using static Fenbetix.Tests.Connection.FcPortFactory;
+using static Fenbetix.Tests.TestApp;
 
 namespace Fenbetix.Tests.Navigation;
 

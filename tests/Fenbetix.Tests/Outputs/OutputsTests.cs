@@ -2,10 +2,8 @@ using System.Buffers.Binary;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.VisualTree;
-using Fenbetix.Abstractions.Link;
 using Fenbetix.Core.FpgaFc;
 using Fenbetix.Core.Mavlink;
-using Fenbetix.Core.Settings;
 using Fenbetix.Tests.Protocol;
 using Fenbetix.ViewModels;
 using Fenbetix.Views;
@@ -21,18 +19,6 @@ public class OutputsTests
         ("MOT_PWM_TYPE", 0), ("MOT_BRUSH_HZ", 16000), ("MOT_THST_HOVER", 0.35f),
     ];
 
-    /// <summary>직렬 포트를 열면 가짜 FC의 링크를 돌려준다.</summary>
-    private sealed class FakeFcLinkFactory(ILink link) : ILinkFactory
-    {
-        public bool Supports(LinkKind kind) => true;
-
-        public ValueTask<IReadOnlyList<LinkEndpoint>> DiscoverAsync(CancellationToken cancellationToken) =>
-            ValueTask.FromResult<IReadOnlyList<LinkEndpoint>>([]);
-
-        public ValueTask<ILink> OpenAsync(LinkEndpoint endpoint, CancellationToken cancellationToken) =>
-            ValueTask.FromResult(link);
-    }
-
     /// <summary>가짜 FC에 직렬로 붙은 앱. FC는 하트비트를 계속 보내고 자동 파라미터 읽기에 답한다.</summary>
     private sealed class Session : IAsyncDisposable
     {
@@ -46,8 +32,7 @@ public class OutputsTests
         public OutputsViewModel Outputs => Vm.Outputs;
 
         private Session() => Vm = new MainViewModel(
-            new FakeFcLinkFactory(Fc.GcsLink), ParameterMetadataTable.LoadEmbedded(), null,
-            new AppSettingsStore(Path.Combine(Path.GetTempPath(), "fenbetix-test-" + Guid.NewGuid().ToString("N") + ".json")))
+            new MemoryLinkFactory(Fc.GcsLink), ParameterMetadataTable.LoadEmbedded(), null, TestApp.NewSettings())
         {
             Mode = ConnectionMode.Serial,
             SerialPort = "fake",
@@ -70,7 +55,7 @@ public class OutputsTests
             await session.Fc.NextAsync(MavlinkMessageIds.ParamRequestList);
             for (var i = 0; i < FcParameters.Length; i++)
                 session.Fc.Send(MavlinkMessageIds.ParamValue, FakeFc.ParamValue(FcParameters[i].Name, FcParameters[i].Value, FcParameters.Length, i));
-            await Until(() => session.Vm.HasParameters && !session.Vm.IsBusy);
+            await TestApp.Until(() => session.Vm.HasParameters && !session.Vm.IsBusy);
             return session;
         }
 
@@ -92,13 +77,6 @@ public class OutputsTests
             await Vm.DisposeAsync();
             await Fc.DisposeAsync();
         }
-    }
-
-    private static async Task Until(Func<bool> condition)
-    {
-        for (int i = 0; i < 500 && !condition(); i++)
-            await Task.Delay(20);
-        Assert.True(condition());
     }
 
     private static byte[] StatusText(string text)

@@ -2,9 +2,6 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
 using Avalonia.VisualTree;
-using Fenbetix.Abstractions.Link;
-using Fenbetix.Core.FpgaFc;
-using Fenbetix.Core.Settings;
 using Fenbetix.ViewModels;
 using Fenbetix.Views;
 
@@ -12,22 +9,10 @@ namespace Fenbetix.Tests.Overview;
 
 public class MainWindowTests
 {
-    private sealed class NoLinkFactory : ILinkFactory
-    {
-        public bool Supports(LinkKind kind) => kind != LinkKind.Serial;
-
-        public ValueTask<IReadOnlyList<LinkEndpoint>> DiscoverAsync(CancellationToken cancellationToken) =>
-            ValueTask.FromResult<IReadOnlyList<LinkEndpoint>>([]);
-
-        public ValueTask<ILink> OpenAsync(LinkEndpoint endpoint, CancellationToken cancellationToken) =>
-            throw new LinkOpenException("테스트 팩토리는 링크를 열지 않습니다.");
-    }
-
     [AvaloniaFact]
     public async Task MainWindowOpensWithOneTabPerMainTabAndOverviewShowing()
     {
-        await using var vm = new MainViewModel(new NoLinkFactory(), ParameterMetadataTable.LoadEmbedded(), null,
-            new AppSettingsStore(Path.Combine(Path.GetTempPath(), "fenbetix-test-" + Guid.NewGuid().ToString("N") + ".json")));
+        await using var vm = TestApp.NewViewModel(new MemoryLinkFactory());
         var window = new MainWindow { DataContext = vm };
         window.Show();
         Assert.True(window.TryFindResource("FontSizeBody", out _)); // 앱 리소스(밀도 스타일)가 실렸다

@@ -1,6 +1,5 @@
 using System.Buffers.Binary;
 using Avalonia.Headless.XUnit;
-using Fenbetix.Abstractions.Link;
 using Fenbetix.Core.FpgaFc;
 using Fenbetix.Core.Mavlink;
 using Fenbetix.Core.Settings;
@@ -12,18 +11,6 @@ namespace Fenbetix.Tests.Overview;
 
 public class OverviewViewModelTests
 {
-    /// <summary>직렬 포트를 열면 메모리 링크의 GCS 끝을 준다 — FC 끝은 테스트가 쥔다.</summary>
-    private sealed class MemoryLinkFactory(MemoryLink gcsEnd) : ILinkFactory
-    {
-        public bool Supports(LinkKind kind) => true;
-
-        public ValueTask<IReadOnlyList<LinkEndpoint>> DiscoverAsync(CancellationToken cancellationToken) =>
-            ValueTask.FromResult<IReadOnlyList<LinkEndpoint>>([]);
-
-        public ValueTask<ILink> OpenAsync(LinkEndpoint endpoint, CancellationToken cancellationToken) =>
-            ValueTask.FromResult<ILink>(gcsEnd);
-    }
-
     private readonly MemoryLink _fcEnd = new();
     private readonly MemoryLink _gcsEnd = new();
     private readonly MavlinkFrameWriter _writer = new(1, 1);
@@ -51,13 +38,6 @@ public class OverviewViewModelTests
         return payload;
     }
 
-    private static async Task Until(Func<bool> condition)
-    {
-        for (int i = 0; i < 250 && !condition(); i++)
-            await Task.Delay(20);
-        Assert.True(condition());
-    }
-
     private async Task<MainViewModel> ConnectedAsync(bool armed)
     {
         MainViewModel vm = NewViewModel();
@@ -66,7 +46,7 @@ public class OverviewViewModelTests
         vm.SerialBaudRate = "115200";
         await vm.ConnectCommand.ExecuteAsync(null);
         Send(MavlinkMessageIds.Heartbeat, FakeFc.Heartbeat(armed ? (byte)0x81 : (byte)0x01, 0));
-        await Until(() => vm.IsConnected && vm.IsArmed == armed);
+        await TestApp.Until(() => vm.IsConnected && vm.IsArmed == armed);
         return vm;
     }
 
@@ -77,10 +57,10 @@ public class OverviewViewModelTests
         PreflightCheckRowViewModel Row() => vm.Overview.PreflightChecks.Single(r => r.Title == "FC 사전점검 메시지");
 
         Send(MavlinkMessageIds.SysStatus, SysStatus(prearmOk: false));
-        await Until(() => Row().IsProblem && Row().IsShown);
+        await TestApp.Until(() => Row().IsProblem && Row().IsShown);
 
         Send(MavlinkMessageIds.SysStatus, SysStatus(prearmOk: true));
-        await Until(() => Row().IsOk);
+        await TestApp.Until(() => Row().IsOk);
         Assert.False(Row().IsShown); // 통과한 행은 접힌다
         vm.Overview.TogglePassedPreflightCommand.Execute(null);
         Assert.True(Row().IsShown);

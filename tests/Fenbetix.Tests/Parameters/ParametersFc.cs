@@ -7,6 +7,7 @@ using Fenbetix.Core.Settings;
 using Fenbetix.Tests.Protocol;
 using Fenbetix.ViewModels;
 using FtpPayload = Fenbetix.Core.Mavlink.MavlinkPayloads.FileTransferProtocol;
+using static Fenbetix.Tests.TestApp;
 
 namespace Fenbetix.Tests.Parameters;
 
@@ -65,12 +66,6 @@ internal sealed class ParametersFc : ILinkFactory, IFileDialogs, IAsyncDisposabl
         return vm;
     }
 
-    public static async Task Until(Func<bool> condition)
-    {
-        for (int i = 0; i < 500 && !condition(); i++)
-            await Task.Delay(20);
-        Assert.True(condition());
-    }
 
     public bool Supports(LinkKind kind) => true;
 

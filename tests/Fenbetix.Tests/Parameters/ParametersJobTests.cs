@@ -106,7 +106,7 @@ public class ParametersJobTests
         Assert.Contains("알려진 범위(0 ~ 10)를 벗어납니다", vm.AlertText);
 
         fc.Armed = true;
-        await ParametersFc.Until(() => vm.IsArmedNow);
+        await TestApp.Until(() => vm.IsArmedNow);
         vm.FindParameter("ANGLE_MAX")!.EditText = "40";
         await vm.WriteParameterCommand.ExecuteAsync(vm.FindParameter("ANGLE_MAX"));
         Assert.Contains("시동 중에는 'ANGLE_MAX'을 쓸 수 없습니다", vm.AlertText);
@@ -207,7 +207,7 @@ public class ParametersJobTests
         Assert.True(vm.HasParameters);
 
         fc.Armed = true;
-        await ParametersFc.Until(() => vm.IsArmedNow);
+        await TestApp.Until(() => vm.IsArmedNow);
         vm.RequestRebootCommand.Execute(null);
         Assert.False(vm.IsRebootConfirming);
         Assert.Equal(MainViewModel.RebootArmedMessage, vm.AlertText);

@@ -2,10 +2,7 @@ using System.Buffers.Binary;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.VisualTree;
-using Fenbetix.Abstractions.Link;
-using Fenbetix.Core.FpgaFc;
 using Fenbetix.Core.Mavlink;
-using Fenbetix.Core.Settings;
 using Fenbetix.Tests.Protocol;
 using Fenbetix.Controls;
 using Fenbetix.ViewModels;
@@ -17,20 +14,6 @@ namespace Fenbetix.Tests.Setup;
 /// <summary>설정 탭의 네 부분을 MainViewModel과 메모리 링크의 가짜 FC로 돌린다.</summary>
 public class SetupViewModelTests
 {
-    /// <summary>앱이 여는 직렬 링크는 가짜 FC의 끝이다.</summary>
-    private sealed class FakeFcLinkFactory(FakeFc fc) : ILinkFactory
-    {
-        public static readonly LinkEndpoint Port = new(LinkKind.Serial, "fake", 115200, "fake");
-
-        public bool Supports(LinkKind kind) => kind == LinkKind.Serial;
-
-        public ValueTask<IReadOnlyList<LinkEndpoint>> DiscoverAsync(CancellationToken cancellationToken) =>
-            ValueTask.FromResult<IReadOnlyList<LinkEndpoint>>([Port]);
-
-        public ValueTask<ILink> OpenAsync(LinkEndpoint endpoint, CancellationToken cancellationToken) =>
-            ValueTask.FromResult(fc.GcsLink);
-    }
-
     /// <summary>연결되어 파라미터를 다 읽은 앱과, 하트비트를 보내는 가짜 FC.</summary>
     private sealed class Rig : IAsyncDisposable
     {
@@ -45,17 +28,16 @@ public class SetupViewModelTests
         public static async Task<Rig> ConnectAsync(params (string Name, float Value)[] parameters)
         {
             var rig = new Rig { _parameters = parameters };
-            rig.Vm = new MainViewModel(new FakeFcLinkFactory(rig.Fc), ParameterMetadataTable.LoadEmbedded(), null,
-                new AppSettingsStore(Path.Combine(Path.GetTempPath(), "fenbetix-test-" + Guid.NewGuid().ToString("N") + ".json")));
+            rig.Vm = TestApp.NewViewModel(new MemoryLinkFactory(rig.Fc.GcsLink));
             rig.Vm.Mode = ConnectionMode.Serial;
-            rig.Vm.SerialPort = FakeFcLinkFactory.Port.Target;
+            rig.Vm.SerialPort = "fake";
             rig.Vm.SerialBaudRate = "115200";
             rig._heartbeats = rig.BeatAsync();
             await rig.Vm.ConnectCommand.ExecuteAsync(null);
             await rig.Fc.NextAsync(MavlinkMessageIds.ParamRequestList);
             for (var i = 0; i < parameters.Length; i++)
                 rig.Fc.Send(MavlinkMessageIds.ParamValue, FakeFc.ParamValue(parameters[i].Name, parameters[i].Value, parameters.Length, i));
-            await Until(() => rig.Vm.HasParameters && !rig.Vm.IsBusy);
+            await TestApp.Until(() => rig.Vm.HasParameters && !rig.Vm.IsBusy);
             return rig;
         }
 
@@ -87,17 +69,6 @@ public class SetupViewModelTests
         }
     }
 
-    /// <summary>조건이 설 때까지 기다린다. 텔레메트리는 모아 반영되므로 <paramref name="each"/>로 계속 보낸다.</summary>
-    private static async Task Until(Func<bool> condition, Action? each = null)
-    {
-        for (int i = 0; i < 500 && !condition(); i++)
-        {
-            each?.Invoke();
-            await Task.Delay(20);
-        }
-        Assert.True(condition());
-    }
-
     [AvaloniaFact]
     public async Task ChoosingFrameTypeCardWritesFrameType()
     {
@@ -125,7 +96,7 @@ public class SetupViewModelTests
         rc[MavlinkPayloads.RcChannels.ChannelCount] = 8;
 
         var flightMode = rig.Vm.Setup.FlightMode;
-        await Until(() => flightMode.ActiveSlotNumber == 6, () => rig.Fc.Send(MavlinkMessageIds.RcChannels, rc));
+        await TestApp.Until(() => flightMode.ActiveSlotNumber == 6, () => rig.Fc.Send(MavlinkMessageIds.RcChannels, rc));
         Assert.Equal([false, false, false, false, false, true], flightMode.Slots.Select(s => s.IsActiveSlot));
     }
 
@@ -137,7 +108,7 @@ public class SetupViewModelTests
         BinaryPrimitives.WriteUInt16LittleEndian(status.AsSpan(MavlinkPayloads.SysStatus.VoltageBattery), 16000);
         BinaryPrimitives.WriteInt16LittleEndian(status.AsSpan(MavlinkPayloads.SysStatus.CurrentBattery), 500);
         var battery = rig.Vm.Setup.Battery;
-        await Until(() => battery.Current == 5, () => rig.Fc.Send(MavlinkMessageIds.SysStatus, status));
+        await TestApp.Until(() => battery.Current == 5, () => rig.Fc.Send(MavlinkMessageIds.SysStatus, status));
 
         battery.MeasuredCurrentText = "4";
         Assert.True(battery.ShowCurrentCalibration);
@@ -154,7 +125,7 @@ public class SetupViewModelTests
     {
         await using var rig = await Rig.ConnectAsync(("FS_CRASH_ANGLE", 60));
         rig.Armed = true;
-        await Until(() => rig.Vm.IsArmed);
+        await TestApp.Until(() => rig.Vm.IsArmed);
         var crashAngle = rig.Vm.Setup.Failsafe.Items.Single(i => i.Name == "FS_CRASH_ANGLE");
         crashAngle.EditText = "45";
 
@@ -173,7 +144,7 @@ public class SetupViewModelTests
         var window = new MainWindow { DataContext = rig.Vm };
         window.Show();
         rig.Vm.SelectedTabIndex = (int)MainTab.Setup;
-        await Until(() => window.GetVisualDescendants().OfType<SetupTab>().Any(t => t.IsEffectivelyVisible && t.Bounds.Height > 0));
+        await TestApp.Until(() => window.GetVisualDescendants().OfType<SetupTab>().Any(t => t.IsEffectivelyVisible && t.Bounds.Height > 0));
 
         var cards = window.GetVisualDescendants().OfType<ChoiceIconControl>().ToList();
         Assert.Equal(2 + 2 + 8 + 8, cards.Count); // 프레임 클래스·타입, AHRS·나침반 방향

@@ -3,9 +3,7 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Threading;
-using Fenbetix.Abstractions.Link;
 using Fenbetix.Core;
-using Fenbetix.Core.FpgaFc;
 using Fenbetix.Core.Layout;
 using Fenbetix.Core.Settings;
 using Fenbetix.ViewModels;
@@ -15,36 +13,12 @@ namespace Fenbetix.Tests.Shell;
 
 public class ShellTests
 {
-    private sealed class NoSerialLinkFactory : ILinkFactory
-    {
-        public bool Supports(LinkKind kind) => kind != LinkKind.Serial;
-
-        public ValueTask<IReadOnlyList<LinkEndpoint>> DiscoverAsync(CancellationToken cancellationToken) =>
-            ValueTask.FromResult<IReadOnlyList<LinkEndpoint>>([]);
-
-        public ValueTask<ILink> OpenAsync(LinkEndpoint endpoint, CancellationToken cancellationToken) =>
-            throw new LinkOpenException("테스트 팩토리는 링크를 열지 않습니다.");
-    }
-
-    private static AppSettingsStore NewStore() =>
-        new(Path.Combine(Path.GetTempPath(), "fenbetix-test-" + Guid.NewGuid().ToString("N") + ".json"));
-
-    private static MainViewModel NewViewModel(AppSettingsStore store) =>
-        new(new NoSerialLinkFactory(), ParameterMetadataTable.LoadEmbedded(), null, store);
-
-    private static async Task Until(Func<bool> condition)
-    {
-        for (int i = 0; i < 500 && !condition(); i++)
-            await Task.Delay(20);
-        Assert.True(condition());
-    }
-
     [AvaloniaFact]
     public async Task LayoutConnectionAndTabComeBackInANewViewModel()
     {
-        AppSettingsStore store = NewStore();
+        AppSettingsStore store = TestApp.NewSettings();
         var layout = new ShellLayoutSettings { NavOnRight = true, MessagesAboveHud = true, SidePanelWidth = 320 };
-        await using (MainViewModel first = NewViewModel(store))
+        await using (MainViewModel first = TestApp.NewViewModel(new MemoryLinkFactory(), store))
         {
             first.ShellLayout = layout;
             first.SelectedTabIndex = (int)MainTab.Parameters;
@@ -57,7 +31,7 @@ public class ShellTests
             await first.DisconnectCommand.ExecuteAsync(null);
         }
 
-        await using MainViewModel second = NewViewModel(store);
+        await using MainViewModel second = TestApp.NewViewModel(new MemoryLinkFactory(), store);
         Assert.Equal(layout, second.ShellLayout);
         Assert.Equal((int)MainTab.Parameters, second.SelectedTabIndex);
         Assert.True(second.IsHudPanelCollapsed);
@@ -92,7 +66,7 @@ public class ShellTests
     [AvaloniaFact]
     public async Task EscapeMinimisesAndHoldingItClosesTheWindow()
     {
-        await using MainViewModel vm = NewViewModel(NewStore());
+        await using MainViewModel vm = TestApp.NewViewModel(new MemoryLinkFactory());
         var window = new MainWindow { DataContext = vm };
         bool closed = false;
         window.Closed += (_, _) => closed = true;
@@ -125,12 +99,12 @@ public class ShellTests
     [AvaloniaFact]
     public async Task ClosingWithUnsavedWritesAsksFirst()
     {
-        await using MainViewModel vm = NewViewModel(NewStore());
+        await using MainViewModel vm = TestApp.NewViewModel(new MemoryLinkFactory());
         Assert.False(vm.RequestCloseConfirmation()); // 연결이 없으면 묻지 않는다
 
         vm.Mode = ConnectionMode.Simulator;
         await vm.ConnectCommand.ExecuteAsync(null);
-        await Until(() => vm.HasParameters && !vm.IsBusy);
+        await TestApp.Until(() => vm.HasParameters && !vm.IsBusy);
         Assert.Null(await vm.WriteParameterValueAsync("ATC_RAT_RLL_P", 0.2));
         Assert.True(vm.HasUnsavedFlash);
 

@@ -9,6 +9,7 @@ using Fenbetix.Tests.Connection;
 using Fenbetix.ViewModels;
 using Fenbetix.ViewModels.Sitl;
 using static Fenbetix.Tests.Connection.FcPortFactory;
+using static Fenbetix.Tests.TestApp;
 
 namespace Fenbetix.Tests.Sitl;
 

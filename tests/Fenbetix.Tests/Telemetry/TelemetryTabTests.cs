@@ -5,9 +5,7 @@ using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Fenbetix.Abstractions.Files;
-using Fenbetix.Abstractions.Link;
 using Fenbetix.Controls;
-using Fenbetix.Core.FpgaFc;
 using Fenbetix.Core.Mavlink;
 using Fenbetix.Core.Settings;
 using Fenbetix.Tests.Protocol;
@@ -18,27 +16,6 @@ namespace Fenbetix.Tests.Telemetry;
 
 public class TelemetryTabTests
 {
-    /// <summary>직렬 포트 하나를 메모리 링크로 여는 팩토리 — 테스트가 그 맞은편 끝에서 FC 노릇을 한다.</summary>
-    private sealed class MemoryLinkFactory : ILinkFactory
-    {
-        public readonly MemoryLink FcEnd = new();
-        private readonly MemoryLink _gcsEnd = new();
-
-        public MemoryLinkFactory()
-        {
-            FcEnd.Peer = _gcsEnd;
-            _gcsEnd.Peer = FcEnd;
-        }
-
-        public bool Supports(LinkKind kind) => true;
-
-        public ValueTask<IReadOnlyList<LinkEndpoint>> DiscoverAsync(CancellationToken cancellationToken) =>
-            ValueTask.FromResult<IReadOnlyList<LinkEndpoint>>([]);
-
-        public ValueTask<ILink> OpenAsync(LinkEndpoint endpoint, CancellationToken cancellationToken) =>
-            ValueTask.FromResult<ILink>(_gcsEnd);
-    }
-
     /// <summary>저장 대화창 대신 내용을 받아 두는 파일 대화창.</summary>
     private sealed class CapturingFileDialogs : IFileDialogs
     {
@@ -56,25 +33,12 @@ public class TelemetryTabTests
         public Task<string?> PickFolderAsync(string title, CancellationToken cancellationToken) => Task.FromResult<string?>(null);
     }
 
-    private static string NewSettingsPath() =>
-        Path.Combine(Path.GetTempPath(), "fenbetix-test-" + Guid.NewGuid().ToString("N") + ".json");
-
-    private static MainViewModel NewViewModel(ILinkFactory factory, string settingsPath) =>
-        new(factory, ParameterMetadataTable.LoadEmbedded(), null, new AppSettingsStore(settingsPath));
-
-    private static async Task Until(Func<bool> condition)
+    private static async Task<MainViewModel> SimulatorAsync(AppSettingsStore? settings = null)
     {
-        for (int i = 0; i < 500 && !condition(); i++)
-            await Task.Delay(20);
-        Assert.True(condition());
-    }
-
-    private static async Task<MainViewModel> SimulatorAsync(string? settingsPath = null)
-    {
-        MainViewModel vm = NewViewModel(new MemoryLinkFactory(), settingsPath ?? NewSettingsPath());
+        MainViewModel vm = TestApp.NewViewModel(new MemoryLinkFactory(), settings);
         vm.Mode = ConnectionMode.Simulator;
         await vm.ConnectCommand.ExecuteAsync(null);
-        await Until(() => vm.FindTelemetryRow("att.yaw") is not null && vm.FindTelemetryRow("hud.alt") is not null);
+        await TestApp.Until(() => vm.FindTelemetryRow("att.yaw") is not null && vm.FindTelemetryRow("hud.alt") is not null);
         return vm;
     }
 
@@ -99,7 +63,7 @@ public class TelemetryTabTests
     [AvaloniaFact]
     public async Task ChartSeriesIsAddedRemovedAndRemembered()
     {
-        string settings = NewSettingsPath();
+        AppSettingsStore settings = TestApp.NewSettings();
         await using MainViewModel vm = await SimulatorAsync(settings);
         TelemetryRowViewModel roll = vm.FindTelemetryRow("att.roll")!;
 
@@ -107,17 +71,17 @@ public class TelemetryTabTests
         vm.TelemetryChart.SelectedTimeWindow = 10;
         Assert.True(roll.IsCharted);
         Assert.Equal(["att.roll"], vm.TelemetryChart.Series.Select(s => s.Channel));
-        AppSettings saved = new AppSettingsStore(settings).Load();
+        AppSettings saved = settings.Load();
         Assert.Equal(["att.roll"], saved.Ui!.ChartChannels!);
         Assert.Equal(10, saved.Ui.ChartTimeWindowSeconds);
 
-        await using (MainViewModel next = NewViewModel(new MemoryLinkFactory(), settings))
+        await using (MainViewModel next = TestApp.NewViewModel(new MemoryLinkFactory(), settings))
             Assert.Equal(["att.roll"], next.TelemetryChart.Series.Select(s => s.Channel));
 
         vm.TelemetryChart.RemoveSeriesCommand.Execute(vm.TelemetryChart.Series[0]);
         Assert.False(roll.IsCharted);
         Assert.False(vm.TelemetryChart.HasSeries);
-        Assert.Empty(new AppSettingsStore(settings).Load().Ui!.ChartChannels!);
+        Assert.Empty(settings.Load().Ui!.ChartChannels!);
     }
 
     [AvaloniaFact]
@@ -128,7 +92,7 @@ public class TelemetryTabTests
         vm.FileDialogs = dialogs;
 
         vm.StartTelemetryRecordingCommand.Execute(null);
-        await Until(() => vm.TelemetryRecordingText.Contains("기록 중") && !vm.TelemetryRecordingText.Contains(" 0개"));
+        await TestApp.Until(() => vm.TelemetryRecordingText.Contains("기록 중") && !vm.TelemetryRecordingText.Contains(" 0개"));
         vm.StopTelemetryRecordingCommand.Execute(null);
 
         vm.StartTelemetryRecordingCommand.Execute(null);
@@ -145,25 +109,24 @@ public class TelemetryTabTests
     [AvaloniaFact]
     public async Task ImuComparisonShowsBothImusAndTheirDifference()
     {
-        var factory = new MemoryLinkFactory();
-        await using MainViewModel vm = NewViewModel(factory, NewSettingsPath());
+        await using FakeFc fc = FakeFc.Create();
+        await using MainViewModel vm = TestApp.NewViewModel(new MemoryLinkFactory(fc.GcsLink));
         vm.Mode = ConnectionMode.Serial;
         vm.SerialPort = "mem";
         vm.SerialBaudRate = "115200";
         await vm.ConnectCommand.ExecuteAsync(null);
         Assert.True(vm.IsConnected);
 
-        var writer = new MavlinkFrameWriter(1, 1);
-        await factory.FcEnd.WriteAsync(writer.Build(MavlinkMessageIds.Heartbeat, FakeFc.Heartbeat(1, 5)), CancellationToken.None);
+        fc.Send(MavlinkMessageIds.Heartbeat, FakeFc.Heartbeat(1, 5));
         byte[] imu0 = new byte[22];
         BinaryPrimitives.WriteInt16LittleEndian(imu0.AsSpan(MavlinkPayloads.ScaledImu.XAcc), 1000);
         byte[] imu1 = new byte[MavlinkPayloads.ScaledImu2.Length];
         BinaryPrimitives.WriteInt16LittleEndian(imu1.AsSpan(MavlinkPayloads.ScaledImu2.XAcc), 900);
         // 펌프는 다음 값이 올 때 모인 값을 내보내므로 FC처럼 계속 보낸다.
-        await Until(() =>
+        await TestApp.Until(() =>
         {
-            factory.FcEnd.WriteAsync(writer.Build(MavlinkMessageIds.ScaledImu, imu0), CancellationToken.None);
-            factory.FcEnd.WriteAsync(writer.Build(MavlinkMessageIds.ScaledImu2, imu1), CancellationToken.None);
+            fc.Send(MavlinkMessageIds.ScaledImu, imu0);
+            fc.Send(MavlinkMessageIds.ScaledImu2, imu1);
             return vm.FindTelemetryRow("imu1.acc_x") is not null;
         });
 
@@ -203,7 +166,7 @@ public class TelemetryTabTests
         var value = (TelemetryRowViewModel)row.DataContext!;
         row.ContextMenu!.Open(row);
         ((MenuItem)row.ContextMenu.Items[0]!).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
-        await Until(() => window.Clipboard!.GetTextAsync().Result is { Length: > 0 });
+        await TestApp.Until(() => window.Clipboard!.GetTextAsync().Result is { Length: > 0 });
 
         Assert.StartsWith(value.Channel + "=", await window.Clipboard!.GetTextAsync());
         window.Close();

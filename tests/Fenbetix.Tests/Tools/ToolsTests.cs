@@ -14,6 +14,7 @@ using Fenbetix.ViewModels.Tools;
 using Fenbetix.Views;
 using Fenbetix.Views.Tabs;
 using static Fenbetix.Tests.Connection.FcPortFactory;
+using static Fenbetix.Tests.TestApp;
 
 namespace Fenbetix.Tests.Tools;
 

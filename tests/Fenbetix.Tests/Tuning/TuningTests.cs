@@ -40,7 +40,7 @@ public class TuningTests
         await using var fc = new ParametersFc();
         await using var vm = await fc.ConnectAsync();
         fc.Armed = true;
-        await ParametersFc.Until(() => vm.IsArmed);
+        await TestApp.Until(() => vm.IsArmed);
         var card = vm.Tuning.FilterCard;
         var gyro = Item(card, "INS_GYRO_FILTER");
         var before = fc["INS_GYRO_FILTER"];
