@@ -87,6 +87,18 @@ public class CalibrationViewModelTests
         Assert.True(radio.HasSavedParameters);
     }
 
+    /// <summary>나침반 보정을 시작하고, FC로서 받아들인 뒤 진행률을 한 번 보낸다.</summary>
+    private static async Task<Task> StartCompassAsync(FakeFc fc, CompassCalibrationViewModel compass, byte percent)
+    {
+        Task run = compass.StartCommand.ExecuteAsync(null);
+        await NextCommandAsync(fc, MavCommands.DoStartMagCal);
+        fc.Send(MavlinkMessageIds.CommandAck, FakeFc.CommandAck(MavCommands.DoStartMagCal, MavResult.Accepted));
+        var progress = new byte[MavlinkPayloads.MagCalProgress.Length];
+        progress[MavlinkPayloads.MagCalProgress.CompletionPct] = percent;
+        fc.Send(MavlinkMessageIds.MagCalProgress, progress);
+        return run;
+    }
+
     [AvaloniaFact]
     public async Task CompassCalibrationShowsProgressAndResult()
     {
@@ -95,12 +107,7 @@ public class CalibrationViewModelTests
         await using var __ = fc;
         CompassCalibrationViewModel compass = vm.CompassCalibration;
 
-        Task run = compass.StartCommand.ExecuteAsync(null);
-        await NextCommandAsync(fc, MavCommands.DoStartMagCal);
-        fc.Send(MavlinkMessageIds.CommandAck, FakeFc.CommandAck(MavCommands.DoStartMagCal, MavResult.Accepted));
-        var progress = new byte[MavlinkPayloads.MagCalProgress.Length];
-        progress[MavlinkPayloads.MagCalProgress.CompletionPct] = 50;
-        fc.Send(MavlinkMessageIds.MagCalProgress, progress);
+        Task run = await StartCompassAsync(fc, compass, percent: 50);
         var imu = new byte[22];
         BinaryPrimitives.WriteInt16LittleEndian(imu.AsSpan(MavlinkPayloads.ScaledImu.XMag), 200);
         fc.Send(MavlinkMessageIds.ScaledImu, imu);
@@ -127,12 +134,7 @@ public class CalibrationViewModelTests
         await using var __ = fc;
         CompassCalibrationViewModel compass = vm.CompassCalibration;
 
-        Task run = compass.StartCommand.ExecuteAsync(null);
-        await NextCommandAsync(fc, MavCommands.DoStartMagCal);
-        fc.Send(MavlinkMessageIds.CommandAck, FakeFc.CommandAck(MavCommands.DoStartMagCal, MavResult.Accepted));
-        var progress = new byte[MavlinkPayloads.MagCalProgress.Length];
-        progress[MavlinkPayloads.MagCalProgress.CompletionPct] = 10;
-        fc.Send(MavlinkMessageIds.MagCalProgress, progress);
+        Task run = await StartCompassAsync(fc, compass, percent: 10);
         await TestApp.Until(() => compass.ProgressPercent == 10); // FC가 보정을 시작했다
         compass.CancelCommand.Execute(null);
 
