@@ -104,6 +104,31 @@ public class SitlViewModelTests
     }
 
     [AvaloniaFact]
+    public async Task RcSwitchedOnBeforeRunSendsToBasePlusFourOfThatRun()
+    {
+        // RC 포트(base+4)에서 듣는다 — 실행 전에 켠 송신이 이 실행의 포트로 와야 한다.
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var basePort = ((IPEndPoint)listener.LocalEndpoint).Port - 4;
+        await using MainViewModel vm = NewViewModel(new TestSitlHost());
+        SitlViewModel sitl = vm.Sitl!;
+        sitl.AutoConnect = false;
+        sitl.BasePort = basePort.ToString();
+        sitl.Rc.IsSendEnabled = true;
+
+        await sitl.StartCommand.ExecuteAsync(null);
+        using TcpClient rc = await listener.AcceptTcpClientAsync().WaitAsync(TimeSpan.FromSeconds(10));
+        var frame = new byte[25];
+        await rc.GetStream().ReadExactlyAsync(frame).AsTask().WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal(SbusFrame.Header, frame[0]);
+        await Until(() => sitl.Rc.Status == $"RC {basePort + 4}에 보내는 중");
+
+        await sitl.StopCommand.ExecuteAsync(null);
+        await Until(() => sitl.Rc.Status == "보내지 않음");
+        listener.Stop();
+    }
+
+    [AvaloniaFact]
     public async Task RcFrameCarriesSticksArmAndModeSlot()
     {
         await using MainViewModel vm = NewViewModel(new TestSitlHost());

@@ -462,6 +462,7 @@ public sealed partial class SitlViewModel : ObservableObject, IAsyncDisposable
         _runUsesBuiltInGps = environment.Any(e => e.Key == "SITL_GPS");
 
         _stopRequested = false;
+        _runPort = basePort;
         RunState = SitlRunState.Starting;
         RunStatus = "시작 중…";
         var command = environment.Count == 0 ? "(없음)" : string.Join(' ', environment.Select(e => $"{e.Key}={e.Value}"));
@@ -490,7 +491,6 @@ public sealed partial class SitlViewModel : ObservableObject, IAsyncDisposable
         }
 
         _run = run;
-        _runPort = basePort;
         _ = ObserveExitAsync(run, basePort);
 
         if (!AutoConnect)
