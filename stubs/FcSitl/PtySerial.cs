@@ -40,6 +40,7 @@ sealed class PtySerial
 
     private readonly int _fd;
     private readonly Vehicle _v;
+    private readonly PosixSignalRegistration[] _signals;
     private Mode _mode = Mode.Console;
     private bool _open;
     private readonly StringBuilder _line = new();
@@ -69,11 +70,15 @@ sealed class PtySerial
         if (new FileInfo(path).LinkTarget is not null)
             File.Delete(path);   // 지난번 실행이 남긴 링크
         File.CreateSymbolicLink(path, slave);
-        AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+        // 보드를 뽑으면 장치 노드가 사라지듯, 끝날 때(정상 종료·SIGTERM·Ctrl+C) 링크를 지운다.
+        void RemoveLink()
         {
             if (new FileInfo(path).LinkTarget == slave)
                 File.Delete(path);
-        };
+        }
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => RemoveLink();
+        _signals = [PosixSignalRegistration.Create(PosixSignal.SIGTERM, _ => RemoveLink()),
+            PosixSignalRegistration.Create(PosixSignal.SIGINT, _ => RemoveLink())];
         Console.WriteLine($"serial: {path} -> {slave}");
     }
 

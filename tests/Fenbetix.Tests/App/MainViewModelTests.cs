@@ -46,6 +46,7 @@ public class MainViewModelTests
 
         Assert.Equal(0.135f, (float)vm.FindParameter("ATC_RAT_RLL_P")!.Value);
         Assert.Equal(1000, vm.FindParameter("RC1_MIN")!.Value);
+        Assert.Contains("그대로 둔 값: 보정값 1개(RC1_MIN)", vm.ProgressText);
         Assert.True(vm.HasUnsavedFlash);
     }
 

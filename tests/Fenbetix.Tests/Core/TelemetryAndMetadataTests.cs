@@ -14,15 +14,17 @@ public class TelemetryAndMetadataTests
         Assert.False(recorder.Add(new TelemetrySample("att.roll", 1, "°", start)));
 
         recorder.Start(start);
+        // 시작 전에 받은 값은 기록에 들지 않는다.
+        Assert.False(recorder.Add(new TelemetrySample("att.roll", 0.5, "°", start.AddSeconds(-0.063))));
         recorder.Add(new TelemetrySample("att.roll", 1.5, "°", start.AddSeconds(0.5)));
         recorder.Add(new TelemetrySample("hud.alt", 12, "m", start.AddSeconds(1)));
 
         Assert.False(recorder.IsRecording);
         Assert.True(recorder.IsTruncated);
         var lines = recorder.ToCsv().TrimEnd('\n').Split('\n');
-        Assert.Equal("time,elapsed_s,channel,value,unit", lines[0]);
-        Assert.EndsWith(",0.500,att.roll,1.5,°", lines[1]);
-        Assert.EndsWith(",1.000,hud.alt,12,m", lines[2]);
+        Assert.Equal("elapsed_s,time,channel,value,unit", lines[0]);
+        Assert.Equal("0.500,1970-01-01T00:00:00.5000000+00:00,att.roll,1.5,°", lines[1]);
+        Assert.StartsWith("1.000,", lines[2]);
     }
 
     [Fact]

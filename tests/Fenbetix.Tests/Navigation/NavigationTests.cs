@@ -52,6 +52,14 @@ public class NavigationTests
         Assert.Equal("2.0 m", nav.LocalUpText);
         Assert.Equal("5.0 m", nav.LocalDistanceText);
         Assert.Equal("53°", nav.LocalBearingText);
+
+        // 새 연결에서 위치가 오기 전에는 앞 세션의 위도·경도를 보이지 않는다.
+        await vm.DisconnectCommand.ExecuteAsync(null);
+        await vm.ConnectCommand.ExecuteAsync(null);
+        factory.Fc!.Heartbeat();
+        await Until(() => vm.IsVehicleAlive);
+        Assert.Equal("—", nav.LatitudeText);
+        Assert.Equal("—", nav.LongitudeText);
     }
 
     [AvaloniaFact]

@@ -101,7 +101,7 @@ public class TelemetryTabTests
 
         await vm.SaveTelemetryRecordingCommand.ExecuteAsync(null);
         string[] lines = dialogs.Saved!.Split('\n', StringSplitOptions.RemoveEmptyEntries);
-        Assert.Equal("time,elapsed_s,channel,value,unit", lines[0].TrimEnd('\r'));
+        Assert.Equal("elapsed_s,time,channel,value,unit", lines[0].TrimEnd('\r'));
         Assert.True(lines.Length > 1);
         Assert.All(lines.Skip(1), line => Assert.NotNull(vm.FindTelemetryRow(line.Split(',')[2])));
     }

@@ -96,9 +96,9 @@ public sealed partial class FpgaFcProtocol
                 yield return ("temp.baro", frame.ReadI16(MavlinkPayloads.ScaledPressure.Temperature) / 100.0, "°C");
                 break;
             case MavlinkMessageIds.Vibration:
-                yield return ("vibe.x", frame.ReadFloat(MavlinkPayloads.Vibration.X), "m/s²");
-                yield return ("vibe.y", frame.ReadFloat(MavlinkPayloads.Vibration.Y), "m/s²");
-                yield return ("vibe.z", frame.ReadFloat(MavlinkPayloads.Vibration.Z), "m/s²");
+                yield return ("vibe.x", frame.ReadFloat(MavlinkPayloads.Vibration.X), "rad/s");
+                yield return ("vibe.y", frame.ReadFloat(MavlinkPayloads.Vibration.Y), "rad/s");
+                yield return ("vibe.z", frame.ReadFloat(MavlinkPayloads.Vibration.Z), "rad/s");
                 break;
             case MavlinkMessageIds.LocalPositionNed:
                 yield return ("pos.n", frame.ReadFloat(MavlinkPayloads.LocalPositionNed.X), "m");

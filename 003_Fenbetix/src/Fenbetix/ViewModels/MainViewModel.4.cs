@@ -365,7 +365,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
         if (IsArmedNow) { AlertText = FactoryResetArmedMessage; return; }
 
         ParameterResetPlan plan = ParameterFactoryReset.Plan(_allParameters.Select(r => (r.Descriptor, r.Value)).ToList(), KeepCalibrationOnReset);
-        string kept = plan.KeptCalibration.Count > 0 ? $" 보정값 {plan.KeptCalibration.Count}개는 그대로 두었습니다." : string.Empty;
+        string kept = FactoryResetKeptText(plan);
         if (plan.Changes.Count == 0)
         {
             ProgressText = "바꿀 값이 없습니다 — 기본값을 아는 값은 모두 기본값입니다." + kept;
@@ -398,6 +398,22 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
         {
             IsBusy = false;
         }
+    }
+
+    /// <summary>초기화가 그대로 둔 값 — 보정값, 체결 방향, 보드가 고르는 값, 읽기 전용 값, 기본값을 모르는 값.</summary>
+    private static string FactoryResetKeptText(ParameterResetPlan plan)
+    {
+        var notes = new List<string>();
+        void Note(IReadOnlyList<string> names, string what)
+        {
+            if (names.Count > 0) notes.Add($"{what} {names.Count}개({string.Join(", ", names.Take(6))}{(names.Count > 6 ? " …" : string.Empty)})");
+        }
+        Note(plan.KeptCalibration, "보정값");
+        Note(plan.KeptMounting, "체결 방향");
+        Note(plan.KeptBoardDefault, "보드가 고르는 값");
+        Note(plan.SkippedReadOnly, "읽기 전용 값");
+        Note(plan.NotInTable, "기본값을 모르는 값");
+        return notes.Count > 0 ? " 그대로 둔 값: " + string.Join(", ", notes) + "." : string.Empty;
     }
 
     private void NotifyFactoryResetCommands()

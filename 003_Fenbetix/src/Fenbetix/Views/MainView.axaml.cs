@@ -57,6 +57,15 @@ public partial class MainView : UserControl
         };
         AttachShellNamedParts();
         SizeChanged += (_, _) => ApplyShellLayout();
+        // FC 메시지: GCS 알림은 카드 높이의 1/3까지 두고, FC 메시지 줄이 늘면 맨 아래(새 줄)를 보인다.
+        MessagesCard.SizeChanged += (_, e) => NoticesScroller.MaxHeight = e.NewSize.Height / 3;
+        StatusTextScroller.ScrollChanged += (_, e) =>
+        {
+            if (e.ExtentDelta.Y != 0)
+            {
+                StatusTextScroller.ScrollToEnd();
+            }
+        };
         DataContextChanged += (_, _) => AttachViewModel(DataContext as MainViewModel);
     }
 

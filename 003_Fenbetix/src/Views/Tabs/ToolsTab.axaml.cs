@@ -17,6 +17,8 @@ public partial class ToolsTab : UserControl
         AttachedToVisualTree += (_, _) => { _attached = true; UpdateActive(); };
         DetachedFromVisualTree += (_, _) => { _attached = false; UpdateActive(); };
         DataContextChanged += (_, _) => UpdateActive();
+        // FC 메시지 줄이 늘면 맨 아래(새 줄)를 보인다.
+        LogScroller.ScrollChanged += (_, e) => { if (e.ExtentDelta.Y != 0) LogScroller.ScrollToEnd(); };
     }
 
     private void UpdateActive()

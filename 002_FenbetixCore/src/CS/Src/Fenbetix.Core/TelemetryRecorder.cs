@@ -61,10 +61,10 @@ public sealed class TelemetryRecorder
         _stoppedAt = now;
     }
 
-    /// <summary>기록 중이면 계측값을 모은다. 모았으면 true.</summary>
+    /// <summary>기록 중이면 시작 뒤에 받은 계측값을 모은다. 모았으면 true.</summary>
     public bool Add(TelemetrySample sample)
     {
-        if (!IsRecording) return false;
+        if (!IsRecording || sample.ReceivedAt < StartedAt) return false;
         lock (_gate)
         {
             _samples.Add(sample);
@@ -77,7 +77,7 @@ public sealed class TelemetryRecorder
     }
 
     /// <summary>
-    /// 모은 값을 CSV로 — <c>time,elapsed_s,channel,value,unit</c>. 시각은 ISO 8601, 숫자는 고정 문화권이다.
+    /// 모은 값을 CSV로 — <c>elapsed_s,time,channel,value,unit</c>. 시각은 ISO 8601, 숫자는 고정 문화권이다.
     /// </summary>
     public string ToCsv()
     {
@@ -85,11 +85,11 @@ public sealed class TelemetryRecorder
         lock (_gate) samples = _samples.ToArray();
 
         var started = StartedAt ?? (samples.Length > 0 ? samples[0].ReceivedAt : default);
-        var text = new StringBuilder("time,elapsed_s,channel,value,unit\n");
+        var text = new StringBuilder("elapsed_s,time,channel,value,unit\n");
         foreach (var s in samples)
         {
-            text.Append(s.ReceivedAt.ToString("O", CultureInfo.InvariantCulture)).Append(',')
-                .Append((s.ReceivedAt - started).TotalSeconds.ToString("0.000", CultureInfo.InvariantCulture)).Append(',')
+            text.Append((s.ReceivedAt - started).TotalSeconds.ToString("0.000", CultureInfo.InvariantCulture)).Append(',')
+                .Append(s.ReceivedAt.ToString("O", CultureInfo.InvariantCulture)).Append(',')
                 .Append(s.Channel).Append(',')
                 .Append(s.Value.ToString("R", CultureInfo.InvariantCulture)).Append(',')
                 .Append(s.Unit).Append('\n');

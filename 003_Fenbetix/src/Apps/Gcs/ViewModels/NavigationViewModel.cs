@@ -308,6 +308,7 @@ public sealed partial class NavigationViewModel : ObservableObject, IDisposable
             Latitude = 0;
             Longitude = 0;
             _shownLat = _shownLon = double.NaN;
+            LatitudeText = LongitudeText = Dash;
             HasLocalPosition = false;
             _shownNorth = _shownEast = _shownUp = double.NaN;
             ApplyLocalTexts(LocalPositionReadout.Format(null, null, null));
