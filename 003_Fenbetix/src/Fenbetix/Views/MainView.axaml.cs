@@ -220,6 +220,11 @@ public partial class MainView : UserControl
         int Col(ShellSlot slot) { for (var c = 0; c < order.Count; c++) if (order[c] == slot) return c; return 0; }
 
         var narrowBand = IsNarrowBand;
+        // 낮은 창·좁은 배치 — 상태 띠(Grid.short/.narrow)와 텔레메트리 차트(TabControl.short)가 이 클래스를 본다.
+        var isShort = Bounds.Height > 0 && Bounds.Height < Res("HeightWindowShort", 700);
+        MainTabs.Classes.Set("short", isShort);
+        ShellGrid.Classes.Set("short", isShort);
+        ShellGrid.Classes.Set("narrow", !wide);
 
         Grid.SetColumn(_tabStrip, wide ? Col(ShellSlot.Nav) : Col(ShellSlot.Content));
         // 넓은 창에서는 메뉴 레일이 제 열을 위아래로 다 쓴다 — 내용 위 Auto 행을 레일 높이로 늘리지 않게.
