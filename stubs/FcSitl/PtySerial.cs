@@ -40,7 +40,7 @@ sealed class PtySerial
 
     private readonly int _fd;
     private readonly Vehicle _v;
-    private readonly PosixSignalRegistration[] _signals;
+    private readonly PosixSignalRegistration[] _signals;   // 버려지면 신호 처리가 풀리므로 쥐고 있는다
     private Mode _mode = Mode.Console;
     private bool _open;
     private readonly StringBuilder _line = new();

@@ -33,7 +33,8 @@ public class MainWindowTests
         window.Width = 1000;
         Relayout(window);
         Assert.Contains("railIcons", tabs.Classes);
-        Assert.False(map.GetVisualDescendants().OfType<ContentPresenter>().Single(p => p.Name == "PART_ContentPresenter").IsVisible);
+        var label = map.GetVisualDescendants().OfType<ContentPresenter>().Single(p => p.Name == "PART_ContentPresenter");
+        Assert.False(label.IsVisible);
         var icon = map.GetVisualDescendants().OfType<PathIcon>().Single(i => i.Name == "PART_Icon");
         Assert.True(icon.IsEffectivelyVisible && icon.Data is not null && icon.Bounds.Width > 0);
 
@@ -42,7 +43,7 @@ public class MainWindowTests
         Relayout(window);
         Assert.DoesNotContain("railIcons", tabs.Classes);
         Assert.Equal(Orientation.Horizontal, Assert.IsType<StackPanel>(tabs.ItemsPanelRoot).Orientation);
-        Assert.True(map.GetVisualDescendants().OfType<ContentPresenter>().Single(p => p.Name == "PART_ContentPresenter").IsVisible);
+        Assert.True(label.IsVisible);
         window.Close();
     }
 
