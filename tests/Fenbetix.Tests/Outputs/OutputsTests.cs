@@ -39,8 +39,9 @@ public class OutputsTests
             SerialBaudRate = "115200",
         };
 
-        public static async Task<Session> ConnectedAsync()
+        public static async Task<Session> ConnectedAsync(float frameClass = 1)
         {
+            var parameters = FcParameters.Select(p => p.Name == "FRAME_CLASS" ? p with { Value = frameClass } : p).ToArray();
             var session = new Session();
             session._heartbeats = Task.Run(async () =>
             {
@@ -53,8 +54,8 @@ public class OutputsTests
             await session.Vm.ConnectCommand.ExecuteAsync(null);
             Assert.True(session.Vm.IsConnected);
             await session.Fc.NextAsync(MavlinkMessageIds.ParamRequestList);
-            for (var i = 0; i < FcParameters.Length; i++)
-                session.Fc.Send(MavlinkMessageIds.ParamValue, FakeFc.ParamValue(FcParameters[i].Name, FcParameters[i].Value, FcParameters.Length, i));
+            for (var i = 0; i < parameters.Length; i++)
+                session.Fc.Send(MavlinkMessageIds.ParamValue, FakeFc.ParamValue(parameters[i].Name, parameters[i].Value, parameters.Length, i));
             await TestApp.Until(() => session.Vm.HasParameters && !session.Vm.IsBusy);
             return session;
         }
@@ -186,6 +187,13 @@ public class OutputsTests
         Assert.Equal(50, outputs.MotorChannels[1].Percent);
         Assert.Equal("1200 µs", outputs.PlServoChannels[0].ValueDisplay);
         Assert.Equal("꺼짐", outputs.MotorChannels[4].ValueDisplay);
+    }
+
+    [AvaloniaFact]
+    public async Task FrameClassOtherThanQuadOrHexaShowsNoLayout()
+    {
+        await using var session = await Session.ConnectedAsync(frameClass: 3);
+        Assert.False(session.Outputs.CurrentLayout.IsKnown);
     }
 
     [AvaloniaFact]

@@ -60,6 +60,7 @@ public static class MotorLayout
     {
         if (frameClass is null || frameType is null) return MotorLayoutInfo.Unknown;
         var hexa = frameClass == 2;
+        if (!hexa && frameClass != 1) return MotorLayoutInfo.Unknown;
         var plus = frameType == 0;
         if (!hexa && plus) return QuadPlus;
         if (!hexa) return protocolRevision is >= QuadXRenumberedRevision ? QuadXV8 : QuadX;
