@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using System.Net;
 using System.Net.Sockets;
 using Avalonia.Headless.XUnit;
@@ -142,5 +143,20 @@ public class SitlViewModelTests
 
         var microseconds = SbusFrame.Unpack(rc.BuildFrame()).Select(SbusFrame.RawToMicroseconds).ToArray();
         Assert.Equal([1950, 1200, 1300, 1050, 1950, 1425, 1500], microseconds[..7].Select(us => Math.Round(us)));
+    }
+
+    [AvaloniaFact]
+    public async Task GpsFrameCarriesPositionAndTimeOfWeek()
+    {
+        await using MainViewModel vm = NewViewModel(new TestSitlHost());
+        SitlGpsViewModel gps = vm.Sitl!.Gps;
+        gps.Latitude = 35.1;
+
+        byte[] payload = gps.BuildFrame()[6..];
+        // GPS 주는 일요일 0시에 시작하고 UTC보다 윤초 18초 앞선다.
+        DateTime now = DateTime.UtcNow.AddSeconds(18);
+        double weekMs = ((int)now.DayOfWeek * 86400 + now.TimeOfDay.TotalSeconds) * 1000;
+        Assert.Equal(351000000, BinaryPrimitives.ReadInt32LittleEndian(payload.AsSpan(UbxNavPvt.OffsetLat)));
+        Assert.InRange(BinaryPrimitives.ReadUInt32LittleEndian(payload.AsSpan(UbxNavPvt.OffsetITow)), weekMs - 2000, weekMs + 2000);
     }
 }

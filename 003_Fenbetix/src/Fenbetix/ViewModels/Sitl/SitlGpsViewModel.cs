@@ -40,7 +40,7 @@ public sealed partial class SitlGpsViewModel : SitlStreamViewModel
     /// <summary>지금 위치의 NAV-PVT 프레임(3D 고정).</summary>
     public override byte[] BuildFrame()
     {
-        var tow = (uint)((long)(DateTimeOffset.UtcNow - GpsEpoch).TotalMilliseconds + GpsLeapSeconds * 1000L) % (7u * 24 * 3600 * 1000);
+        var tow = (uint)(((long)(DateTimeOffset.UtcNow - GpsEpoch).TotalMilliseconds + GpsLeapSeconds * 1000L) % (7L * 24 * 3600 * 1000));
         return UbxNavPvt.Build(new UbxNavPvtFix(tow, 3, (byte)Math.Clamp(Satellites, 0, 255), Latitude, Longitude, Altitude, 1000));
     }
 
