@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace Fenbetix.Views.Tabs;
-
-public partial class ParametersTab : UserControl
-{
-}
