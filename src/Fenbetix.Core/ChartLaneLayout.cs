@@ -1,7 +1,7 @@
 namespace Fenbetix.Core;
 
 /// <summary>
-/// IMU 그래프 칸 배정 — 순수 로직(P4-3 전용 Core 테스트로 잠근다).
+/// IMU 그래프 칸 배정 — 순수 로직(전용 Core 테스트로 잠근다).
 /// 왜 따로 뽑나: 예전에는 i번째 칸에 i번째 시계열을 그렸기 때문에, 어떤 이유로든
 /// 시리즈 구성이 흔들리면 남는 칸의 눈금이 다른 축 기록을 그렸다. 이제 칸은 단위별로 닫힌 값이다.
 /// </summary>
@@ -14,7 +14,7 @@ public static class ChartLaneLayout
     /// 해석하지 않으므로 같은 단위라도 문자열이 갈리면(예: 뒤 공백) 칸을 몇 개 더
     /// 쓸 뿐 그리는 값이 틀리지 않는다. null 단위는 빈 단위로 취급한다.
     /// </summary>
-    /// <param name="units">펌웨어 시계열의 단위(펌웨어가 준 순서). 빈 단위는 "해당 단위 미정" — 빈 문자열끼리도 한 칸으로 묶인다(P4-3 #8, v0.1.45).</param>
+    /// <param name="units">펌웨어 시계열의 단위(펌웨어가 준 순서). 빈 단위는 "해당 단위 미정" — 빈 문자열끼리도 한 칸으로 묶인다.</param>
     /// <param name="laneUnits">칸별 단위, 칸 번호 순서. 호출자가 비우지 않아도 되며 새 목록으로 덮인다.</param>
     /// <param name="laneOf">시계열별 칸 번호가 들어갈 자리. 길이는 <paramref name="units"/> 이상.</param>
     /// <returns>칸 수 == <paramref name="laneUnits"/>.Count == 1 + (최대 칸 번호) ≤ <paramref name="units"/>.Count. 빈 <paramref name="units"/>이면 0(<paramref name="laneUnits"/>도 비운다).</returns>

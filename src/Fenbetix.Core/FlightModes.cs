@@ -3,7 +3,7 @@ namespace Fenbetix.Core;
 using Fenbetix.Core.FpgaFc;
 
 /// <summary>
-/// 비행 모드 선택지(PLAN.md §5, fc-vehicle 리비전 3 기준).
+/// 비행 모드 선택지(fc-vehicle 리비전 3 기준).
 /// <para><b>선택지는 Stabilize·AltHold만</b>.
 /// Loiter는 실험적이라 운용 비행 선택지에서 뺐고,
 /// 드롭다운에는 흐리게 표시만 한다(<see cref="FlightModeAvailability"/>). RTL은 미구현(Stabilize 강등). 뜻을

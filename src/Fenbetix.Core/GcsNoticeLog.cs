@@ -23,7 +23,7 @@ public static class GcsNoticeLog
 
     /// <summary>
     /// 새 메시지를 items 맨 앞에 넣는다. 직전(맨 앞) 항목과 같으면 그 행의
-    /// 횟수를 올리고 시각을 갱신(테스트 케이스 HW-G02-009의 기대 결과).
+    /// 횟수를 올리고 시각을 갱신.
     /// 반환값 = 합쳐졌는지.
     /// </summary>
     public static bool AddOrMerge(

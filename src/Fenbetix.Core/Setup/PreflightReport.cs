@@ -3,7 +3,7 @@ namespace Fenbetix.Core.Setup;
 using System.Collections.Generic;
 
 /// <summary>
-/// 환경 점검 리포트 (FR-6, AC-3).
+/// 환경 점검 리포트.
 /// </summary>
 public sealed record PreflightReport(
     IReadOnlyList<PreflightCheck> Checks,

@@ -202,7 +202,7 @@ public sealed partial class OutputsViewModel : ObservableObject, IDisposable
     public string PwmTypeDescription =>
         PwmType is { } pwmType ? OutputRangeValidator.FormatPwmType(pwmType) : "FC에 없음";
 
-    /// <summary>보드에 맞지 않는 MOT_PWM_TYPE가 보일 때 보여 줄 경고(OP12-5). 알려진 펌웨어 한계라 연결 중에는 숨기지 않는다.</summary>
+    /// <summary>보드에 맞지 않는 MOT_PWM_TYPE가 보일 때 보여 줄 경고. 알려진 펌웨어 한계라 연결 중에는 숨기지 않는다.</summary>
     public string? PwmTypeBoardWarning
     {
         get
@@ -681,7 +681,7 @@ public sealed partial class OutputsViewModel : ObservableObject, IDisposable
 
     internal void ApplyTelemetry()
     {
-        // PWM 종류가 보드와 맞지 않는지 다시 판단 (OP12-5)
+        // PWM 종류가 보드와 맞지 않는지 다시 판단
         if (PwmTypeBoardWarning != _lastPwmTypeBoardWarning)
         {
             _lastPwmTypeBoardWarning = PwmTypeBoardWarning;
@@ -779,7 +779,7 @@ public sealed partial class OutputsViewModel : ObservableObject, IDisposable
         return b != null && a.SequenceEqual(b);
     }
 
-    // ===== 파라미터 이름 (FC 파라미터 이름·별칭은 Owner가 관리, 펌웨어 이름관리표 OM6-1/OP13-21) =====
+    // ===== 파라미터 이름 (FC 파라미터 이름·별칭은 Owner가 관리) =====
     // 새 이름(MOT_BRUSH_HZ)과 옛 이름(MOT_PWM_FREQ)은 화면을 그리는 쪽에서만 고른다. 읽어 온 값이 key다. 명세서 5.8
 
     public string PwmFreqParameterName => Owner.FcParameterName("MOT_BRUSH_HZ");

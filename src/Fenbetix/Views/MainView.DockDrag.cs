@@ -10,6 +10,6 @@ namespace Fenbetix.Views;
 
 public partial class MainView : UserControl
 {
-    // ── 인라인 문서 도킹 드래그 재배치 [F03,F04,F05] ─────────────────────────────
+    // ── 인라인 문서 도킹 드래그 재배치 ─────────────────────────────
     private enum DockDragKind { None, Nav, Side, Messages }
 }

@@ -8,7 +8,7 @@ using Fenbetix.Core.Settings;
 namespace Fenbetix.Views;
 
 /// <summary>
-/// Hosts the issue #32 placement tracker — <see cref="Attach"/> must run before
+/// Hosts the window placement tracker — <see cref="Attach"/> must run before
 /// InitializeComponent so the remembered size is applied before the window shows.
 /// </summary>
 public sealed class WindowPlacementTracker

@@ -5,10 +5,10 @@ using Fenbetix.Core.Firmware;
 
 namespace Fenbetix.ViewModels.Tools;
 
-/// <summary>펌웨어 업로드 단계 진행 패널의 단일 단계 ViewModel입니다 (DEC-LOADER-024).</summary>
+/// <summary>펌웨어 업로드 단계 진행 패널의 단일 단계 ViewModel입니다.</summary>
 /// <remarks>
 /// 상태(대기/진행 중/완료/실패)와 색상은 이 VM에만 둡니다. View 코드빈하인드는 색상
-/// 로직을 갖지 않고 <see cref="StatusBrush"/> 바인딩으로만 표시합니다 (§8.1).
+/// 로직을 갖지 않고 <see cref="StatusBrush"/> 바인딩으로만 표시합니다.
 /// </remarks>
 public sealed partial class FirmwareUploadStageItemViewModel : ObservableObject
 {
@@ -83,7 +83,7 @@ public sealed partial class FirmwareUploadStageItemViewModel : ObservableObject
     public bool HasStatusIndicator => IsFailed || IsCompleted || IsActive;
 
     /// <summary>단계 상태를 나타내는 브러시입니다. 대기=회색, 진행 중=파랑,
-    /// 완료=녹색, 실패=빨강 (DEC-LOADER-024 단계별 색상).</summary>
+    /// 완료=녹색, 실패=빨강.</summary>
     public IBrush StatusBrush
     {
         get
@@ -94,11 +94,10 @@ public sealed partial class FirmwareUploadStageItemViewModel : ObservableObject
         }
     }
 
-    /// <summary>진행 중 단계는 SemiBold, 그 외 단계는 Normal 글꼴 굵기입니다 (DEC-LOADER-024).</summary>
+    /// <summary>진행 중 단계는 SemiBold, 그 외 단계는 Normal 글꼴 굵기입니다.</summary>
     public FontWeight StageFontWeight => IsActive ? FontWeight.SemiBold : FontWeight.Normal;
 
-    /// <summary>완료된 단계는 약간 희미하게, 그 외(대기/진행 중/실패)는 불투명하게 표시합니다
-    /// (DEC-LOADER-024 completedStageOpacity).</summary>
+    /// <summary>완료된 단계는 약간 희미하게, 그 외(대기/진행 중/실패)는 불투명하게 표시합니다.</summary>
     public double StageOpacity => IsCompleted ? 0.7 : 1.0;
 
     /// <summary>업로드 시작 시 모든 표시를 대기 상태로 되돌립니다.</summary>
