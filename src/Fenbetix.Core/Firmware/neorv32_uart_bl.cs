@@ -121,7 +121,7 @@ public sealed class BootloaderSniffingLink : ILink, IAsyncDisposable
 	public ValueTask WriteAsync(ReadOnlyMemory<byte> data, CancellationToken cancellationToken) =>
 		Inner.WriteAsync(data, cancellationToken);
 
-	public ValueTask DisposeAsync() => ((IAsyncDisposable)Inner).DisposeAsync();
+	public ValueTask DisposeAsync() => Inner.DisposeAsync();
 }
 
 /// <summary>The bootloader image container: a 16-byte header — signature, a zero word, the image

@@ -11,8 +11,7 @@ public static class KnownParameterTables
     {
         get
         {
-            var all = All;
-            return all[^1];
+            return All[^1];
         }
     }
 

@@ -178,8 +178,7 @@ public sealed class MessageStatistics
             ReadOnlySpan<byte> preview = default;
             if (_lastFrame is not null)
             {
-                ReadOnlySpan<byte> payload = _lastFrame.Payload;
-                preview = payload.Slice(0, Math.Min(_lastFrame.Payload.Length, 64));
+                preview = _lastFrame.Payload.AsSpan(0, Math.Min(_lastFrame.Payload.Length, 64));
             }
 
             return new MessageItemSnapshot(

@@ -89,7 +89,7 @@ public static class RadioLayout
     {
         var normalized = NormalizeThrottle(pwm, min, max, reversed);
         var percent = (int)Math.Round(normalized * 100);
-        return (int)Math.Clamp((double)percent, 0, 100);
+        return Math.Clamp(percent, 0, 100);
     }
 
     public static ArmSwitchPosition EvaluateArmSwitch(double pwm)

@@ -103,7 +103,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
 
                 RebuildParameterTree();
                 ApplyParameterFilter();
-                ((IRelayCommand)ExportParametersCommand).NotifyCanExecuteChanged();
+                ExportParametersCommand.NotifyCanExecuteChanged();
                 NotifyRestoreCommands();
                 NotifyPendingEdits();
                 ApplyFileCommand.NotifyCanExecuteChanged();

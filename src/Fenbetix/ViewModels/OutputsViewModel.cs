@@ -439,8 +439,7 @@ public sealed partial class OutputsViewModel : ObservableObject, IDisposable
         }
         catch (Exception ex)
         {
-            var baseMessage = ex.Message;
-            MotorTestErrorMessage = baseMessage + await FcMotorTestTextAsync();
+            MotorTestErrorMessage = ex.Message + await FcMotorTestTextAsync();
             MotorTestStatusMessage = null;
         }
         finally

@@ -109,7 +109,7 @@ public partial class RadioCalibrationTab
         actions.Children.Add(CreateCommandButton("primary", "CalibrateAccelCommand", "가속도 보정"));
         actions.Children.Add(CreateCommandButton("primary", "CalibrateLevelCommand", "수평 보정"));
         foreach (var button in actions.Children)
-            WithBinding((Control)button, ToolTip.TipProperty, "CannotStartReason");
+            WithBinding(button, ToolTip.TipProperty, "CannotStartReason");
         body.Children.Add(actions);
 
         var result = CreateBoundText("ResultText");
