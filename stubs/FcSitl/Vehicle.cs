@@ -28,7 +28,7 @@ sealed class Vehicle
         _saved = (float[])Values.Clone();
         for (var i = 0; i < Parameters.Count; i++)
             _byName[Parameters[i].Name] = i;
-        _builtinRc = SitlRcChannels.ToRaw(1500, 1500, SitlRcChannels.StickMin, 1500, false, 1)
+        _builtinRc = SitlRcChannels.ToRaw(SitlRcChannels.StickCenter, SitlRcChannels.StickCenter, SitlRcChannels.StickMin, SitlRcChannels.StickCenter, false, 1)
             .Select(raw => SbusFrame.RawToMicroseconds(raw)).ToArray();
         var now = (uint)DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         int[] sizes = [3_000, 18_000, 45_000];
@@ -92,7 +92,7 @@ sealed class Vehicle
             if (rc is not null)
                 Mode = ModeOf(rc[SitlRcChannels.Mode]);
 
-            double Stick(int channel) => Armed ? Math.Clamp((rc![channel] - 1500) / 450, -1, 1) : 0;
+            double Stick(int channel) => Armed ? Math.Clamp((rc![channel] - SitlRcChannels.StickCenter) / 450, -1, 1) : 0;
             Throttle = Armed ? Math.Clamp((rc![SitlRcChannels.Throttle] - SitlRcChannels.StickMin) / 900, 0, 1) : 0;
             Roll += (Stick(SitlRcChannels.Roll) * 0.5 - Roll) * Math.Min(1, dt * 4);
             Pitch += (-Stick(SitlRcChannels.Pitch) * 0.5 - Pitch) * Math.Min(1, dt * 4);

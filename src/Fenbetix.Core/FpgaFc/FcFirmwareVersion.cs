@@ -57,24 +57,24 @@ public sealed record FcFirmwareVersion(int Major, int Minor, int Patch, string B
     public string BoardName { get; init; } = "";
 
     /// <summary>Serial-download support (capability bit 5).</summary>
-    public bool SupportsFtp => (Capabilities & 32ul) != 0;
+    public bool SupportsFtp => (Capabilities & MavlinkPayloads.AutopilotVersion.CapabilityFtp) != 0;
 
     /// <summary>Parse <c>FPGA_FC_FIRMWARE_VERSION</c> (148) into the value bundle; else null.</summary>
     public static FcFirmwareVersion? FromFrame(MavlinkFrame frame)
     {
-        if (frame.MessageId != 148u)
+        if (frame.MessageId != MavlinkMessageIds.AutopilotVersion)
             return null;
-        var packedVersion = frame.ReadU32(16);
+        var packedVersion = frame.ReadU32(MavlinkPayloads.AutopilotVersion.FlightSwVersion);
         return new FcFirmwareVersion(
             Major: (int)(packedVersion >>> 24 & 0xFF),
             Minor: (int)(packedVersion >>> 16 & 0xFF),
             Patch: (int)(packedVersion >>> 8 & 0xFF),
-            Build: frame.ReadString(36, 8))
+            Build: frame.ReadString(MavlinkPayloads.AutopilotVersion.FlightCustomVersion, MavlinkPayloads.AutopilotVersion.FlightCustomVersionLength))
         {
-            Capabilities = frame.ReadU64(0),
-            Uid = frame.ReadU64(8),
-            ProductId = frame.ReadU16(34),
-            BoardName = frame.ReadString(52, 8),
+            Capabilities = frame.ReadU64(MavlinkPayloads.AutopilotVersion.Capabilities),
+            Uid = frame.ReadU64(MavlinkPayloads.AutopilotVersion.Uid),
+            ProductId = frame.ReadU16(MavlinkPayloads.AutopilotVersion.ProductId),
+            BoardName = frame.ReadString(MavlinkPayloads.AutopilotVersion.OsCustomVersion, MavlinkPayloads.AutopilotVersion.OsCustomVersionLength),
         };
     }
 
@@ -86,8 +86,8 @@ public sealed record FcFirmwareVersion(int Major, int Minor, int Patch, string B
     public static bool IsXfc01(FcFirmwareVersion? version, bool receivedScaledImu2)
         => version?.ProductId switch
         {
-            1 => false,
-            2 => true,
+            MavlinkPayloads.AutopilotVersion.ProductDock => false,
+            MavlinkPayloads.AutopilotVersion.ProductXfc01 => true,
             _ => receivedScaledImu2,
         };
 }

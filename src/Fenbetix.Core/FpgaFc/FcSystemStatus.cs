@@ -79,15 +79,15 @@ public sealed record FcSystemStatus(
     public static FcSystemStatus? FromFrame(MavlinkFrame frame, DateTimeOffset now)
     {
         ArgumentNullException.ThrowIfNull(frame);
-        if (frame.MessageId != 1u)
+        if (frame.MessageId != MavlinkMessageIds.SysStatus)
             return null;
         return new FcSystemStatus(
-            Present: frame.ReadU32(0),
-            Enabled: frame.ReadU32(4),
-            Health: frame.ReadU32(8),
-            VoltageMillivolts: frame.ReadU16(14),
-            CurrentCentiamps: frame.ReadI16(16),
-            RemainingPercent: frame.ReadI8(30),
+            Present: frame.ReadU32(MavlinkPayloads.SysStatus.SensorsPresent),
+            Enabled: frame.ReadU32(MavlinkPayloads.SysStatus.SensorsEnabled),
+            Health: frame.ReadU32(MavlinkPayloads.SysStatus.SensorsHealth),
+            VoltageMillivolts: frame.ReadU16(MavlinkPayloads.SysStatus.VoltageBattery),
+            CurrentCentiamps: frame.ReadI16(MavlinkPayloads.SysStatus.CurrentBattery),
+            RemainingPercent: frame.ReadI8(MavlinkPayloads.SysStatus.BatteryRemaining),
             ReceivedAt: now);
     }
 

@@ -49,16 +49,16 @@ public sealed record MagCalProgressInfo(int CompletionPct, MagVector? Direction,
     public static MagCalProgressInfo Decode(MavlinkFrame frame)
     {
         ArgumentNullException.ThrowIfNull(frame);
-        var pct = Math.Min(100, (int)frame.ReadU8(16));
+        var pct = Math.Min(100, (int)frame.ReadU8(MavlinkPayloads.MagCalProgress.CompletionPct));
 
-        var raw = new MagVector(frame.ReadFloat(0), frame.ReadFloat(4), frame.ReadFloat(8));
+        var raw = new MagVector(frame.ReadFloat(MavlinkPayloads.MagCalProgress.DirectionX), frame.ReadFloat(MavlinkPayloads.MagCalProgress.DirectionY), frame.ReadFloat(MavlinkPayloads.MagCalProgress.DirectionZ));
         var direction = raw.IsZero ? null : raw.Normalized();
 
-        var mask = new byte[10];
+        var mask = new byte[MavlinkPayloads.MagCalProgress.CompletionMaskLength];
         var anyBit = false;
         for (var i = 0; i < mask.Length; i++)
         {
-            mask[i] = frame.ReadU8(17 + i);
+            mask[i] = frame.ReadU8(MavlinkPayloads.MagCalProgress.CompletionMask + i);
             anyBit |= mask[i] != 0;
         }
 

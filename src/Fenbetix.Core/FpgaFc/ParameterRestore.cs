@@ -1,4 +1,5 @@
 using System.Globalization;
+using Fenbetix.Core.Mavlink;
 
 namespace Fenbetix.Core.FpgaFc;
 
@@ -85,7 +86,7 @@ public static class ParameterRestore
             string name = parts[0];
             // MAVLink param_id 는 16바이트 — 그보다 긴 이름은 조용히 잘려 다른
             // 매개변수가 된다. 복원이 잘못된 곳에 값을 쓰지 않도록 여기서 막는다.
-            if (name.Length > 16)
+            if (name.Length > MavlinkPayloads.ParamSet.IdLength)
             {
                 errors.Add(new ParameterFileError(lineNo, line, "이름이 16자를 넘습니다(MAVLink 한도)."));
                 continue;

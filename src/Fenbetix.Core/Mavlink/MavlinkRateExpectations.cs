@@ -26,7 +26,7 @@ public static class MavlinkRateExpectations
     /// <summary>
     /// 비행체 구성에 따라 오지 않을 수 있는 메시지다. 수신 횟수가 0이면 경고하지 않는다.
     /// </summary>
-    public static bool IsConditional(uint messageId) => messageId is 24 or 29 or 32 or 116;
+    public static bool IsConditional(uint messageId) => messageId is MavlinkMessageIds.GpsRawInt or MavlinkMessageIds.ScaledPressure or MavlinkMessageIds.LocalPositionNed or MavlinkMessageIds.ScaledImu2;
 
     /// <summary>실제 Hz가 기대값의 50% 미만인지 확인한다.</summary>
     public static bool IsFrequencyWarning(uint messageId, double actualHz, long count)

@@ -16,23 +16,23 @@ public static class MavlinkRequests
     // param_index가 -1이면 이름으로 찾는다.
     public static byte[] ParamRequestRead(byte targetSystem, byte targetComponent, string name)
     {
-        var payload = new byte[20];
-        BinaryPrimitives.WriteInt16LittleEndian(payload.AsSpan(0), -1);
-        payload[2] = targetSystem;
-        payload[3] = targetComponent;
-        MavlinkFrameWriter.WriteFixedString(payload.AsSpan(4, 16), name);
+        var payload = new byte[MavlinkPayloads.ParamRequestRead.Length];
+        BinaryPrimitives.WriteInt16LittleEndian(payload.AsSpan(MavlinkPayloads.ParamRequestRead.Index), -1);
+        payload[MavlinkPayloads.ParamRequestRead.TargetSystem] = targetSystem;
+        payload[MavlinkPayloads.ParamRequestRead.TargetComponent] = targetComponent;
+        MavlinkFrameWriter.WriteFixedString(payload.AsSpan(MavlinkPayloads.ParamRequestRead.Id, MavlinkPayloads.ParamRequestRead.IdLength), name);
         return payload;
     }
 
     // PARAM_SET(23): param_value(0) target_system(4) target_component(5) param_id(6..21) param_type(22).
     public static byte[] ParamSet(byte targetSystem, byte targetComponent, string name, float value)
     {
-        var payload = new byte[23];
-        BinaryPrimitives.WriteSingleLittleEndian(payload.AsSpan(0), value);
-        payload[4] = targetSystem;
-        payload[5] = targetComponent;
-        MavlinkFrameWriter.WriteFixedString(payload.AsSpan(6, 16), name);
-        payload[22] = ParamTypeReal32;
+        var payload = new byte[MavlinkPayloads.ParamSet.Length];
+        BinaryPrimitives.WriteSingleLittleEndian(payload.AsSpan(MavlinkPayloads.ParamSet.Value), value);
+        payload[MavlinkPayloads.ParamSet.TargetSystem] = targetSystem;
+        payload[MavlinkPayloads.ParamSet.TargetComponent] = targetComponent;
+        MavlinkFrameWriter.WriteFixedString(payload.AsSpan(MavlinkPayloads.ParamSet.Id, MavlinkPayloads.ParamSet.IdLength), name);
+        payload[MavlinkPayloads.ParamSet.Type] = ParamTypeReal32;
         return payload;
     }
 
@@ -42,16 +42,16 @@ public static class MavlinkRequests
         float param1 = 0, float param2 = 0, float param3 = 0, float param4 = 0,
         float param5 = 0, float param6 = 0, float param7 = 0)
     {
-        var payload = new byte[33];
+        var payload = new byte[MavlinkPayloads.CommandLong.Length];
         Span<float> parameters = [param1, param2, param3, param4, param5, param6, param7];
         for (var i = 0; i < parameters.Length; i++)
         {
             BinaryPrimitives.WriteSingleLittleEndian(
                 payload.AsSpan(MavlinkPayloads.CommandLong.Param(i + 1)), parameters[i]);
         }
-        BinaryPrimitives.WriteUInt16LittleEndian(payload.AsSpan(28), command);
-        payload[30] = targetSystem;
-        payload[31] = targetComponent;
+        BinaryPrimitives.WriteUInt16LittleEndian(payload.AsSpan(MavlinkPayloads.CommandLong.Command), command);
+        payload[MavlinkPayloads.CommandLong.TargetSystem] = targetSystem;
+        payload[MavlinkPayloads.CommandLong.TargetComponent] = targetComponent;
         return payload;
     }
 
@@ -62,10 +62,10 @@ public static class MavlinkRequests
     // PARAM_REQUEST_READ(20)를 번호로: param_id는 비운다.
     public static byte[] ParamRequestRead(byte targetSystem, byte targetComponent, int index)
     {
-        var payload = new byte[20];
-        BinaryPrimitives.WriteInt16LittleEndian(payload.AsSpan(0), (short)index);
-        payload[2] = targetSystem;
-        payload[3] = targetComponent;
+        var payload = new byte[MavlinkPayloads.ParamRequestRead.Length];
+        BinaryPrimitives.WriteInt16LittleEndian(payload.AsSpan(MavlinkPayloads.ParamRequestRead.Index), (short)index);
+        payload[MavlinkPayloads.ParamRequestRead.TargetSystem] = targetSystem;
+        payload[MavlinkPayloads.ParamRequestRead.TargetComponent] = targetComponent;
         return payload;
     }
 

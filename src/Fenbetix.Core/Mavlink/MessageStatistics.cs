@@ -39,7 +39,7 @@ public sealed class MessageStatistics
 
             _firstFrameAt ??= now;
 
-            if (frame.MessageId == 0)
+            if (frame.MessageId == MavlinkMessageIds.Heartbeat)
             {
                 _lastHeartbeatAt = now;
             }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Fenbetix.Core.Mavlink;
 
 namespace Fenbetix.Core.Outputs;
 
@@ -25,8 +26,8 @@ public static class MotorOutputMap
 
         return productId switch
         {
-            2 => Xfc01,
-            1 => Dock,
+            MavlinkPayloads.AutopilotVersion.ProductXfc01 => Xfc01,
+            MavlinkPayloads.AutopilotVersion.ProductDock => Dock,
             _ => null,
         };
     }

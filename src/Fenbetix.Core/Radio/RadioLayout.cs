@@ -28,17 +28,17 @@ public static class RadioLayout
 
     public static string GetChannelName(
         int channel,
-        int rollCh = 1,
-        int pitchCh = 2,
-        int throttleCh = 3,
-        int yawCh = 4,
-        int flightModeCh = 6)
+        int rollCh = DefaultRollChannel,
+        int pitchCh = DefaultPitchChannel,
+        int throttleCh = DefaultThrottleChannel,
+        int yawCh = DefaultYawChannel,
+        int flightModeCh = DefaultFlightModeChannel)
     {
-        var roll = rollCh is >= 1 and <= ChannelCount ? rollCh : 1;
-        var pitch = pitchCh is >= 1 and <= ChannelCount ? pitchCh : 2;
-        var throttle = throttleCh is >= 1 and <= ChannelCount ? throttleCh : 3;
-        var yaw = yawCh is >= 1 and <= ChannelCount ? yawCh : 4;
-        var mode = flightModeCh is >= 1 and <= ChannelCount ? flightModeCh : 6;
+        var roll = rollCh is >= 1 and <= ChannelCount ? rollCh : DefaultRollChannel;
+        var pitch = pitchCh is >= 1 and <= ChannelCount ? pitchCh : DefaultPitchChannel;
+        var throttle = throttleCh is >= 1 and <= ChannelCount ? throttleCh : DefaultThrottleChannel;
+        var yaw = yawCh is >= 1 and <= ChannelCount ? yawCh : DefaultYawChannel;
+        var mode = flightModeCh is >= 1 and <= ChannelCount ? flightModeCh : DefaultFlightModeChannel;
 
         if (channel == roll) return $"{channel} · 롤";
         if (channel == pitch) return $"{channel} · 피치";
@@ -85,7 +85,7 @@ public static class RadioLayout
         return value;
     }
 
-    public static int CalculateThrottlePercent(double pwm, double min = 1050, double max = 1950, bool reversed = false)
+    public static int CalculateThrottlePercent(double pwm, double min = DefaultMinPwm1To4, double max = DefaultMaxPwm1To4, bool reversed = false)
     {
         var normalized = NormalizeThrottle(pwm, min, max, reversed);
         var percent = (int)Math.Round(normalized * 100);

@@ -1,4 +1,5 @@
 using Fenbetix.Core.FpgaFc;
+using Fenbetix.Core.Radio;
 
 namespace Fenbetix.Core.Setup;
 
@@ -141,7 +142,7 @@ public static class FlightModeSlots
 
     /// <summary>모드 채널 번호. 1~16이 아니면 기본 채널을 쓴다.</summary>
     public static int ModeChannel(double? fltmodeCh) =>
-        fltmodeCh is >= 1 and <= 16 ? (int)fltmodeCh.Value : DefaultModeChannel;
+        fltmodeCh is >= 1 and <= RadioLayout.ChannelCount ? (int)fltmodeCh.Value : DefaultModeChannel;
 
     private static readonly double[] UpperBounds = [1230, 1360, 1490, 1620, 1749];
 }

@@ -179,7 +179,7 @@ public static class PreflightReadiness
         var telemetryChannelCount = 0;
         var noSignalCount = 0;
 
-        for (var n = 1; n <= 16; n++)
+        for (var n = 1; n <= RadioLayout.ChannelCount; n++)
         {
             if (input.Telemetry($"rc.ch{n.ToString(System.Globalization.CultureInfo.InvariantCulture)}") is { } rcValue)
             {

@@ -20,7 +20,7 @@ public sealed partial class CompassCalibrationViewModel : ObservableObject, IDis
     private bool _isDisposed;
 
     /// <summary>측정한 자기장 벡터의 점 구름(최대 3000점).</summary>
-    public MagPointCloud PointCloud { get; } = new(3000);
+    public MagPointCloud PointCloud { get; } = new(MagPointCloud.DefaultCapacity);
 
     public CompassCalibrationViewModel(MainViewModel owner)
     {

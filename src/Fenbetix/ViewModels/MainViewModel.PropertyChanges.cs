@@ -67,7 +67,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
 
         var now = DateTimeOffset.Now;
         AlertTimeText = now.ToString("HH:mm:ss", CultureInfo.InvariantCulture);
-        void Add() => GcsNoticeLog.AddOrMerge(GcsNotices, value, now, 50);
+        void Add() => GcsNoticeLog.AddOrMerge(GcsNotices, value, now, GcsNoticeLog.DefaultMaxCapacity);
         if (Dispatcher.UIThread.CheckAccess()) Add(); else Dispatcher.UIThread.Post(Add);
     }
 

@@ -146,7 +146,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
 
     internal void ApplyStatusText(FcStatusText item)
     {
-        FcStatusTextMerger.AppendOrMerge(StatusTextLogs, item, 200);
+        FcStatusTextMerger.AppendOrMerge(StatusTextLogs, item, FcStatusTextMerger.DefaultMaxCapacity);
         if (item.Text.StartsWith("PreArm:", StringComparison.Ordinal))
             LatestPreArm = item;
         if (item.IsWarningOrWorse)

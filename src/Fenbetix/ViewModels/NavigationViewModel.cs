@@ -49,7 +49,7 @@ public sealed partial class NavigationViewModel : ObservableObject, IDisposable
     private double _shownEast = double.NaN;
     private double _shownUp = double.NaN;
 
-    public FlightTrail Trail { get; } = new FlightTrail(2000, null, 3);
+    public FlightTrail Trail { get; } = new FlightTrail(FlightTrail.DefaultCapacity, null, FlightTrail.DefaultMinSpacingMetres);
 
     [ObservableProperty]
     private string _noticeText = "GPS fix 없음 — 기체 위치를 모릅니다";

@@ -8,6 +8,7 @@ using CommunityToolkit.Mvvm.Input;
 using Fenbetix.Core.Calibration;
 using Fenbetix.ViewModels;
 using Fenbetix.ViewModels.Radio;
+using Fenbetix.Core.Radio;
 namespace Fenbetix.ViewModels;
 public sealed partial class RadioCalibrationViewModel : ObservableObject, IDisposable
 {
@@ -37,8 +38,8 @@ public sealed partial class RadioCalibrationViewModel : ObservableObject, IDispo
     public RadioCalibrationViewModel(MainViewModel owner)
     {
         Owner = owner;
-        var channelsList = new System.Collections.Generic.List<RadioChannelItemViewModel>(16);
-        for (int i = 1; i <= 16; i++)
+        var channelsList = new System.Collections.Generic.List<RadioChannelItemViewModel>(RadioLayout.ChannelCount);
+        for (int i = 1; i <= RadioLayout.ChannelCount; i++)
         {
             channelsList.Add(new RadioChannelItemViewModel(i, (ch, val) => _ = HandleReversedToggledAsync(ch, val)));
         }
@@ -72,7 +73,7 @@ public sealed partial class RadioCalibrationViewModel : ObservableObject, IDispo
             return;
         }
 
-        _calibration = new RadioCalibration(8);
+        _calibration = new RadioCalibration(RadioLayout.CalibratedChannelCount);
         CalibrationResults.Clear();
         HasSavedParameters = false;
         SaveFeedbackMessage = string.Empty;
@@ -97,7 +98,7 @@ public sealed partial class RadioCalibrationViewModel : ObservableObject, IDispo
 
         var current = new Dictionary<int, int>();
         // Record current 1-8 PWM values as capture center
-        for (int i = 0; i < 8 && i < Channels.Count; i++)
+        for (int i = 0; i < RadioLayout.CalibratedChannelCount && i < Channels.Count; i++)
         {
             var ch = Channels[i];
             current[ch.ChannelNumber] = (int)System.Math.Round(ch.CurrentPwm);
@@ -290,7 +291,7 @@ public sealed partial class RadioCalibrationViewModel : ObservableObject, IDispo
 
     internal void ApplyTelemetry()
     {
-        var observedValues = new List<double>(16);
+        var observedValues = new List<double>(RadioLayout.ChannelCount);
         var rcMap = GetRcMapChannels();
 
         for (int i = 0; i < Channels.Count; i++)
@@ -302,7 +303,7 @@ public sealed partial class RadioCalibrationViewModel : ObservableObject, IDispo
                 ch.UpdateTelemetry(value, Owner, rcMap.roll, rcMap.pitch, rcMap.throttle, rcMap.yaw, rcMap.mode);
                 observedValues.Add(value);
 
-                if (Step == RadioCalibrationStep.StepMove && _calibration is not null && ch.ChannelNumber <= 8)
+                if (Step == RadioCalibrationStep.StepMove && _calibration is not null && ch.ChannelNumber <= RadioLayout.CalibratedChannelCount)
                 {
                     _calibration.Observe(ch.ChannelNumber, (int)System.Math.Round(value));
                 }
@@ -361,11 +362,11 @@ public sealed partial class RadioCalibrationViewModel : ObservableObject, IDispo
 
     private (int roll, int pitch, int throttle, int yaw, int mode) GetRcMapChannels()
     {
-        var roll = (int)(Owner.FindParameter("RCMAP_ROLL")?.Value ?? 1);
-        var pitch = (int)(Owner.FindParameter("RCMAP_PITCH")?.Value ?? 2);
-        var throttle = (int)(Owner.FindParameter("RCMAP_THROTTLE")?.Value ?? 3);
-        var yaw = (int)(Owner.FindParameter("RCMAP_YAW")?.Value ?? 4);
-        var modeCh = (int)(Owner.FindParameter("FLTMODE_CH")?.Value ?? 6);
+        var roll = (int)(Owner.FindParameter("RCMAP_ROLL")?.Value ?? RadioLayout.DefaultRollChannel);
+        var pitch = (int)(Owner.FindParameter("RCMAP_PITCH")?.Value ?? RadioLayout.DefaultPitchChannel);
+        var throttle = (int)(Owner.FindParameter("RCMAP_THROTTLE")?.Value ?? RadioLayout.DefaultThrottleChannel);
+        var yaw = (int)(Owner.FindParameter("RCMAP_YAW")?.Value ?? RadioLayout.DefaultYawChannel);
+        var modeCh = (int)(Owner.FindParameter("FLTMODE_CH")?.Value ?? RadioLayout.DefaultFlightModeChannel);
         return (roll, pitch, throttle, yaw, modeCh);
     }
 

@@ -62,10 +62,10 @@ public sealed partial class RadioChannelItemViewModel : ObservableObject
     {
         ChannelNumber = channelNumber;
         Name = RadioLayout.GetChannelName(channelNumber, 1, 2, 3, 4, 6);
-        _currentPwm = 1500d;
+        _currentPwm = RadioLayout.DefaultCenterPwm;
         _currentPwmText = "1500 µs";
         _extraText = string.Empty;
-        HasCalibration = channelNumber <= 8;
+        HasCalibration = channelNumber <= RadioLayout.CalibratedChannelCount;
         OnReversedChanged = onReversedChanged;
     }
 
@@ -86,7 +86,7 @@ public sealed partial class RadioChannelItemViewModel : ObservableObject
     /// <summary>텔레메트리를 비워 값을 '알 수 없음'으로 표시한다.</summary>
     public void ResetTelemetry()
     {
-        CurrentPwm = 1500d;
+        CurrentPwm = RadioLayout.DefaultCenterPwm;
         CurrentPwmText = "—";
         ExtraText = string.Empty;
     }
@@ -148,13 +148,13 @@ public sealed partial class RadioChannelItemViewModel : ObservableObject
         bool noSignal = RadioLayout.IsNoSignal(pwm);
         double min = CalibratedMin
             ?? (ChannelNumber <= 4
-                ? 1050
-                : 1000);
-        double trim = CalibratedTrim ?? 1500d;
+                ? RadioLayout.DefaultMinPwm1To4
+                : RadioLayout.DefaultMinPwm5To8);
+        double trim = CalibratedTrim ?? RadioLayout.DefaultCenterPwm;
         double max = CalibratedMax
             ?? (ChannelNumber <= 4
-                ? 1950
-                : 2000);
+                ? RadioLayout.DefaultMaxPwm1To4
+                : RadioLayout.DefaultMaxPwm5To8);
 
         if (ChannelNumber == throttleCh)
         {

@@ -188,7 +188,7 @@ public sealed partial class SitlViewModel : ObservableObject, IAsyncDisposable
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(PortSummary))]
     [NotifyPropertyChangedFor(nameof(ReservedPortHint))]
-    private string _basePort = 6760.ToString(CultureInfo.InvariantCulture);
+    private string _basePort = SitlInputRules.DefaultBasePort.ToString(CultureInfo.InvariantCulture);
 
     [ObservableProperty]
     private string _duration = "0";
@@ -636,7 +636,7 @@ public sealed partial class SitlViewModel : ObservableObject, IAsyncDisposable
             ConsoleStatus = portError;
             return;
         }
-        var endpoint = basePort + 2;
+        var endpoint = basePort + SitlInputRules.ConsoleOffset;
         ConsoleStatus = $"{LocalHost}:{endpoint}에 연결 중…";
         try
         {
@@ -790,8 +790,8 @@ public sealed partial class SitlViewModel : ObservableObject, IAsyncDisposable
             return;
         }
 
-        var suggested = _runPort + 10;
-        SuggestedBasePort = suggested <= 65530 ? suggested : null;
+        var suggested = _runPort + SitlInputRules.SuggestedPortStep;
+        SuggestedBasePort = suggested <= SitlInputRules.MaxBasePort ? suggested : null;
         RunState = SitlRunState.Failed;
         RunStatus = $"포트 {failedPort}를 열 수 없습니다 — 다른 SITL이 쓰고 있을 수 있습니다."
             + (SuggestedBasePort is { } p ? $" base {p}를 써 보세요." : string.Empty);

@@ -7,7 +7,7 @@ public sealed class LogEntryItemViewModel
 	public int Id => Entry.Id;
 	public long Size => Entry.Size;
 	public string SizeText => LogTransferEstimator.FormatSizeKb(Entry.Size);
-	public string EstimatedDurationText => LogTransferEstimator.FormatEstimatedDuration(Entry.Size, 7168d);
+	public string EstimatedDurationText => LogTransferEstimator.FormatEstimatedDuration(Entry.Size, LogTransferEstimator.DefaultSpeedBytesPerSec);
 	public LogEntryItemViewModel(FcLogEntry entry)
 	{
 		Entry = entry;
