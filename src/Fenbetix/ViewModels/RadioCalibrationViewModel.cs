@@ -6,9 +6,9 @@ using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Fenbetix.Core.Calibration;
+using Fenbetix.Core.Radio;
 using Fenbetix.ViewModels;
 using Fenbetix.ViewModels.Radio;
-using Fenbetix.Core.Radio;
 namespace Fenbetix.ViewModels;
 public sealed partial class RadioCalibrationViewModel : ObservableObject, IDisposable
 {
