@@ -90,8 +90,8 @@ public sealed class ShellSplitter : TemplatedControl
         if (_start is null || !ReferenceEquals(e.Pointer, _pointer))
             return;
 
-        e.Pointer.Capture(null);
         Finish();
+        e.Pointer.Capture(null);
         e.Handled = true;
     }
 

@@ -1,8 +1,11 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Fenbetix.Controls;
 using Fenbetix.Core;
 using Fenbetix.Core.Layout;
 using Fenbetix.Core.Settings;
@@ -84,6 +87,24 @@ public class ShellTests
         window.KeyPressQwerty(PhysicalKey.Escape, RawInputModifiers.None);
         await PumpPast(EscapeHoldGesture.HoldToExit);
         Assert.True(closed);
+    }
+
+    [AvaloniaFact]
+    public async Task DraggingASplitterCompletesOnce()
+    {
+        await using MainViewModel vm = TestApp.NewViewModel(new MemoryLinkFactory());
+        var window = new MainWindow { DataContext = vm, Width = 1400, Height = 900 };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        var splitter = window.GetVisualDescendants().OfType<ShellSplitter>().First(s => s.Name == "HudSplitter");
+        int completed = 0;
+        splitter.DragCompleted += (_, _) => completed++;
+
+        Point at = splitter.TranslatePoint(new Point(splitter.Bounds.Width / 2, splitter.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(at, MouseButton.Left);
+        window.MouseMove(at + new Point(0, 30));
+        window.MouseUp(at + new Point(0, 30), MouseButton.Left);
+        Assert.Equal(1, completed);
     }
 
     private static async Task PumpPast(TimeSpan span)
